@@ -1,0 +1,42 @@
+using System;
+using System.IO;
+
+using log4net.Util;
+using TELVAREN.EyeRIS.Facade.Helpers;
+using TELVAREN.MouseDev.Helper;
+
+namespace TELVAREN.EyeRIS.UI.Helper
+{
+    public class SpecialFolderPatternConverter : PatternConverter
+    {
+        /// <summary>
+        /// A log4net pattern converter for the log file path. "PublicEyeRISLog" maps to log.txt
+        /// under the external config path, and any other option is parsed as a SpecialFolder name.
+        /// </summary>
+        protected override void Convert(TextWriter writer, object state)
+        {
+            string s = "";
+            if (this.Option == "PublicEyeRISLog")
+            {
+                s = TELVAREN.EyeRIS.Facade.Helpers.GlobalSettings.ExternalConfigBasePath;
+                if (OSHelper.GetCurrentOS() == OS.OSWin)
+                {
+                    s += "\\log.txt";
+                }
+                else
+                {
+                    s += "/log.txt";
+                }
+            }
+            else
+            {
+                // Parsing ignores case. An option that is not a SpecialFolder name makes
+                // Enum.Parse throw.
+                Environment.SpecialFolder specialFolder = (Environment.SpecialFolder)Enum.Parse(typeof(Environment.SpecialFolder), this.Option, true);
+                s = Environment.GetFolderPath(specialFolder);
+            }
+            Console.WriteLine("Log folder: " + s);
+            writer.Write(s);
+        }
+    }
+}
