@@ -46,13 +46,16 @@ namespace TELVAREN.Tools
                 {
                     webRequest.ContentType = "application/x-www-form-urlencoded";
                 }
-                // Length counts characters, which matches the byte count only because the body is
-                // written as ASCII; characters outside ASCII become '?'.
-                webRequest.ContentLength = param.Length;
-                // A body is written for every method, including GET.
-                StreamWriter requestWriter = new StreamWriter(webRequest.GetRequestStream(), Encoding.ASCII);
-                requestWriter.Write(param);
-                requestWriter.Close();
+                // A GET carries no body.
+                if (requestMethod != "GET")
+                {
+                    // Length counts characters, which matches the byte count only because the body is
+                    // written as ASCII; characters outside ASCII become '?'.
+                    webRequest.ContentLength = param.Length;
+                    StreamWriter requestWriter = new StreamWriter(webRequest.GetRequestStream(), Encoding.ASCII);
+                    requestWriter.Write(param);
+                    requestWriter.Close();
+                }
 
                 StreamReader responseReader = new StreamReader(webRequest.GetResponse().GetResponseStream());
                 string myString = responseReader.ReadToEnd();
