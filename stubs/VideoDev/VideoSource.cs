@@ -39,8 +39,9 @@ namespace TELVAREN.VideoDev
 
     /// <summary>
     /// One sensor. A started source raises NewFrame about 30 times a second on a background
-    /// thread; Stop ends the stream and Stopped follows on that thread (never inside Stop), as it
-    /// does when the sensor is unplugged.
+    /// thread; the frame pointer is valid until the handler returns. Stop ends the stream, and
+    /// Stopped follows a frame period later (never inside Stop), posted to the SynchronizationContext
+    /// Stop was called on if any, else on the frame thread; Stopped also follows an unplug.
     /// </summary>
     public class VideoSource : IVideoSource
     {
