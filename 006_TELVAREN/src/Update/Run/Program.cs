@@ -10,7 +10,7 @@ namespace TELVAREN.Update.Run {
             if (args.Length > 0 && args[0] == "-md5") {
                 bool result = UpdaterDatabase.SaveMd5FromInstallation();
                 if (result == false) {
-                    Console.WriteLine("An error occured, see logfile in /Public/Documents/Fabrikam Updater/log.txt.");
+                    Console.WriteLine("An error occured, see logfile in TELVAREN/Updater/log.txt in the local application data folder.");
                 }
                 else {
                     Console.WriteLine("Successfully finished! Look for 'md5' in the same folder and upload it to the server");
@@ -59,6 +59,11 @@ namespace TELVAREN.Update.Run {
                 // Exit ends the process here, so -apply never reaches the Enter prompt below and
                 // can run unattended. Callers read 1 as applied and 0 as not applied.
                 System.Environment.Exit(exitCode);
+            }
+            else if (args.Length > 0 && args[0] == "-runapply") {
+                // Runs `updater.exe -apply` (this program) as its own process and waits for it.
+                var apply = new System.Diagnostics.ProcessStartInfo(System.Reflection.Assembly.GetEntryAssembly().Location, "-apply") { UseShellExecute = false };
+                System.Diagnostics.Process.Start(apply).WaitForExit();
             }
             else {
                 Console.WriteLine("Commands: ");

@@ -1,7 +1,7 @@
 using System.Collections.Generic;
-using TELVAREN.Updater.Database;
+using TELVAREN.Update.Database;
 
-namespace TELVAREN.Updater.Test
+namespace TELVAREN.Update.Test
 {
     class Program
     {
@@ -12,10 +12,10 @@ namespace TELVAREN.Updater.Test
             if (args.Length > 0)
                 if (args[0] == "-md5")
                 {
-                    var success = Updater.Updater.SaveFileListFromInstallation();
+                    var success = UpdaterDatabase.SaveMd5FromInstallation();
                     if (!success)
                         System.Console.WriteLine(
-                            "An error occured, see logfile in /Public/Documents/Solvenex Updater/log.txt.");
+                            "An error occured, see logfile in TELVAREN/Updater/log.txt in the local application data folder.");
                     else
                         System.Console.WriteLine("Successfully finished! Look for 'md5' in the same folder.");
                     System.Console.WriteLine("Press [Enter] to close this.");
@@ -26,12 +26,12 @@ namespace TELVAREN.Updater.Test
                 if (args[0] == "-check")
                 {
                     // When no update is available, the only output is the Enter prompt.
-                    if (Updater.Updater.IsUpdateAvailable)
+                    if (Updater.IsUpdateAvailable)
                     {
                         System.Console.WriteLine("An update is available!");
                         // The out-of-date list is fetched only after an update is confirmed, and
                         // only its count is printed.
-                        List<UpdaterFile> outOfDate = UpdaterDatabase.GetOutOfDateFileList();
+                        List<UpdaterFile> outOfDate = UpdaterDatabase.GetOutOfDateMd5();
                         System.Console.WriteLine(outOfDate.Count + " files are out-of-date.");
                     }
                     System.Console.WriteLine("Press [Enter] to close this.");
