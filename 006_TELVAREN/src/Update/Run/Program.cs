@@ -10,7 +10,7 @@ namespace TELVAREN.Update.Run {
             if (args.Length > 0 && args[0] == "-md5") {
                 bool result = UpdaterDatabase.SaveMd5FromInstallation();
                 if (result == false) {
-                    Console.WriteLine("An error occured, see logfile in TELVAREN/Updater/log.txt in the local application data folder.");
+                    Console.WriteLine("An error occured, see logfile in TELVAREN/Updater/log.txt in the application data folder.");
                 }
                 else {
                     Console.WriteLine("Successfully finished! Look for 'md5' in the same folder and upload it to the server");

@@ -15,7 +15,7 @@ namespace TELVAREN.Update.Test
                     var success = UpdaterDatabase.SaveMd5FromInstallation();
                     if (!success)
                         System.Console.WriteLine(
-                            "An error occured, see logfile in TELVAREN/Updater/log.txt in the local application data folder.");
+                            "An error occured, see logfile in TELVAREN/Updater/log.txt in the application data folder.");
                     else
                         System.Console.WriteLine("Successfully finished! Look for 'md5' in the same folder.");
                     System.Console.WriteLine("Press [Enter] to close this.");
