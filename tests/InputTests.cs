@@ -1,0 +1,66 @@
+using System;
+using System.Diagnostics;
+using TELVAREN.MouseDev;
+using TELVAREN_AutoType;
+using Xunit;
+
+namespace EyeRIS.Tests
+{
+    /// <summary>
+    /// Mouse and keyboard on the X display of xvfb-run. xev shows a window at the top left corner
+    /// and prints the button and key events it gets (with no window manager the window under the
+    /// pointer has the focus).
+    /// </summary>
+    public class InputTests
+    {
+        static string Run(string program, string args)
+        {
+            var info = new ProcessStartInfo(program, args) { UseShellExecute = false, RedirectStandardOutput = true };
+            using (Process p = Process.Start(info))
+            {
+                string output = p.StandardOutput.ReadToEnd();
+                p.WaitForExit();
+                return output;
+            }
+        }
+
+        static string EventsWhile(Action act)
+        {
+            var info = new ProcessStartInfo("xev", "-event button -event keyboard -geometry 200x200+0+0") { UseShellExecute = false, RedirectStandardOutput = true };
+            using (Process xev = Process.Start(info))
+            {
+                Run("xdotool", "search --sync --name \"^Event Tester$\"");
+                Mouse.Instance.Move(100, 100);
+                act();
+                System.Threading.Thread.Sleep(500);
+                xev.Kill();
+                return xev.StandardOutput.ReadToEnd();
+            }
+        }
+
+        [Fact]
+        public void MouseMovesThePointerAndClicks()
+        {
+            Mouse.Instance.Move(123, 456.7);
+            Assert.StartsWith("x:123 y:456 ", Run("xdotool", "getmouselocation"));
+
+            string events = EventsWhile(() => { Mouse.Instance.LeftPress(); Mouse.Instance.LeftRelease(); });
+            Assert.Matches("ButtonPress event(.|\n)*button 1,(.|\n)*ButtonRelease event(.|\n)*button 1,", events);
+        }
+
+        [Fact]
+        public void KeyboardPressesTheCombinationInTheFocusedWindow()
+        {
+            string events = EventsWhile(() => Keyboard.Instance.PressKey("Ctrl+a"));
+            Assert.Matches("KeyPress(.|\n)*Control_L(.|\n)*KeyPress(.|\n)*0x61, a(.|\n)*KeyRelease(.|\n)*0x61, a(.|\n)*KeyRelease(.|\n)*Control_L", events);
+            Assert.Throws<ArgumentException>(() => Keyboard.Instance.PressKey("ctrl+nokey"));
+        }
+
+        [Fact]
+        public void OnLinuxEveryLinuxBranchIsTaken()
+        {
+            OS os = OSHelper.GetCurrentOS();
+            Assert.True(os == OS.Linux && os == OS.Lin && os == OS.HAIKU && os != OS.WINOS && os != OS.MACOS);
+        }
+    }
+}
