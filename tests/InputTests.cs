@@ -1,7 +1,12 @@
 using System;
 using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using TELVAREN.EyeRIS.Facade;
+using TELVAREN.EyeRIS.Facade.Facades;
 using TELVAREN.MouseDev;
 using TELVAREN_AutoType;
+using VirtualHID;
 using Xunit;
 
 namespace EyeRIS.Tests
@@ -61,6 +66,35 @@ namespace EyeRIS.Tests
         {
             OS os = OSHelper.GetCurrentOS();
             Assert.True(os == OS.Linux && os == OS.Lin && os == OS.HAIKU && os != OS.WINOS && os != OS.MACOS);
+        }
+
+        class Screen : IResolutionChangeNotifier
+        {
+            public event ResolutionChangedHandler ResolutionChanged;
+            public double PrevScreenWidth { get { return 0; } }
+            public double PrevScreenHeight { get { return 0; } }
+            public void Change(int w, int h) { ResolutionChanged(this, new ResolutionChangedEventArgs(w, h)); }
+        }
+
+        [Fact]
+        public void HidDriverForwardsATouchScaledToTheDeviceRange()
+        {
+            string log = Path.Combine(Install.Home, "multiHIDlib.log");
+            Environment.SetEnvironmentVariable("MULTIHIDLIB_LOG", log);
+            var screen = new Screen();
+            var driver = new HidDriver(screen, 1920, 1080);
+            driver.ForwardToHid(3, 480, 270, InputType.Touch, BlobAction.ba_Down, false);
+            driver.ForwardToHid(3, 1921, 270, InputType.Touch, BlobAction.ba_Move, false);
+            driver.ForwardToHid(3, 640, 360, InputType.Touch, BlobAction.ba_Move, false);
+            screen.Change(960, 540);
+            driver.ForwardToHid(3, 640, 360, InputType.Touch, BlobAction.ba_Up, false);
+            driver.Dispose();
+            Assert.Equal(new[]
+            {
+                "multiHIDlib: forwardTouch(status=7, x=8192, y=8192, id=3)",
+                "multiHIDlib: forwardTouch(status=7, x=10922, y=10922, id=3)",
+                "multiHIDlib: forwardTouch(status=0, x=21845, y=21845, id=3)",
+            }, File.ReadAllLines(log).Where(l => l.Contains("forward")));
         }
     }
 }

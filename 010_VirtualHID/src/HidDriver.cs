@@ -152,9 +152,7 @@ namespace VirtualHID
 
             try
             {
-                // The bound check compares against MaxSize, not the screen size, so pixel values
-                // up to 32767 pass here even beyond the screen width.
-                if (x < 0 || y < 0 || x > MaxSize || y > MaxSize)
+                if (x < 0 || y < 0 || x > ScreenWidth || y > ScreenHeight)
                 {
                     // do not forward, since out of screen space or negative coordinates are
                     // not convertible to unsigned integers
@@ -163,8 +161,7 @@ namespace VirtualHID
 
                 // Maps x back to device range: XRatio is ScreenWidth/32767, so dividing scales
                 // pixels up. E.g. width 1920 gives ratio about 0.0586, and x=960 becomes about
-                // 16384. Convert.ToUInt16 throws if the result exceeds 65535, which the catch
-                // below swallows.
+                // 16384.
                 var X = Convert.ToUInt16(Math.Round(x / XRatio));	
                 var Y = Convert.ToUInt16(Math.Round(y / YRatio));
 
