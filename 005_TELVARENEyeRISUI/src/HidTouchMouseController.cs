@@ -63,7 +63,7 @@ namespace TELVAREN.EyeRIS.UI
         }
 
         public HidTouchMouseController(IBlobEmitter emitter)
-            : this(new MultiHidController(emitter, InputType.Pen), emitter) 
+            : this(new MultiHidController(emitter, InputType.Stylus), emitter) 
         {
 
         }

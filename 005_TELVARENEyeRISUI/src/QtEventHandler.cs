@@ -6,7 +6,7 @@ using TELVAREN.EyeRIS.UI.Facades;
 using TELVAREN.EyeRIS.Facade.Facades;
 using TELVAREN.EyeRIS.Facade.Helpers;
 using TELVAREN.EyeRIS.Facade;
-using TELVAREN.MouseDev.Helper;
+using TELVAREN_AutoType;
 using AutoStarter;
 using System.Threading;
 using System.IO;

@@ -8,7 +8,7 @@ using System.Threading;
 using TELVAREN.EyeRIS.Facade;
 using TELVAREN.EyeRIS.Facade.Facades;
 using TELVAREN.EyeRIS.Facade.Helpers;
-using TELVAREN.MouseDev.Helper;
+using TELVAREN_AutoType;
 
 
 namespace TELVAREN.EyeRIS.UI

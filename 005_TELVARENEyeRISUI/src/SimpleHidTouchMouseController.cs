@@ -2,20 +2,18 @@ using System;
 using TELVAREN.EyeRIS.Facade;
 using TELVAREN.EyeRIS.UI.Controller;
 using VirtualHID;
-using TELVAREN.EyeRIS.UI.Interface;
 using TELVAREN.EyeRIS.Facade.Helpers;
 using TELVAREN.Tools.Maths;
 using System.Timers;
 using TELVAREN.MouseDev;
 using System.Threading;
 using TELVAREN.EyeRIS.Facade.Facades;
-using QmlNative;
 
 namespace TELVAREN.EyeRIS.UI
 {
     public class SimpleHidTouchMouseController : PointerController, IDisposable
     {
-        public SimpleHidTouchMouseController(SimpleMultiHidController hid, IBlobEmitter emitter)
+        public SimpleHidTouchMouseController(MultiHidController hid, IBlobEmitter emitter)
             : base(emitter)
         {
             Mouse.Instance.ScreenWidth = (int)QtInterface.Instance.ScreenSize.X;
@@ -52,7 +50,7 @@ namespace TELVAREN.EyeRIS.UI
         bool IsRightDown = false;
         EVector PressedPoint;
 
-        public SimpleHidTouchMouseController(IBlobEmitter emitter):this(new SimpleMultiHidController(emitter, InputType.MultiTouch), emitter)
+        public SimpleHidTouchMouseController(IBlobEmitter emitter):this(new MultiHidController(emitter, InputType.Touch), emitter)
         { 
         }
 
@@ -61,7 +59,7 @@ namespace TELVAREN.EyeRIS.UI
             Hid.Dispose();
         }
 
-        SimpleMultiHidController Hid;
+        MultiHidController Hid;
 
         public override void HandleDown(BlobEventArgs args)
         {

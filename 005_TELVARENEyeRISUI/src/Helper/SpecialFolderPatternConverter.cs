@@ -3,7 +3,7 @@ using System.IO;
 
 using log4net.Util;
 using TELVAREN.EyeRIS.Facade.Helpers;
-using TELVAREN.MouseDev.Helper;
+using TELVAREN_AutoType;
 
 namespace TELVAREN.EyeRIS.UI.Helper
 {

@@ -29,7 +29,7 @@ namespace TELVAREN.EyeRIS.UI.Helper
             return GetWindowText(handle, Buff, 256) > 0 ? Buff.ToString() : null;
         }
 
-        public static bool ActiveWindowTitleContains(string[] list)
+        public static bool ActiveWindowTitleContains(params string[] list)
         {
             var title = GetActiveWindowTitle();
             // A missing title, or RightClickDelay switched off in settings, always yields false
