@@ -118,7 +118,7 @@ namespace TELVAREN.VideoDev.WPF
                 h = (int)FrameBitmapWriter.Height;
                 // The source is read as tightly packed Gray8, one byte per pixel, so img must hold
                 // at least width * height bytes, e.g. 640 x 480 needs 307200 bytes.
-                FrameBitmapWriter.WritePixels(new Int32Rect(0, 0, w, h), img, w * h, stride);
+                FrameBitmapWriter.WritePixels(new Int32Rect(0, 0, w, h), img, w * h, w);
                 FrameBitmapWriter.AddDirtyRect(new Int32Rect(0, 0, w, h));
                 FrameBitmapWriter.Unlock();
             }));
