@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using TELVAREN.VideoDev;
 
 namespace TELVAREN.EyeRIS.Facade.Helpers
 {
@@ -50,7 +51,7 @@ namespace TELVAREN.EyeRIS.Facade.Helpers
         {
             PlainFile.Read(this, Path.Combine(AppDomain.CurrentDomain.BaseDirectory, FileName));
             PlainFile.Read(this, Path.Combine(ExternalConfigBasePath, FileName));
-            SensorNum = CountSensors();
+            SensorNum = VideoSource.SensorNum;
         }
 
         public void Save()
@@ -59,28 +60,16 @@ namespace TELVAREN.EyeRIS.Facade.Helpers
         }
 
         /// <summary>
-        /// The sensors present: the numbered subfolders 0, 1, ... of the folder named by the
-        /// environment variable EYERIS_SENSORS, as the sensor library stand-in counts them (0 when
-        /// unset). Counted again by Reload.
+        /// The sensors of the current VideoSource.Model present, counted again by Reload.
         /// </summary>
-        private static int CountSensors()
-        {
-            string dir = Environment.GetEnvironmentVariable("EYERIS_SENSORS");
-            int n = 0;
-            while (!string.IsNullOrEmpty(dir) && Directory.Exists(Path.Combine(dir, n.ToString())))
-                n++;
-            return n;
-        }
-
         [NotSaved]
         public int SensorNum { get; private set; }
 
         /// <summary>
-        /// The sensor library's DeviceModel of the device in use, set at start. Typed Enum so that
-        /// this library does not depend on the sensor library.
+        /// The sensor library's DeviceModel of the device in use, set at start.
         /// </summary>
         [NotSaved]
-        public Enum EyeRISModel { get; set; }
+        public DeviceModel EyeRISModel { get; set; }
 
         // State of the running program, not saved.
         [NotSaved]
