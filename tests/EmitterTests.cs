@@ -185,11 +185,16 @@ namespace EyeRIS.Tests
                 reconnector.DeviceDisconnected += (s, a) => disconnected++;
                 reconnector.DeviceReConnected += (s, a) => reconnected++;
                 reconnector.Start();
-                Thread.Sleep(600);
+                emitter.IsEnabled = true;
+                emitter.Start();
+                Frame((20, 15));
+                WaitFor(() => Seen("down").Count == 1);
                 Assert.Equal((0, 0), (disconnected, reconnected));
 
+                // The emitter stops, and the spot held goes up.
                 Directory.Move(sensor, sensor + "-away");
                 WaitFor(() => disconnected == 1);
+                Assert.Single(Seen("up"));
                 Directory.Move(sensor + "-away", sensor);
                 WaitFor(() => reconnected == 1);
                 Thread.Sleep(600);

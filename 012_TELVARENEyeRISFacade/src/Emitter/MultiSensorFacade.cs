@@ -83,14 +83,21 @@ namespace TELVAREN.EyeRIS.Facade
                 }
         }
 
+        /// <summary>
+        /// The spots tracked go up, so that no touch is left down.
+        /// </summary>
         public void Stop()
         {
             lock (sync)
-                foreach (Sensor s in sensors)
+                for (int i = 0; i < sensors.Length; i++)
                 {
+                    Sensor s = sensors[i];
                     s.Source?.Stop();
                     s.Source = null;
-                    s.Tracked.Clear();
+                    s.Tracked.ForEach(b => b.Action = BlobAction.Up);
+                    if (IsEnabled && s.Tracked.Count > 0)
+                        RaiseAll(i, s.Tracked);
+                    s.Tracked = new List<Blob>();
                     s.Background = null;
                 }
         }
@@ -303,7 +310,7 @@ namespace TELVAREN.EyeRIS.Facade
                 if (IsDebug)
                     foreach (Blob b in blobs)
                         Console.WriteLine(string.Format(CultureInfo.InvariantCulture, "sensor {0}: blob {1} {2} at camera {3:0.#},{4:0.#} screen {5:0.#},{6:0.#}, {7} x {8} px, intensity {9:0}",
-                            sensor, b.ID, b.Action, b.Center.X, b.Center.Y, b.FilteredCenterX, b.FilteredCenterY, b.Width, b.Height, b.Intensity));
+                            sensor, b.ID, new[] { "Down", "Move", "Up" }[(int)b.Action], b.Center.X, b.Center.Y, b.FilteredCenterX, b.FilteredCenterY, b.Width, b.Height, b.Intensity));
                 RaiseAll(sensor, blobs);
             }
         }
