@@ -18,10 +18,14 @@ namespace TELVAREN.EyeRIS.Facade
     /// it is made. A spot is an 8-connected region of pixels at least Threshold above the
     /// background. Frames are handled one at a time on the sensors' frame threads, and the events
     /// are raised there. While not enabled, the frames are not looked at: the spots tracked before
-    /// go on when it is enabled again. Sensor i's calibration is saved as MCSRC&lt;i&gt; (see ECalibration.FileOf).
+    /// go on when it is enabled again. Sensor i's calibration is saved as MCSRC&lt;i&gt; (see
+    /// ECalibration.FileOf).
     /// </summary>
     public class MultiSensorFacade : IBlobEmitter
     {
+        /// <summary>
+        /// Of the 0 to 255 levels of a Gray8 frame.
+        /// </summary>
         private const int Threshold = 128;
         /// <summary>
         /// The farthest a spot moves from one frame to the next and keeps its ID, in camera pixels.
