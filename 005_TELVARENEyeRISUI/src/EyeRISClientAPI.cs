@@ -1,18 +1,10 @@
 using TELVAREN.EyeRIS.Facade;
 using log4net;
-using TELVAREN.Tools.WindowsHooker;
 using TELVAREN.EyeRIS.Facade.Facades;
 using TELVAREN.Tools.Maths;
-using TELVAREN.Tools.Physics;
-using TELVAREN.EyeRIS.Facade.Interfaces.Settings;
-using TELVAREN.AutoStarter;
-using TELVAREN.EyeRIS.Facade.Hardware;
-using TELVAREN.LicenseControl.Logic;
-using TELVAREN.AutoType;
 using TELVAREN.Tools;
 using TELVAREN.MouseDev;
 using Microsoft.Win32;
-using VirtualHIDCommands = TELVAREN.EyeRIS.Facade.VirtualHIDCommands;
 
 namespace TELVAREN.EyeRIS.UI
 {

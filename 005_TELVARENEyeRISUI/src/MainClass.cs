@@ -7,7 +7,6 @@ using System.Threading;
 using TELVAREN_AutoType;
 using TELVAREN.EyeRIS.Facade;
 using TELVAREN.EyeRIS.Facade.Helpers;
-using TELVAREN.EyeRIS.UI.Settings;
 using TELVAREN.VideoDev;
 using log4net.Config;
 

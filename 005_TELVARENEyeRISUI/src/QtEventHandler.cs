@@ -875,7 +875,7 @@ namespace TELVAREN.EyeRIS.UI
                 case ButtonType.TroubleShootOffset:
                     if (!QtInterface.Instance.IsCalibrated)
                     {
-                        QtInterface.Instance.ShowTooltip(LangSource.Get("calibrateFirst"));
+                        QtInterface.Instance.ShowTooltip(LangSource.Get("calibrateFirstText"));
                     }
                     else if (global::EyeRIS.Driver.Installer.OSInfo.Instance.IsWin8AndAbove)
                     {

@@ -982,6 +982,55 @@ namespace TELVAREN.EyeRIS.UI
             showAutoCalibrationPattern(image, width, height);
         }
 
+        /// <summary>
+        /// Sends every text of the resources (LangSource.GetAll) to the native side: keys and
+        /// values as UTF-8 bytes, each with its length in characters, as Run sends its texts.
+        /// </summary>
+        unsafe public void SetText()
+        {
+            Dictionary<string, string> texts = LangSource.GetAll();
+            string[] strings = texts.Keys.Concat(texts.Values).ToArray();
+            GCHandle[] pins = strings.Select(t => GCHandle.Alloc(Encoding.UTF8.GetBytes(t), GCHandleType.Pinned)).ToArray();
+            try
+            {
+                IntPtr[] pointers = pins.Select(p => p.AddrOfPinnedObject()).ToArray();
+                int[] lengths = strings.Select(t => t.Length).ToArray();
+                fixed (IntPtr* all = pointers)
+                {
+                    setText((byte**)all, (byte**)(all + texts.Count), lengths.Take(texts.Count).ToArray(), lengths.Skip(texts.Count).ToArray(), texts.Count);
+                }
+            }
+            finally
+            {
+                foreach (GCHandle pin in pins)
+                    pin.Free();
+            }
+        }
+
+        /// <summary>
+        /// Shows a sensor's blobs in the troubleshooting page, at their screen points on a canvas
+        /// of the screen's size (the camera points while the sensor has no calibration).
+        /// </summary>
+        unsafe public void ShowBlobs(List<Blob> blobs, int sensorId)
+        {
+            int[] x = blobs.Select(b => (int)b.FilteredCenterX).ToArray();
+            int[] y = blobs.Select(b => (int)b.FilteredCenterY).ToArray();
+            int[] width = blobs.Select(b => b.Width).ToArray();
+            int[] height = blobs.Select(b => b.Height).ToArray();
+            int[] id = blobs.Select(b => b.ID).ToArray();
+            int[] intensity = blobs.Select(b => (int)b.Intensity).ToArray();
+            EVector screen = ScreenSize;
+            fixed (int* px = x, py = y, pw = width, ph = height, pid = id, pi = intensity)
+            {
+                showBlobs((IntPtr)px, (IntPtr)py, (IntPtr)pw, (IntPtr)ph, (IntPtr)pid, sensorId, (IntPtr)pi, (int)screen.X, (int)screen.Y, blobs.Count);
+            }
+        }
+
+        public void HideLaserAlignInfo()
+        {
+            hideLaserAlignInfo();
+        }
+
         public void ShowInterfaceSelector()
         {
             showInterfaceSelector();

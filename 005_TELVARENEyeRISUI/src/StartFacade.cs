@@ -11,9 +11,6 @@ using EyeRIS.Driver.Installer;
 using VirtualHID;
 using System.Threading;
 using TELVAREN_AutoType;
-using TELVAREN.EyeRIS.Tracking.External.DataTypes;
-using Dot;
-using TELVAREN.EyeRIS.Tracking.External.Filters;
 namespace TELVAREN.EyeRIS.UI
 {
     /// <summary>

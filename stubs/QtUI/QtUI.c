@@ -5,7 +5,8 @@
  * exitapp(): "<id> [text]" presses a button, "mouse <x> <y>" clicks at a screen point. At the end
  * of the input it keeps waiting for exitapp(). start() prints its arguments and raises
  * WindowsInitFinished (1000). The screen size comes from QTUI_SCREEN_WIDTH and QTUI_SCREEN_HEIGHT
- * (default 1920 x 1080).
+ * (default 1920 x 1080). showBlobs takes int arrays (intensity too); an auto calibration pattern
+ * is one byte per pixel.
  */
 #include <pthread.h>
 #include <stdarg.h>
@@ -35,16 +36,19 @@ static void say(const char *fmt, ...)
     pthread_mutex_unlock(&out_lock);
 }
 
-/* Copies text of `chars` characters (UTF-8, so possibly more bytes) into buf; chars < 0: up to a
- * NUL or a control byte. */
+/* Copies text of `chars` characters (UTF-8, so possibly more bytes: as many as each lead byte
+ * says, never a byte past the text) into buf; chars < 0: up to a NUL or a control byte. */
 static const char *text(const unsigned char *s, int chars, char *buf, size_t size)
 {
     size_t n = 0;
     if (!s) return "";
-    while (n + 1 < size && (chars < 0 ? s[n] >= 0x20 : chars > 0)) {
-        buf[n] = (char)s[n];
-        n++;
-        if (chars >= 0 && (s[n] & 0xC0) != 0x80) chars--;
+    while (chars < 0 ? n + 1 < size && s[n] >= 0x20 : chars-- > 0) {
+        int len = s[n] >= 0xF0 ? 4 : s[n] >= 0xE0 ? 3 : s[n] >= 0xC0 ? 2 : 1;
+        if (n + len >= size) break;
+        while (len--) {
+            buf[n] = (char)s[n];
+            n++;
+        }
     }
     buf[n] = 0;
     return buf;
@@ -141,11 +145,19 @@ void showBlobs(const int *x, const int *y, const int *width, const int *height, 
     say("showBlobs(sensor %d, canvas %dx%d, %d blobs:%s)", sensorID, canvasWidth, canvasHeight, length, line);
 }
 
+/* The pattern is one byte per pixel, row by row; printed as its bright pixels and their centre. */
 void showAutoCalibrationPattern(const unsigned char *image, int width, int height)
 {
     long lit = 0;
-    for (long i = 0; image && i < (long)width * height; i++) lit += image[i] > 127;
-    say("showAutoCalibrationPattern(%dx%d, %ld bright pixels)", width, height, lit);
+    double sx = 0, sy = 0;
+    for (long i = 0; image && i < (long)width * height; i++)
+        if (image[i] > 127) {
+            lit++;
+            sx += i % width;
+            sy += i / width;
+        }
+    if (lit) say("showAutoCalibrationPattern(%dx%d, %ld bright pixels around %.0f,%.0f)", width, height, lit, sx / lit, sy / lit);
+    else say("showAutoCalibrationPattern(%dx%d, 0 bright pixels)", width, height);
 }
 
 void setLaserAlignDots(const int *points, const int *debugPoints, int size, double debugRadius)

@@ -4,7 +4,6 @@ using System.ComponentModel;
 using System.Linq;
 using TELVAREN.EyeRIS.Facade;
 using TELVAREN.EyeRIS.Facade.Controller;
-using TELVAREN.EyeRIS.Facade.Device;
 using TELVAREN.EyeRIS.Facade.Facades;
 using TELVAREN.EyeRIS.Facade.Helpers;
 using System.Threading;

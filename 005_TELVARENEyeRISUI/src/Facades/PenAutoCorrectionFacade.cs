@@ -5,7 +5,6 @@ using TELVAREN.EyeRIS.Facade;
 using TELVAREN.Tools.Maths;
 using TELVAREN.EyeRIS.Facade.Helpers;
 using System.IO;
-using TELVAREN.EyeRIS.UI.Facades.Helpers;
 using TELVAREN.EyeRIS.UI.Facades;
 using TELVAREN.EyeRIS.UI.Helper;
 
@@ -138,7 +137,7 @@ namespace TELVAREN.EyeRIS.UI.Facades
             }
             
             // Show the big and small dots for user and debuging purposes.
-            QtInterface.Instance.ShowLaserAlignDots(AlignDots, DebugPoints,
+            QtInterface.Instance.SetLaserAlignDots(AlignDots, DebugPoints,
                 GlobalSettings.GetInstance().PhysicalAlignmentDotShift[SelectedDotShift] * QtInterface.Instance.ScreenSize.Y);
 
 
@@ -184,7 +183,7 @@ namespace TELVAREN.EyeRIS.UI.Facades
             // The UI threshold and the check in Emitter_Blob read the same setting, on a 0 to 100
             // scale.
             QtInterface.Instance.SetLaserAlignAccuracyThreshold(CurrentAlignmentThreshold);
-            QtInterface.Instance.ShowActiveLaserAlignDots(ActiveDots);
+            QtInterface.Instance.SetActiveLaserAlignDots(ActiveDots);
 
         }
 

@@ -1,5 +1,4 @@
 using System;
-using TELVAREN.EyeRIS.Facades;
 using TELVAREN.EyeRIS.Facade;
 using log4net;
 using TELVAREN.EyeRIS.Facade.Helpers;

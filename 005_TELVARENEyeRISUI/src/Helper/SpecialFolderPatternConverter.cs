@@ -13,7 +13,7 @@ namespace TELVAREN.EyeRIS.UI.Helper
         /// A log4net pattern converter for the log file path. "PublicEyeRISLog" maps to log.txt
         /// under the external config path, and any other option is parsed as a SpecialFolder name.
         /// </summary>
-        protected override void Convert(TextWriter writer, object state)
+        public override void Convert(TextWriter writer, object state)
         {
             string s = "";
             if (this.Option == "PublicEyeRISLog")
