@@ -24,8 +24,8 @@ namespace EyeRIS.Tests
         const int W = 160, H = 120;
         const string CalibLoadedLinux = "showTooltip(\"Calibration was loaded successfully.\")";
         readonly string sensors = Path.Combine(Install.Home, "eyeris-" + Path.GetRandomFileName());
-        readonly string sensor;
-        readonly int screenW, screenH;
+        internal readonly string sensor;
+        internal readonly int screenW, screenH;
         readonly List<EyeRIS> started = new List<EyeRIS>();
 
         public EyeRISTests()
@@ -50,7 +50,7 @@ namespace EyeRIS.Tests
             if (File.Exists(ECalibration.FileOf("MCSRC0"))) File.Delete(ECalibration.FileOf("MCSRC0"));
         }
 
-        static string Run(string program, string args)
+        internal static string Run(string program, string args)
         {
             var info = new ProcessStartInfo(program, args) { UseShellExecute = false, RedirectStandardOutput = true };
             using (Process p = Process.Start(info))
@@ -61,18 +61,18 @@ namespace EyeRIS.Tests
             }
         }
 
-        EVector Camera(double x, double y)
+        internal EVector Camera(double x, double y)
         {
             return new EVector(20 + 120 * x / screenW, 15 + 90 * y / screenH);
         }
 
         /// <summary>
-        /// What the camera sees: dark, or a 3 x 3 spot at the camera point of a screen point.
+        /// What the camera sees: dark, or a 3 x 3 spot at the camera point of each screen point.
         /// </summary>
-        void Frame(EVector screenPoint)
+        internal void Frame(params EVector[] screenPoints)
         {
             var pixels = new byte[W * H];
-            if (screenPoint != null)
+            foreach (EVector screenPoint in (screenPoints ?? new EVector[0]).Where(p => p != null))
             {
                 EVector c = Camera(screenPoint.X, screenPoint.Y);
                 for (int dy = -1; dy <= 1; dy++)
@@ -85,9 +85,9 @@ namespace EyeRIS.Tests
             else File.Move(temp, file);
         }
 
-        EyeRIS Start(string args, bool withSensor, Action<string> onLine = null)
+        internal EyeRIS Start(string args, bool withSensor, Action<string> onLine = null, string workDir = null)
         {
-            var e = new EyeRIS(args, withSensor ? sensors : null, screenW, screenH, onLine);
+            var e = new EyeRIS(args, withSensor ? sensors : null, screenW, screenH, onLine, workDir);
             started.Add(e);
             return e;
         }
@@ -95,20 +95,20 @@ namespace EyeRIS.Tests
         /// <summary>
         /// A running EyeRIS.exe and what it has printed.
         /// </summary>
-        class EyeRIS : IDisposable
+        internal class EyeRIS : IDisposable
         {
             readonly Process process;
             readonly List<string> lines = new List<string>();
             readonly Thread reader;
 
-            public EyeRIS(string args, string sensors, int screenW, int screenH, Action<string> onLine)
+            public EyeRIS(string args, string sensors, int screenW, int screenH, Action<string> onLine, string workDir)
             {
                 var info = new ProcessStartInfo("mono", "EyeRIS.exe " + args)
                 {
                     UseShellExecute = false,
                     RedirectStandardInput = true,
                     RedirectStandardOutput = true,
-                    WorkingDirectory = Install.Dir,
+                    WorkingDirectory = workDir ?? Install.Dir,
                 };
                 info.EnvironmentVariables.Remove("EYERIS_SENSORS");
                 if (sensors != null) info.EnvironmentVariables["EYERIS_SENSORS"] = sensors;

@@ -21,6 +21,7 @@ namespace TELVAREN.EyeRIS.UI
         public void Run()
         {
             // Register for events
+            Emitter.RawBlobs -= new BlobEventHandler(HandleEmitterRawBlobs);
             Emitter.RawBlobs += new BlobEventHandler(HandleEmitterRawBlobs);
 
         }

@@ -119,7 +119,7 @@ namespace TELVAREN.EyeRIS.UI
             //Left and right hand are same, it must not matter. But to be more accurate in two hand situations, it takes first blob.
             Blob finalblob = args.BlobList[0];
 
-            if (finalblob.Action == BlobAction.Move)
+            if (finalblob.Action == BlobAction.Move && LastID == -1)
             {
                 OptiRect res = null;
                 if ((res = CheckAndPressButton(finalblob.FilteredCenter)) != null)
@@ -138,10 +138,10 @@ namespace TELVAREN.EyeRIS.UI
                     }
                 }
             }
-            else if (finalblob.Action == BlobAction.Down)
+            else if (finalblob.Action == BlobAction.Up)
             {
-                // A Down carrying the tracked ID ends the repetition and frees the slot for the
-                // next touch.
+                // The Up of the tracked touch ends the repetition and frees the slot for the next
+                // touch.
                 if (finalblob.ID == LastID) //last monitored hand is removed or changed. Stop timer.
                 {
                     LastTimer.Stop();

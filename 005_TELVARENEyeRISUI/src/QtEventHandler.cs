@@ -732,8 +732,9 @@ namespace TELVAREN.EyeRIS.UI
                     {
                         // The Linux autostart is toggled by rewriting the desktop entry with
                         // X-GNOME-Autostart-enabled set to true or false, not by deleting the
-                        // file; writing under /etc needs root rights.
-                        var filePath = "/etc/xdg/autostart/EyeRIS.desktop";
+                        // file. Like the Windows Run key of the current user, the entry is the
+                        // user's own ($XDG_CONFIG_HOME/autostart): /etc/xdg/autostart needs root.
+                        var filePath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.DoNotVerify), "autostart", "EyeRIS.desktop");
                         var fileContents = new string[]
                             {
                                 "[Desktop Entry]",
@@ -745,6 +746,7 @@ namespace TELVAREN.EyeRIS.UI
                                 "Name=EyeRIS",
                                 "Comment="
                             };
+                        Directory.CreateDirectory(Path.GetDirectoryName(filePath));
                         File.WriteAllLines(filePath, fileContents);
                     }
 
@@ -764,7 +766,7 @@ namespace TELVAREN.EyeRIS.UI
                     ////(Linux Only) Remove autostart file
                     if (OSHelper.GetCurrentOS() == OS.Lin)
                     {
-                        var filePath = "/etc/xdg/autostart/EyeRIS.desktop";
+                        var filePath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.DoNotVerify), "autostart", "EyeRIS.desktop");
                         var fileContents = new string[]
                             {
                                 "[Desktop Entry]",
@@ -776,6 +778,7 @@ namespace TELVAREN.EyeRIS.UI
                                 "Name=EyeRIS",
                                 "Comment="
                             };
+                        Directory.CreateDirectory(Path.GetDirectoryName(filePath));
                         File.WriteAllLines(filePath, fileContents);
                     }
 

@@ -797,7 +797,7 @@ namespace TELVAREN.EyeRIS.UI
 
         public void SetLaserAlignDebugText(string text)
         {
-            setLaserAlignDebugText(text.ToCharArray());
+            setLaserAlignDebugText((text + "\0").ToCharArray());
         }
 
         public void ShowProcessingDetails(ProcessingDetails p)
@@ -853,6 +853,11 @@ namespace TELVAREN.EyeRIS.UI
                     string doc = String.Format(@"""file:///{0}/EyeRISTroubleshootingGuide.html""", Environment.CurrentDirectory.ToString().Replace("\\", "/"));
                     System.Diagnostics.Process.Start(doc);
                 }
+                else if (OSHelper.GetCurrentOS() == OS.Lin)
+                {
+                    // Mono opens no document by itself: xdg-open, the desktop's opener, does.
+                    System.Diagnostics.Process.Start("xdg-open", "EyeRISTroubleshootingGuide.html");
+                }
                 else
                 {
                     System.Diagnostics.Process.Start("EyeRISTroubleshootingGuide.html");
@@ -896,6 +901,9 @@ namespace TELVAREN.EyeRIS.UI
                 // the current working directory, with backslashes turned into forward slashes.
                 // With an empty section the URL ends in a bare '#'.
                 string doc = String.Format(@"""file:///{0}/EyeRISTroubleshootingGuide.html#"+section+"\"", Environment.CurrentDirectory.ToString().Replace("\\", "/"));
+                if (OSHelper.GetCurrentOS() == OS.Lin)
+                    System.Diagnostics.Process.Start("xdg-open", doc);
+                else
                 System.Diagnostics.Process.Start(doc);
             }
             catch (Exception e)

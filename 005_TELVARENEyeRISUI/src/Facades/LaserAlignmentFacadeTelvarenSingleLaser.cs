@@ -740,8 +740,8 @@ namespace TELVAREN.EyeRIS.UI.Facades
 
 				// When both dots have 100 samples, the one with the higher summed accuracy is kept
 				// for the horizontal step. HorizontalAlignDotIdx becomes HorizontalAlignDotIdx2
-				// only when the right dot scored strictly higher. The sums and counts are never
-				// reset here, so a second pass reaches this point again at once.
+				// only when the right dot scored strictly higher. The sums and counts start again
+				// from 0, so a retry or the next laser takes its own 100 samples.
 				if(AccumulatedCountRight>=100 && AccumulatedCountLeft>=100)
 				{
 					Console.WriteLine("Accuracies Left: "+LeftAcc+" Right: "+RightAcc);
@@ -750,6 +750,7 @@ namespace TELVAREN.EyeRIS.UI.Facades
 					{
 						HorizontalAlignDotIdx=HorizontalAlignDotIdx2;
 					}
+					LeftAcc = RightAcc = AccumulatedCountLeft = AccumulatedCountRight = 0;
 					Continue();
 				}
                                   QtInterface.Instance.ShowHandOnDots(null);
