@@ -330,6 +330,10 @@ namespace EyeRIS.Tests
             Assert.Contains("filter=off", File.ReadAllLines(state));
 
             // Another program writes button ids into the pipe, one a connection: demo AC, then Exit.
+            // A second EyeRIS started meanwhile ("already running") leaves the pipe to this one.
+            EyeRISTests.EyeRIS second = rig.Start("", true);
+            second.WaitFor("qtui: start(-1, ");
+            Assert.Equal(0, second.Exit());
             foreach (var button in new[] { (36, @"qtui: setAcDemoMode\(\)"), (8, @"qtui: exitapp\(\)") })
             {
                 using (var pipe = new NamedPipeClientStream(".", Path.Combine(home, "CoreFxPipe_EyeRIS"), PipeDirection.Out))

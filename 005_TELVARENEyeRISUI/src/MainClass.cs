@@ -117,7 +117,7 @@ namespace TELVAREN.EyeRIS.UI
                     num = 1;
 
                 var handler = new QtEventHandler();
-                handler.Handle(QtInterface.Instance);
+                handler.Handle(QtInterface.Instance, num != -1);
 
                 GlobalSettings.GetInstance().EyeRISModel = VideoSource.Model;
 

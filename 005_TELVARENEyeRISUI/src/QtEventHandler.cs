@@ -41,10 +41,15 @@ namespace TELVAREN.EyeRIS.UI
         public ResolutionOffsetCorrection2 OffsetCorr;
         
 
-        public void Handle(QtInterface qt){
+        public void Handle(QtInterface qt, bool servePipe = true){
             qt.ButtonClickedUpdate += new ButtonClickedEventHandler(HandleQtButtonClickedUpdate);
+            // Under Mono the pipe is one socket file ($TMPDIR/CoreFxPipe_EyeRIS) that the last
+            // server made takes over, so an EyeRIS that is "already running" leaves it alone.
+            if (servePipe)
+            {
             NamedPipeClient client = new NamedPipeClient();
             client.PipeMessageReceived += new ButtonClickedEventHandler(HandleQtButtonClickedUpdate);
+            }
             qt.MouseClickedUpdate += new MouseClickedEventHandler(HandleQtMouseClickedUpdate);
 		}
         private void HandleQtMouseClickedUpdate(object source, MouseClickedEventArgs args)
