@@ -45,17 +45,18 @@ namespace EyeRIS.Tests
             rig.Dispose();
             foreach (Process p in others.Where(p => !p.HasExited))
                 p.Kill();
-            // EyeRIS as the updater started it again.
-            string restarted = Path.Combine(home, "inst", "processID.txt");
-            if (File.Exists(restarted) && Running(int.Parse(File.ReadAllText(restarted))))
-                Process.GetProcessById(int.Parse(File.ReadAllText(restarted))).Kill();
+            foreach (int pid in Restarted())
+                Process.GetProcessById(pid).Kill();
             Environment.SetEnvironmentVariable("PATH", path);
             Environment.SetEnvironmentVariable("TMPDIR", tmp);
             File.Delete(Config("settings.ini"));
             File.Delete(Autostart);
         }
 
-        static bool Running(int pid) => Directory.Exists("/proc/" + pid);
+        /// <summary>
+        /// EyeRIS as the updater started it again, in the installation of the update test.
+        /// </summary>
+        int[] Restarted() => EyeRISTests.Run("pgrep", "-f \"" + Path.Combine(home, "inst", "EyeRIS.exe") + "\"").Split('\n').Where(l => l != "").Select(int.Parse).ToArray();
 
         static string Config(string name) => Path.Combine(GlobalSettings.ExternalConfigBasePath, name);
 
@@ -394,11 +395,11 @@ namespace EyeRIS.Tests
             Assert.Equal("new\n", File.ReadAllText(Path.Combine(inst, "update-note.txt")));
             Assert.Equal("<p>new guide</p>\n", File.ReadAllText(Path.Combine(inst, "EyeRISTroubleshootingGuide.html")));
             Until("^Update: Not available.$");
-            int restarted = int.Parse(File.ReadAllText(Path.Combine(inst, "processID.txt")));
+            Assert.Single(Restarted());
             e.Press(8);
             Until(@"qtui: exitapp\(\)");
-            for (int i = 0; i < 100 && Running(restarted); i++) Thread.Sleep(100);
-            Assert.False(Running(restarted));
+            for (int i = 0; i < 100 && Restarted().Length > 0; i++) Thread.Sleep(100);
+            Assert.Empty(Restarted());
         }
     }
 }
