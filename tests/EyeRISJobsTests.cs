@@ -125,9 +125,9 @@ namespace EyeRIS.Tests
         /// <summary>
         /// Auto correction: a spot beside each of the nine dots (off by a quarter of the distance at
         /// which a dot scores nothing, in x and y) until every dot is reached, then the spots go
-        /// (with tap, a short touch after them ends it); the wizard closes. Returns the offset.
+        /// (with tap, a short touch after them ends it); the wizard closes.
         /// </summary>
-        EVector Correct(double maxDistance, bool tap)
+        void Correct(double maxDistance, bool tap)
         {
             Until(@"qtui: setActiveLaserAlignDots\(0 1 2 3 4 5 6 7 8\)");
             var offset = new EVector(maxDistance / 4, maxDistance / 4);
@@ -142,7 +142,6 @@ namespace EyeRIS.Tests
                 rig.Frame();
             }
             Until(@"qtui: showLaserAlign\(0\)");
-            return offset;
         }
 
         /// <summary>
@@ -306,7 +305,7 @@ namespace EyeRIS.Tests
             for (int i = 0; i < 100 && (!File.Exists(opened) || File.ReadAllLines(opened).Length < 2); i++) Thread.Sleep(50);
             Assert.Contains("EyeRISTroubleshootingGuide.html", File.ReadAllLines(opened));
             Assert.Contains("file:///" + Install.Dir + "/EyeRISTroubleshootingGuide.html#LightDisturbance", File.ReadAllLines(opened));
-            Assert.True(File.ReadAllText(Path.Combine(Install.Dir, "EyeRISTroubleshootingGuide.html")).Contains("id=\"LightDisturbance\""));
+            Assert.Contains("id=\"LightDisturbance\"", File.ReadAllText(Path.Combine(Install.Dir, "EyeRISTroubleshootingGuide.html")));
 
             e.Press(28);
             for (int i = 0; i < 100 && !File.Exists(Autostart); i++) Thread.Sleep(50);
