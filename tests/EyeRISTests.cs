@@ -19,7 +19,7 @@ namespace EyeRIS.Tests
     /// 160 x 120 pixels; screen point (x, y) appears at camera point
     /// (20 + 120 x / width, 15 + 90 y / height).
     /// </summary>
-    public class EyeRISTests : IDisposable
+    public partial class EyeRISTests : IDisposable
     {
         const int W = 160, H = 120;
         const string CalibLoadedLinux = "showTooltip(\"Calibration was loaded successfully.\")";

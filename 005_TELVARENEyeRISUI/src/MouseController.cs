@@ -90,6 +90,8 @@ namespace TELVAREN.EyeRIS.UI
                         Mouse.Instance.LeftRelease();
                     }
                     OneLeft = false;
+                    // The up of this second tap then clicks no third time.
+                    IsRightDown = true;
                 }
             }
 
@@ -144,6 +146,7 @@ namespace TELVAREN.EyeRIS.UI
             if (AccBlobs.Count <= ignoredFrameCount)
             {
                 AccBlobs.Clear();
+                IsRightDown = false;
                 return;
             }
 

@@ -144,6 +144,7 @@ namespace TELVAREN.EyeRIS.UI
                                                     QtInterface.Instance.IsOptibar = true;
                                                 QtInterface.Instance.ShowTooltip(LangSource.Get("calibLoaded"));
                                                 QtInterface.Instance.IsCalibrated = true;
+                                                StartFacade.Instance.IsCalibrated = true;
                                                 QtInterface.Instance.HideWindow();
                                             }
                                             
@@ -173,6 +174,8 @@ namespace TELVAREN.EyeRIS.UI
                                             HandleQtButtonClickedUpdate(this, new ButtonClickedEventArgs(ButtonType.LaserAlign, ""));
                                             
                                         }
+                                        // A failed or cancelled one ends the request as well.
+                                        IsCalibrationForLaserAlign = false;
                                         if(!isDisturbance)
                                         QtInterface.Instance.IsLoadedMainUI = true;
                                     });
@@ -190,6 +193,7 @@ namespace TELVAREN.EyeRIS.UI
                                     ManualCalibration.Dispose();
                                     ManualCalibration = null;
                                     Emitter.LCMode = prevMode;
+                                    IsCalibrationForLaserAlign = false;
                                 }
                             }
                         };
@@ -248,6 +252,7 @@ namespace TELVAREN.EyeRIS.UI
 						} else
                         {
 							WasLastACSuccessful = false;
+							QtInterface.Instance.IsLoadedMainUI = true;
 							// A failed automatic calibration for laser alignment makes the next
 							// LaserAlign request fall back to manual calibration.
 							if (IsCalibrationForLaserAlign)
@@ -400,6 +405,7 @@ namespace TELVAREN.EyeRIS.UI
                     // The UI flags, the emitter flag and the stored calibration are all cleared so
                     // that a stale calibration is not reloaded.
                     Emitter.IsCalibrated = false;
+                    StartFacade.Instance.IsCalibrated = false;
                     Emitter.DeleteCalibration();
                     break;
 

@@ -570,8 +570,8 @@ namespace TELVAREN.EyeRIS.UI
                 Console.WriteLine(" change hid mode");
                 if (GlobalSettings.GetInstance().UsePermanentMTInput)
                 {
-                    // Any branch that leaves hidController null, for example an OS not covered
-                    // here, ends up adding null to the chain.
+                    // A branch that leaves hidController null (an OS not covered here) keeps the
+                    // current controller, below.
                     if (mode == HidMode.Touch)
                     {
                         if (OSInfo.Instance.IsWin7)
@@ -660,6 +660,11 @@ namespace TELVAREN.EyeRIS.UI
                     }
                 }
 
+                if (hidController == null)
+                {
+                    hidController = oldSpecificController;
+                    oldSpecificController = null;
+                }
                 mController.AddController(hidController);
                 currentSpecificController = hidController;
                 CalibController = mController;

@@ -20,6 +20,7 @@ namespace TELVAREN.EyeRIS.UI.Controller
         public HybridController(IBlobEmitter emitter) : base(emitter)
         {
             Mouse = new MouseController(null);
+            Multitouch = new MultiHidController(null, VirtualHID.InputType.Touch);
             SwitchBackTimer = new System.Timers.Timer();
             SwitchBackTimer.Interval = 2000;
             SwitchBackTimer.Elapsed += new ElapsedEventHandler(SwitchBackTimer_Elapsed);
