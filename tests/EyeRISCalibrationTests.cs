@@ -242,25 +242,49 @@ namespace EyeRIS.Tests
         }
 
         [Fact]
-        public void ASteadySpotStopsAManualCalibrationAsDisturbanceUntilItIsGoneAndCheckedAgain()
+        public void ASteadySpotStopsACalibrationAsDisturbanceUntilItIsGoneAndCheckedAgain()
         {
-            StoreCalibration();
-            byte[] stored = File.ReadAllBytes(ECalibration.FileOf("MCSRC0"));
-            EyeRIS e = Start("", true);
-            e.WaitFor(CalibLoadedLinux);
+            var pattern = new Regex(@"showAutoCalibrationPattern\(\d+x\d+, \d+ bright pixels(?: around (\d+),(\d+))?\)");
+            bool showDots = false;
+            EyeRIS e = Start("", true, line =>
+            {
+                Match m = pattern.Match(line);
+                if (showDots && m.Success)
+                    Frame(m.Groups[1].Success ? new EVector(int.Parse(m.Groups[1].Value), int.Parse(m.Groups[2].Value)) : null);
+                else if (showDots && line.Contains("showAutoCalibrationWindow(0)"))
+                    Frame(null);
+            });
+            e.WaitFor("qtui: closeSplash(1)");
 
-            Frame(new EVector(screenW * 0.5, screenH * 0.5));
+            // A lamp: the manual calibration does not start, nor does the one for laser alignment
+            // (after a failed automatic one).
+            var lamp = new EVector(screenW * 0.5, screenH * 0.5);
+            Frame(lamp);
             e.Press(0);
             e.WaitFor("qtui: showDisturbanceInfo()");
-            e.Press(5005);
+            e.WaitFor("qtui: hideCalibration()");
+            e.Press(27);
+            e.WaitFor("qtui: showACFailedInfo()");
             e.WaitFor("qtui: showDisturbanceInfo()", 2);
             Assert.Equal(0, e.Count("moveCrosshairTo("));
 
+            // Gone: an automatic calibration of the user's own, used at once.
+            Frame(null);
+            showDots = true;
+            e.Press(1);
+            e.WaitFor(CalibLoadedLinux);
+            showDots = false;
+            AssertPointerFollows(new EVector(screenW * 0.25, screenH * 0.6));
+            Assert.Equal(0, e.Count("showLaserAlign"));
+
+            // The lamp again, checked again: disturbance; gone, checked again: calibrated.
+            Frame(lamp);
+            e.Press(5005);
+            e.WaitFor("qtui: showDisturbanceInfo()", 3);
             Frame(null);
             e.Press(5005);
             e.WaitFor(CalibLoadedLinux, 2);
-            Assert.Equal(stored, File.ReadAllBytes(ECalibration.FileOf("MCSRC0")));
-            AssertPointerFollows(new EVector(screenW * 0.25, screenH * 0.6));
+            AssertPointerFollows(new EVector(screenW * 0.75, screenH * 0.3));
             Assert.Equal(0, e.Exit());
         }
 

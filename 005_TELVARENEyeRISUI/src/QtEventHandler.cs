@@ -185,6 +185,7 @@ namespace TELVAREN.EyeRIS.UI
                                     // The facade is created before the disturbance check, so it is
                                     // disposed and the old calibration restored here as well.
                                     Emitter.Calibration = oldCalibration;
+                                    IsCalibrationForLaserAlign = false;
                                     QtInterface.Instance.IsLoadedMainUI = true;
                                     QtInterface.Instance.ShowDisturbanceInfo();
                                     Console.WriteLine("Disturbance detected");
@@ -193,7 +194,6 @@ namespace TELVAREN.EyeRIS.UI
                                     ManualCalibration.Dispose();
                                     ManualCalibration = null;
                                     Emitter.LCMode = prevMode;
-                                    IsCalibrationForLaserAlign = false;
                                 }
                             }
                         };
