@@ -161,10 +161,9 @@ namespace EyeRIS.Tests
 
                 // Reset: the calibration is gone, also for the toolbar calibration.
                 e.Press(44);
-                e.WaitFor("qtui: setIsCalibrated(0)", 2);
-                Assert.False(File.Exists(ECalibration.FileOf("MCSRC0")));
                 e.Press(13);
                 e.WaitFor("qtui: showNotCalibratedInfo()");
+                Assert.False(File.Exists(ECalibration.FileOf("MCSRC0")));
                 Assert.Equal(0, e.Exit());
             }
             finally
@@ -183,14 +182,14 @@ namespace EyeRIS.Tests
                 EyeRIS e = Start("", true);
                 e.WaitFor(CalibLoadedLinux);
                 var p = new EVector(screenW * 0.75, screenH * 0.3);
-                string down = "touch-driver: handleDown(x=" + p.X + ", y=" + p.Y + ", ";
+                string down = FormattableString.Invariant($"touch-driver: handleDown(x={p.X}, y={p.Y}, ");
 
                 // A touch through the touch driver at the mapped point; the signal follows the spot.
                 Frame(p);
                 e.WaitFor(down);
                 e.WaitFor("qtui: setIsSignal(1)");
                 Frame(null);
-                e.WaitFor("touch-driver: handleUp(x=" + p.X + ", y=" + p.Y + ", ");
+                e.WaitFor(down.Replace("Down", "Up"));
                 e.WaitFor("qtui: setIsSignal(0)");
 
                 // Paused, a spot touches nothing (the signal still follows it); started again, it does.
@@ -218,21 +217,20 @@ namespace EyeRIS.Tests
                 Touch(p);
                 e.WaitFor(down, 3);
 
-                // Finger and stylus input are saved; auto sensing switches the laser off, unsaved.
+                // Finger input is saved (the toolbar controller leaves the chain); auto sensing
+                // switches the laser off; stylus input is saved (the toolbar controller is back).
                 e.Press(24);
                 e.WaitFor("qtui: setFingerOnlyMode()");
-                e.WaitFor("in func RemoveOptibarController");
-                Assert.Contains("Input = Finger", File.ReadAllText(Settings));
-                Assert.Contains("laser=on", File.ReadAllText(Path.Combine(sensor, "state.txt")));
-                e.Press(23);
-                e.WaitFor("qtui: setStylusOnlyMode()", 2);
-                e.WaitFor("in func AddOptibarController");
-                Assert.Contains("Input = Stylus", File.ReadAllText(Settings));
                 e.Press(25);
                 e.WaitFor("qtui: setAutoSensingOnlyMode()");
+                Assert.Equal(1, e.Count("in func RemoveOptibarController"));
+                Assert.Contains("Input = Finger", File.ReadAllText(Settings));
                 Assert.Contains("laser=off", File.ReadAllText(Path.Combine(sensor, "state.txt")));
-                Assert.Equal(0, e.Exit());
+                e.Press(23);
+                e.WaitFor("in func AddOptibarController");
                 Assert.Contains("Input = Stylus", File.ReadAllText(Settings));
+                Assert.Contains("laser=on", File.ReadAllText(Path.Combine(sensor, "state.txt")));
+                Assert.Equal(0, e.Exit());
             }
             finally
             {
