@@ -149,6 +149,7 @@ namespace TELVAREN.EyeRIS.UI
                                                     QtInterface.Instance.IsOptibar = true;
                                                 QtInterface.Instance.ShowTooltip(LangSource.Get("calibLoaded"));
                                                 QtInterface.Instance.IsCalibrated = true;
+                                                StartFacade.Instance.IsCalibrated = true;
                                                 QtInterface.Instance.HideWindow();
                                             }
                                             
@@ -178,6 +179,8 @@ namespace TELVAREN.EyeRIS.UI
                                             HandleQtButtonClickedUpdate(this, new ButtonClickedEventArgs(ButtonType.LaserAlign, ""));
                                             
                                         }
+                                        // A failed or cancelled one ends the request as well.
+                                        IsCalibrationForLaserAlign = false;
                                         if(!isDisturbance)
                                         QtInterface.Instance.IsLoadedMainUI = true;
                                     });
@@ -187,6 +190,7 @@ namespace TELVAREN.EyeRIS.UI
                                     // The facade is created before the disturbance check, so it is
                                     // disposed and the old calibration restored here as well.
                                     Emitter.Calibration = oldCalibration;
+                                    IsCalibrationForLaserAlign = false;
                                     QtInterface.Instance.IsLoadedMainUI = true;
                                     QtInterface.Instance.ShowDisturbanceInfo();
                                     Console.WriteLine("Disturbance detected");
@@ -253,6 +257,7 @@ namespace TELVAREN.EyeRIS.UI
 						} else
                         {
 							WasLastACSuccessful = false;
+							QtInterface.Instance.IsLoadedMainUI = true;
 							// A failed automatic calibration for laser alignment makes the next
 							// LaserAlign request fall back to manual calibration.
 							if (IsCalibrationForLaserAlign)
@@ -405,6 +410,7 @@ namespace TELVAREN.EyeRIS.UI
                     // The UI flags, the emitter flag and the stored calibration are all cleared so
                     // that a stale calibration is not reloaded.
                     Emitter.IsCalibrated = false;
+                    StartFacade.Instance.IsCalibrated = false;
                     Emitter.DeleteCalibration();
                     break;
 
