@@ -73,16 +73,7 @@ namespace EyeRIS.Tests
                 for (int dy = -1; dy <= 1; dy++)
                     for (int dx = -1; dx <= 1; dx++)
                         pixels[(y + dy) * W + x + dx] = 255;
-            string file = Path.Combine(sensor, "frame.pgm"), temp = file + ".new";
-            File.WriteAllBytes(temp, Encoding.ASCII.GetBytes("P5\n" + W + " " + H + "\n255\n").Concat(pixels).ToArray());
-            if (File.Exists(file)) File.Replace(temp, file, null);
-            else File.Move(temp, file);
-        }
-
-        static void WaitFor(Func<bool> condition)
-        {
-            for (int i = 0; i < 100 && !condition(); i++) Thread.Sleep(50);
-            Assert.True(condition());
+            Install.WriteFrame(sensor, W, H, pixels);
         }
 
         static void Near(double x, double y, Blob b)
@@ -105,11 +96,11 @@ namespace EyeRIS.Tests
             Assert.Empty(Seen());
 
             emitter.IsEnabled = true;
-            WaitFor(() => Seen("move").Count > 0);
+            Install.WaitFor(() => Seen("move").Count > 0);
             Frame((30, 21));
-            WaitFor(() => Seen("move").Any(e => e.blob.Center.X == 30));
+            Install.WaitFor(() => Seen("move").Any(e => e.blob.Center.X == 30));
             Frame();
-            WaitFor(() => Seen("up").Count > 0);
+            Install.WaitFor(() => Seen("up").Count > 0);
             Thread.Sleep(200);
 
             List<(string evt, Blob blob)> events = Seen().Where(e => e.evt != "raw").ToList();
@@ -139,11 +130,11 @@ namespace EyeRIS.Tests
             emitter.IsEnabled = true;
             emitter.Start();
             Frame((10, 10), (40, 30));
-            WaitFor(() => Seen("down").Count == 2);
+            Install.WaitFor(() => Seen("down").Count == 2);
             Frame((13, 11), (37, 28));
-            WaitFor(() => Seen("move").Any(e => e.blob.Center.X == 13));
+            Install.WaitFor(() => Seen("move").Any(e => e.blob.Center.X == 13));
             Frame((16, 12), (34, 26));
-            WaitFor(() => Seen("move").Any(e => e.blob.Center.X == 34));
+            Install.WaitFor(() => Seen("move").Any(e => e.blob.Center.X == 34));
 
             int left = Seen("down").Single(e => e.blob.Center.X == 10).blob.ID;
             int right = Seen("down").Single(e => e.blob.Center.X == 40).blob.ID;
@@ -188,15 +179,15 @@ namespace EyeRIS.Tests
                 emitter.IsEnabled = true;
                 emitter.Start();
                 Frame((20, 15));
-                WaitFor(() => Seen("down").Count == 1);
+                Install.WaitFor(() => Seen("down").Count == 1);
                 Assert.Equal((0, 0), (disconnected, reconnected));
 
                 // The emitter stops, and the spot held goes up.
                 Directory.Move(sensor, sensor + "-away");
-                WaitFor(() => disconnected == 1);
+                Install.WaitFor(() => disconnected == 1);
                 Assert.Single(Seen("up"));
                 Directory.Move(sensor + "-away", sensor);
-                WaitFor(() => reconnected == 1);
+                Install.WaitFor(() => reconnected == 1);
                 Thread.Sleep(600);
                 Assert.Equal((1, 1), (disconnected, reconnected));
             }

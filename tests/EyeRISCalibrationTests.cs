@@ -65,13 +65,7 @@ namespace EyeRIS.Tests
         {
             TELVAREN.MouseDev.Mouse.Instance.Move(1, 1);
             Frame(screenPoint);
-            Func<bool> there = () =>
-            {
-                Match m = Regex.Match(Run("xdotool", "getmouselocation"), @"^x:(\d+) y:(\d+) ");
-                return Math.Abs(int.Parse(m.Groups[1].Value) - screenPoint.X) <= 1 && Math.Abs(int.Parse(m.Groups[2].Value) - screenPoint.Y) <= 1;
-            };
-            for (int i = 0; i < 100 && !there(); i++) Thread.Sleep(50);
-            Assert.True(there(), Run("xdotool", "getmouselocation"));
+            AssertPointerAt(screenPoint);
             Frame(null);
             Thread.Sleep(300);
         }
@@ -85,7 +79,7 @@ namespace EyeRIS.Tests
             var info = new ProcessStartInfo("xev", "-event button -geometry " + screenW + "x" + screenH + "+0+0") { UseShellExecute = false, RedirectStandardOutput = true };
             using (Process xev = Process.Start(info))
             {
-                Run("xdotool", "search --sync --name \"^Event Tester$\"");
+                Install.Output("xdotool", "search --sync --name \"^Event Tester$\"");
                 act();
                 Thread.Sleep(500);
                 xev.Kill();

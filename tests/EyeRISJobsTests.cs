@@ -56,7 +56,7 @@ namespace EyeRIS.Tests
         /// <summary>
         /// EyeRIS as the updater started it again, in the installation of the update test.
         /// </summary>
-        int[] Restarted() => EyeRISTests.Run("pgrep", "-f \"" + Path.Combine(home, "inst", "EyeRIS.exe") + "\"").Split('\n').Where(l => l != "").Select(int.Parse).ToArray();
+        int[] Restarted() => Install.Output("pgrep", "-f \"" + Path.Combine(home, "inst", "EyeRIS.exe") + "\"").Split('\n').Where(l => l != "").Select(int.Parse).ToArray();
 
         static string Config(string name) => Path.Combine(GlobalSettings.ExternalConfigBasePath, name);
 
@@ -97,12 +97,6 @@ namespace EyeRIS.Tests
         }
 
         static string Radius(double r) => Regex.Escape("debug radius " + Math.Round(r, 4).ToString(System.Globalization.CultureInfo.InvariantCulture) + ")");
-
-        bool PointerAt(double x, double y)
-        {
-            Match m = Regex.Match(EyeRISTests.Run("xdotool", "getmouselocation"), @"^x:(\d+) y:(\d+) ");
-            return Math.Abs(int.Parse(m.Groups[1].Value) - x) <= 1 && Math.Abs(int.Parse(m.Groups[2].Value) - y) <= 1;
-        }
 
         void Until(string pattern, int count = 1)
         {
@@ -293,8 +287,7 @@ namespace EyeRIS.Tests
             Until(@"qtui: showNoDevice\(0\)");
             Until(Regex.Escape(CalibLoaded), 2);
             rig.Frame(new EVector(W * 0.6, H * 0.7));
-            for (int i = 0; i < 100 && !PointerAt(W * 0.6, H * 0.7); i++) Thread.Sleep(50);
-            Assert.True(PointerAt(W * 0.6, H * 0.7), EyeRISTests.Run("xdotool", "getmouselocation"));
+            EyeRISTests.AssertPointerAt(new EVector(W * 0.6, H * 0.7));
 
             // A steady spot is a light disturbance: Help opens the guide at that section.
             Press(e, 5005, @"qtui: showDisturbanceInfo\(\)");

@@ -31,7 +31,7 @@ namespace EyeRIS.Tests
         public EyeRISTests()
         {
             sensor = Directory.CreateDirectory(Path.Combine(sensors, "0")).FullName;
-            string[] size = Run("xdotool", "getdisplaygeometry").Split(' ');
+            string[] size = Install.Output("xdotool", "getdisplaygeometry").Split(' ');
             screenW = int.Parse(size[0]);
             screenH = int.Parse(size[1]);
             Frame(null);
@@ -50,15 +50,18 @@ namespace EyeRIS.Tests
             if (File.Exists(ECalibration.FileOf("MCSRC0"))) File.Delete(ECalibration.FileOf("MCSRC0"));
         }
 
-        internal static string Run(string program, string args)
+        /// <summary>
+        /// The X pointer comes to the screen point (within a pixel).
+        /// </summary>
+        internal static void AssertPointerAt(EVector screenPoint)
         {
-            var info = new ProcessStartInfo(program, args) { UseShellExecute = false, RedirectStandardOutput = true };
-            using (Process p = Process.Start(info))
+            Func<bool> there = () =>
             {
-                string output = p.StandardOutput.ReadToEnd();
-                p.WaitForExit();
-                return output.Trim();
-            }
+                Match m = Regex.Match(Install.Output("xdotool", "getmouselocation"), @"^x:(\d+) y:(\d+) ");
+                return Math.Abs(int.Parse(m.Groups[1].Value) - screenPoint.X) <= 1 && Math.Abs(int.Parse(m.Groups[2].Value) - screenPoint.Y) <= 1;
+            };
+            for (int i = 0; i < 100 && !there(); i++) Thread.Sleep(50);
+            Assert.True(there(), Install.Output("xdotool", "getmouselocation"));
         }
 
         internal EVector Camera(double x, double y)
@@ -79,10 +82,7 @@ namespace EyeRIS.Tests
                     for (int dx = -1; dx <= 1; dx++)
                         pixels[((int)Math.Round(c.Y) + dy) * W + (int)Math.Round(c.X) + dx] = 255;
             }
-            string file = Path.Combine(sensor, "frame.pgm"), temp = file + ".new";
-            File.WriteAllBytes(temp, Encoding.ASCII.GetBytes("P5\n" + W + " " + H + "\n255\n").Concat(pixels).ToArray());
-            if (File.Exists(file)) File.Replace(temp, file, null);
-            else File.Move(temp, file);
+            Install.WriteFrame(sensor, W, H, pixels);
         }
 
         internal EyeRIS Start(string args, bool withSensor, Action<string> onLine = null, string workDir = null)
@@ -196,13 +196,7 @@ namespace EyeRIS.Tests
             first.WaitFor(CalibLoadedLinux);
             TELVAREN.MouseDev.Mouse.Instance.Move(1, 1);
             Frame(new EVector(screenW * 0.75, screenH * 0.3));
-            Func<bool> pointerOnSpot = () =>
-            {
-                Match m = Regex.Match(Run("xdotool", "getmouselocation"), @"^x:(\d+) y:(\d+) ");
-                return Math.Abs(int.Parse(m.Groups[1].Value) - screenW * 0.75) <= 1 && Math.Abs(int.Parse(m.Groups[2].Value) - screenH * 0.3) <= 1;
-            };
-            for (int i = 0; i < 100 && !pointerOnSpot(); i++) Thread.Sleep(50);
-            Assert.True(pointerOnSpot(), Run("xdotool", "getmouselocation"));
+            AssertPointerAt(new EVector(screenW * 0.75, screenH * 0.3));
             Assert.Equal(1, first.Count("qtui: setText(92, "));
             // The troubleshooting page shows the spot.
             first.Press(4);

@@ -18,23 +18,12 @@ namespace EyeRIS.Tests
     /// </summary>
     public class InputTests
     {
-        static string Run(string program, string args)
-        {
-            var info = new ProcessStartInfo(program, args) { UseShellExecute = false, RedirectStandardOutput = true };
-            using (Process p = Process.Start(info))
-            {
-                string output = p.StandardOutput.ReadToEnd();
-                p.WaitForExit();
-                return output;
-            }
-        }
-
         static string EventsWhile(Action act)
         {
             var info = new ProcessStartInfo("xev", "-event button -event keyboard -geometry 200x200+0+0") { UseShellExecute = false, RedirectStandardOutput = true };
             using (Process xev = Process.Start(info))
             {
-                Run("xdotool", "search --sync --name \"^Event Tester$\"");
+                Install.Output("xdotool", "search --sync --name \"^Event Tester$\"");
                 Mouse.Instance.Move(100, 100);
                 act();
                 System.Threading.Thread.Sleep(500);
@@ -47,7 +36,7 @@ namespace EyeRIS.Tests
         public void MouseMovesThePointerAndClicks()
         {
             Mouse.Instance.Move(123, 456.7);
-            Assert.StartsWith("x:123 y:456 ", Run("xdotool", "getmouselocation"));
+            Assert.StartsWith("x:123 y:456 ", Install.Output("xdotool", "getmouselocation"));
 
             string events = EventsWhile(() => { Mouse.Instance.LeftPress(); Mouse.Instance.LeftRelease(); });
             Assert.Matches("ButtonPress event(.|\n)*button 1,(.|\n)*ButtonRelease event(.|\n)*button 1,", events);

@@ -1,7 +1,10 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Runtime.CompilerServices;
+using System.Text;
+using System.Threading;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -38,6 +41,41 @@ namespace EyeRIS.Tests
         {
             Directory.CreateDirectory(Home);
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Home, ".config"));
+        }
+
+        /// <summary>
+        /// What a command prints, trimmed.
+        /// </summary>
+        public static string Output(string program, string args)
+        {
+            var info = new ProcessStartInfo(program, args) { UseShellExecute = false, RedirectStandardOutput = true };
+            using (Process p = Process.Start(info))
+            {
+                string output = p.StandardOutput.ReadToEnd();
+                p.WaitForExit();
+                return output.Trim();
+            }
+        }
+
+        /// <summary>
+        /// Waits up to 5 s for the condition, then asserts it.
+        /// </summary>
+        public static void WaitFor(Func<bool> condition)
+        {
+            for (int i = 0; i < 100 && !condition(); i++) Thread.Sleep(50);
+            Assert.True(condition());
+        }
+
+        /// <summary>
+        /// Replaces frame.pgm of a sensor folder at once (no half-written frame is read) with a
+        /// w x h Gray8 frame.
+        /// </summary>
+        public static void WriteFrame(string sensor, int w, int h, byte[] pixels)
+        {
+            string file = Path.Combine(sensor, "frame.pgm"), temp = file + ".new";
+            File.WriteAllBytes(temp, Encoding.ASCII.GetBytes("P5\n" + w + " " + h + "\n255\n").Concat(pixels).ToArray());
+            if (File.Exists(file)) File.Replace(temp, file, null);
+            else File.Move(temp, file);
         }
 
         /// <summary>

@@ -35,12 +35,6 @@ namespace EyeRIS.Tests
         static void WriteFrame(string sensor, int w, int h, byte value) =>
             File.WriteAllBytes(Path.Combine(sensor, "frame.pgm"), Encoding.ASCII.GetBytes("P5\n# frame\n" + w + " " + h + "\n255\n").Concat(Enumerable.Repeat(value, w * h)).ToArray());
 
-        static void WaitFor(Func<bool> condition)
-        {
-            for (int i = 0; i < 100 && !condition(); i++) Thread.Sleep(50);
-            Assert.True(condition());
-        }
-
         [Fact]
         public void VideoDevTestWithoutSensorSaysNoDeviceConnected()
         {
@@ -57,7 +51,7 @@ namespace EyeRIS.Tests
             using (Process p = Process.Start(info))
             {
                 string state = Path.Combine(sensor, "state.txt");
-                WaitFor(() => File.Exists(state) && File.ReadAllText(state) == "data=0,0,0,0\nfilter=off\n");
+                Install.WaitFor(() => File.Exists(state) && File.ReadAllText(state) == "data=0,0,0,0\nfilter=off\n");
                 foreach (char key in "ab")
                 {
                     Assert.False(p.WaitForExit(500));
@@ -85,15 +79,15 @@ namespace EyeRIS.Tests
                 frames++;
             };
             src.Start();
-            WaitFor(() => pixel == 10);
+            Install.WaitFor(() => pixel == 10);
             Assert.True(background);
 
             WriteFrame(sensor, 3, 3, 200);
-            WaitFor(() => pixel == 200);
+            Install.WaitFor(() => pixel == 200);
             Assert.Equal((3, 3), (src.FrameWidth, src.FrameHeight));
 
             File.Delete(Path.Combine(sensor, "frame.pgm"));
-            WaitFor(() => pixel == 0);
+            Install.WaitFor(() => pixel == 0);
             Assert.Equal((640, 480), (src.FrameWidth, src.FrameHeight));
 
             frames = 0;
@@ -121,7 +115,7 @@ namespace EyeRIS.Tests
             src.Start();
             Directory.Delete(e2, true);
             Assert.Equal(0, VideoSource.SensorNum);
-            WaitFor(() => stopped == 1);
+            Install.WaitFor(() => stopped == 1);
 
             Directory.Delete(sensors, true);
             Assert.Equal(0, CySensorWindowsVideoSource3.SensorNum);
@@ -142,10 +136,10 @@ namespace EyeRIS.Tests
                 src.Stopped += (sender, e) => { lock (sources) sources.Remove((VideoSource)sender); };
                 src.Start();
             }
-            WaitFor(() => frames > 10);
+            Install.WaitFor(() => frames > 10);
             foreach (IVideoSource src in sources)
                 src.Stop();
-            WaitFor(() => sources.Count == 0);
+            Install.WaitFor(() => sources.Count == 0);
             int after = frames;
             Thread.Sleep(200);
             Assert.Equal(after, frames);
