@@ -1,3 +1,7 @@
+// Partly a stand-in: the sensors' USB driver installation (IsEyeris3Connected, IsEyeris2Connected,
+// isEyeris3DriverInstalled, isEyeris2DriverInstalled, InstallDriver) can't be had here. No sensor
+// is seen as connected without its driver (false), its driver counts as installed (true), and
+// InstallDriver installs nothing (false). IsInstalled asks the virtual HID driver for real.
 using System;
 using System.Runtime.InteropServices;
 
