@@ -88,16 +88,19 @@ namespace EyeRIS.Tests
         }
 
         [Theory]
-        [InlineData(-16, -16)] // the trial is over
-        [InlineData(1, 1)]     // the clock stands before the trial's start
-        [InlineData(-10, 6)]   // the clock was set back after a later start
-        public void WithoutTrialTheWindowAsksAndCancelEndsTheProgram(double startDays, double lastDays)
+        [InlineData(-16, -16, "activated=ABCD-1234\n")] // the trial is over; a stored key the server doesn't confirm
+        [InlineData(1, 1, "")]     // the clock stands before the trial's start
+        [InlineData(-10, 6, "")]   // the clock was set back after a later start
+        public void WithoutTrialTheWindowAsksAndCancelEndsTheProgram(double startDays, double lastDays, string stored)
         {
             Move(startDays, lastDays);
+            File.AppendAllText(Record, stored);
             var run = Start("ActivationCancel\n", true);
             Assert.Equal(1, run.code);
             Assert.Contains("Licence window shown", run.output);
             Assert.DoesNotContain("went on", run.output);
+            if (stored != "")
+                Assert.Contains("POST /activate product=" + Product + "&machine=" + Environment.MachineName + "&os=Linux&key=ABCD-1234\n", run.asked);
         }
 
         [Fact]

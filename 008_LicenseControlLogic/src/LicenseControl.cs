@@ -13,7 +13,7 @@ namespace LicenseControl_Logic
         private static readonly ILog log = LogManager.GetLogger(typeof(LicenseControl));
 
         /// <summary>
-        /// A product the server has activated for this user goes on. Otherwise it runs a trial of
+        /// A product whose stored key the server confirms at this start goes on. Otherwise it runs a trial of
         /// days days from its first start for this user; while the trial runs the program goes on.
         /// Once it is over, or when the clock stands before the trial's start, the licence window
         /// asks for activation, and the program ends unless the server activates. Days are counted up
@@ -23,7 +23,7 @@ namespace LicenseControl_Logic
         public static void Start(int days, string product, bool flag)
         {
             var cache = new LicenseCache(product);
-            if (cache.ActivatedKey != null)
+            if (cache.ActivatedKey != null && SilentRegistration.Ask("activate", product, cache.ActivatedKey, null)?.Trim() == "activated")
             {
                 log.Info(product + " is activated");
                 return;
@@ -41,6 +41,7 @@ namespace LicenseControl_Logic
             }
 
             log.Warn("The trial of " + product + " is over");
+            cache.ActivatedKey = null; // not confirmed by the server: only the window activates now
             using (var window = new LicenseWindow(product))
             {
                 window.ButtonClicked += (source, args) => OnButtonClicked(window, cache, product, args);
