@@ -248,16 +248,19 @@ namespace EyeRIS.Tests
             });
             e.WaitFor("qtui: closeSplash(1)");
 
-            // A lamp: the manual calibration does not start, nor does the one for laser alignment
+            // A lamp: the manual calibration does not start, checking again finds it still there
+            // (no calibration: every spot counts), nor does the one for laser alignment start
             // (after a failed automatic one).
             var lamp = new EVector(screenW * 0.5, screenH * 0.5);
             Frame(lamp);
             e.Press(0);
             e.WaitFor("qtui: showDisturbanceInfo()");
             e.WaitFor("qtui: hideCalibration()");
+            e.Press(5005);
+            e.WaitFor("qtui: showDisturbanceInfo()", 2);
             e.Press(27);
             e.WaitFor("qtui: showACFailedInfo()");
-            e.WaitFor("qtui: showDisturbanceInfo()", 2);
+            e.WaitFor("qtui: showDisturbanceInfo()", 3);
             Assert.Equal(0, e.Count("moveCrosshairTo("));
 
             // Gone: an automatic calibration of the user's own, used at once.
@@ -272,7 +275,7 @@ namespace EyeRIS.Tests
             // The lamp again, checked again: disturbance; gone, checked again: calibrated.
             Frame(lamp);
             e.Press(5005);
-            e.WaitFor("qtui: showDisturbanceInfo()", 3);
+            e.WaitFor("qtui: showDisturbanceInfo()", 4);
             Frame(null);
             e.Press(5005);
             e.WaitFor(CalibLoadedLinux, 2);

@@ -19,23 +19,23 @@ namespace EyeRIS.Tests
     /// <summary>
     /// The jobs of EyeRIS.exe's window beyond calibration and tracking, pressed as a user presses
     /// them, over the harness of EyeRISTests (the QtUI and sensor stand-ins). The pipe "EyeRIS"
-    /// (Mono: the socket $TMPDIR/CoreFxPipe_EyeRIS) and xdg-open (a recorder of what it opens) are
-    /// private to these tests.
+    /// (Mono: the socket $TMPDIR/CoreFxPipe_EyeRIS) and the browser that xdg-open hands documents to
+    /// ($BROWSER, a recorder of what it opens) are private to these tests.
     /// </summary>
     public class EyeRISJobsTests : IDisposable
     {
         const string CalibLoaded = "showTooltip(\"Calibration was loaded successfully.\")";
         readonly EyeRISTests rig = new EyeRISTests();
         readonly string home = Directory.CreateDirectory(Path.Combine(Install.Home, "jobs-" + Path.GetRandomFileName())).FullName;
-        readonly string path = Environment.GetEnvironmentVariable("PATH"), tmp = Environment.GetEnvironmentVariable("TMPDIR");
+        readonly string tmp = Environment.GetEnvironmentVariable("TMPDIR");
         readonly List<string> log = new List<string>();
         readonly List<Process> others = new List<Process>();
 
         public EyeRISJobsTests()
         {
-            File.WriteAllText(Path.Combine(home, "xdg-open"), "#!/bin/sh\necho \"$@\" >> \"" + Path.Combine(home, "opened") + "\"\n");
-            Process.Start("chmod", "+x \"" + Path.Combine(home, "xdg-open") + "\"").WaitForExit();
-            Environment.SetEnvironmentVariable("PATH", home + ":" + path);
+            File.WriteAllText(Path.Combine(home, "browser"), "#!/bin/sh\necho \"$@\" >> \"" + Path.Combine(home, "opened") + "\"\n");
+            Process.Start("chmod", "+x \"" + Path.Combine(home, "browser") + "\"").WaitForExit();
+            Environment.SetEnvironmentVariable("BROWSER", Path.Combine(home, "browser"));
             Environment.SetEnvironmentVariable("TMPDIR", home);
             File.Delete(Config("settings.ini"));
         }
@@ -47,7 +47,7 @@ namespace EyeRIS.Tests
                 p.Kill();
             foreach (int pid in Restarted())
                 Process.GetProcessById(pid).Kill();
-            Environment.SetEnvironmentVariable("PATH", path);
+            Environment.SetEnvironmentVariable("BROWSER", null);
             Environment.SetEnvironmentVariable("TMPDIR", tmp);
             File.Delete(Config("settings.ini"));
             File.Delete(Autostart);
@@ -200,13 +200,16 @@ namespace EyeRIS.Tests
             Press(e, 6002, @"qtui: setLaserAlignDots\(9 dots: " + Math.Round(W / 10.0) + " " + Math.Round(H / 5.0) + " ");
             Press(e, 5004, @"qtui: showAlignState\(7\)");
             List<EVector> dots = Dots();
-            rig.Frame(dots[2], dots[8]);
-            Until(@"qtui: showAlignState\(9\)");
+            // Dot 2 seen half the distance at which a dot scores nothing away: dot 8 aligns
+            // better and is kept for the horizontal step.
+            rig.Frame(dots[2] + new EVector(0, H / 24.0), dots[8]);
+            Until(@"qtui: showAlignState\(21\)");
+            Until(@"qtui: setActiveLaserAlignDots\(8\)");
             // Retry runs the horizontal check again, with 100 new samples of each dot.
             Press(e, 5011, @"qtui: showAlignState\(20\)");
             Press(e, 5004, @"qtui: showAlignState\(6\)");
             Press(e, 5004, @"qtui: showAlignState\(7\)");
-            Until(@"qtui: showAlignState\(9\)", 2);
+            Until(@"qtui: showAlignState\(21\)", 2);
             Thread.Sleep(300);
             Assert.Equal(2, Count("^Accuracies Left: "));
             Assert.True(Count(@"qtui: setLaserAlignAccuracy\(1, 2, ") >= 2);
@@ -246,7 +249,7 @@ namespace EyeRIS.Tests
             Thread.Sleep(1500);
             Assert.Equal(1, Count("^wheelup$"));
             Assert.Equal(1, Count(@"^ctrl\+z$"));
-            Assert.Equal(1, Count("^/usr/bin/xdg-open,EyeRISTroubleshootingGuide.html$"));
+            Assert.Equal(new[] { "EyeRISTroubleshootingGuide.html" }, File.ReadAllLines(Path.Combine(home, "opened")));
             Assert.InRange(Count("^pagedown$"), 3, 4);
 
             // Escape leaves the saved points as they were.
@@ -303,6 +306,11 @@ namespace EyeRIS.Tests
             e.Press(28);
             for (int i = 0; i < 100 && !File.Exists(Autostart); i++) Thread.Sleep(50);
             Assert.Contains("X-GNOME-Autostart-enabled=true", File.ReadAllLines(Autostart));
+            // The entry's script, in the install folder, starts EyeRIS.exe reboot there.
+            Assert.Contains("Exec=/usr/local/bin/EyeRIS/EyeRIS.sh", File.ReadAllLines(Autostart));
+            File.WriteAllText(Path.Combine(home, "mono"), "#!/bin/sh\necho \"$PWD $@\"\n");
+            Process.Start("chmod", "+x \"" + Path.Combine(home, "mono") + "\"").WaitForExit();
+            Assert.Equal(Install.Dir + " EyeRIS.exe reboot", Install.Output("env", "PATH=" + home + ":/usr/bin:/bin \"" + Path.Combine(Install.Dir, "EyeRIS.sh") + "\""));
             e.Press(29);
             for (int i = 0; i < 100 && File.ReadAllText(Autostart).Contains("=true"); i++) Thread.Sleep(50);
             Assert.Contains("X-GNOME-Autostart-enabled=false", File.ReadAllLines(Autostart));

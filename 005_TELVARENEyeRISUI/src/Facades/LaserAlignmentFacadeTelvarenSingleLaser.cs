@@ -746,7 +746,7 @@ namespace TELVAREN.EyeRIS.UI.Facades
 				{
 					Console.WriteLine("Accuracies Left: "+LeftAcc+" Right: "+RightAcc);
 
-					if(RightAcc<LeftAcc)
+					if(RightAcc>LeftAcc)
 					{
 						HorizontalAlignDotIdx=HorizontalAlignDotIdx2;
 					}

@@ -38,14 +38,15 @@ namespace TELVAREN.EyeRIS.Facade
         }
 
         /// <summary>
-        /// A steady spot on the screen: one that its sensor's calibration maps onto it.
+        /// A steady spot on the screen: one that its sensor's calibration maps onto it. A sensor
+        /// without a calibration can't tell screen from surroundings: each of its spots counts.
         /// </summary>
         public bool CheckIsDisturbanceOnScreen()
         {
             return Watch(b =>
             {
                 EVector p = emitter.GetCalibration(b.SensorID)?.ToScreen(b.Center);
-                return p != null && p.X >= 0 && p.Y >= 0 && p.X < width && p.Y < height;
+                return p == null || p.X >= 0 && p.Y >= 0 && p.X < width && p.Y < height;
             });
         }
 
