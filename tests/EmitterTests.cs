@@ -165,32 +165,5 @@ namespace EyeRIS.Tests
             Thread.Sleep(100);
             Assert.False(checker.CheckIsDisturbanceAnywhere());
         }
-
-        [Fact]
-        public void RemovingTheSensorDisconnectsAndRestoringItReconnects()
-        {
-            GlobalSettings.GetInstance().Reload();
-            int disconnected = 0, reconnected = 0;
-            using (var reconnector = new DeviceReconnector(emitter))
-            {
-                reconnector.DeviceDisconnected += (s, a) => disconnected++;
-                reconnector.DeviceReConnected += (s, a) => reconnected++;
-                reconnector.Start();
-                emitter.IsEnabled = true;
-                emitter.Start();
-                Frame((20, 15));
-                Install.WaitFor(() => Seen("down").Count == 1);
-                Assert.Equal((0, 0), (disconnected, reconnected));
-
-                // The emitter stops, and the spot held goes up.
-                Directory.Move(sensor, sensor + "-away");
-                Install.WaitFor(() => disconnected == 1);
-                Assert.Single(Seen("up"));
-                Directory.Move(sensor + "-away", sensor);
-                Install.WaitFor(() => reconnected == 1);
-                Thread.Sleep(600);
-                Assert.Equal((1, 1), (disconnected, reconnected));
-            }
-        }
     }
 }

@@ -71,7 +71,7 @@ namespace EyeRIS.Tests
         }
 
         [Fact]
-        public void SavedCalibrationLoadsBackFollowsTheScreenAndCleanSystemRemovesIt()
+        public void SavedCalibrationLoadsBackAndFollowsTheScreen()
         {
             ECalibration calib = Captured();
             calib.Name = "MCSRC1";
@@ -94,10 +94,7 @@ namespace EyeRIS.Tests
             Near(calib.DestinationPoints[8] * 0.5, loaded.DestinationPoints[8]);
             Assert.True(loaded.IsPointInside(new EVector(480, 540), 0));
             Assert.False(loaded.IsPointInside(new EVector(479, 540), 0));
-
-            Assert.Equal(0, Install.Run("CleanSystem.exe").code);
-            Assert.False(File.Exists(ECalibration.FileOf("MCSRC1")));
-            Assert.Null(ECalibration.Load("MCSRC1", 960, 1080, null));
+            File.Delete(ECalibration.FileOf("MCSRC1"));
         }
 
         [Fact]

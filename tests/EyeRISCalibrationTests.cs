@@ -296,10 +296,15 @@ namespace EyeRIS.Tests
                     new Blob { ID = 1, FilteredCenterX = 100, FilteredCenterY = 100 },
                     new Blob { ID = 2, FilteredCenterX = 300, FilteredCenterY = 200 },
                 };
-                hybrid.HandleDown(new BlobEventArgs(fingers[1], fingers, 0));
+                // As the emitter raises them: an event for each finger in each frame. The first
+                // IgnoreFrameCount (2) frames of each finger are held back, then sent together.
+                foreach (Blob finger in fingers)
+                    hybrid.HandleDown(new BlobEventArgs(finger, fingers, 0));
                 for (int i = 0; i < 3; i++)
-                    hybrid.HandleMove(new BlobEventArgs(fingers[1], fingers, 0));
-                Assert.Contains("forwardTouch(", File.ReadAllText(log));
+                    foreach (Blob finger in fingers)
+                        hybrid.HandleMove(new BlobEventArgs(finger, fingers, 0));
+                string one = "multiHIDlib: forwardTouch(status=7, x=1707, y=3034, id=1)", two = "multiHIDlib: forwardTouch(status=7, x=5120, y=6068, id=2)";
+                Assert.Equal(new[] { one, one, one, two, two, two, one, two }, File.ReadAllLines(log).Where(l => l.Contains("forwardTouch(")));
             }
             finally
             {

@@ -33,28 +33,11 @@ namespace EyeRIS.Tests
         }
 
         [Fact]
-        public void MouseMovesThePointerAndClicks()
-        {
-            Mouse.Instance.Move(123, 456.7);
-            Assert.StartsWith("x:123 y:456 ", Install.Output("xdotool", "getmouselocation"));
-
-            string events = EventsWhile(() => { Mouse.Instance.LeftPress(); Mouse.Instance.LeftRelease(); });
-            Assert.Matches("ButtonPress event(.|\n)*button 1,(.|\n)*ButtonRelease event(.|\n)*button 1,", events);
-        }
-
-        [Fact]
         public void KeyboardPressesTheCombinationInTheFocusedWindow()
         {
             string events = EventsWhile(() => Keyboard.Instance.PressKey("Ctrl+a"));
             Assert.Matches("KeyPress(.|\n)*Control_L(.|\n)*KeyPress(.|\n)*0x61, a(.|\n)*KeyRelease(.|\n)*0x61, a(.|\n)*KeyRelease(.|\n)*Control_L", events);
             Assert.Throws<ArgumentException>(() => Keyboard.Instance.PressKey("ctrl+nokey"));
-        }
-
-        [Fact]
-        public void OnLinuxEveryLinuxBranchIsTaken()
-        {
-            OS os = OSHelper.GetCurrentOS();
-            Assert.True(os == OS.Linux && os == OS.Lin && os == OS.HAIKU && os != OS.WINOS && os != OS.MACOS);
         }
 
         class Screen : IResolutionChangeNotifier

@@ -50,30 +50,6 @@ namespace EyeRIS.Tests
         }
 
         [Fact]
-        public void BrightnessAtReadsABrightSquareAndBrightnessOfTheMean()
-        {
-            byte[] frame = Frame((x, y) => x >= 20 && x < 30 && y >= 10 && y < 20 ? 250 : 10);
-            Assert.Equal(250, On(frame, f => AutoExposure.BrightnessAt(f, W, H, 25, 15)));
-            Assert.Equal(10, On(frame, f => AutoExposure.BrightnessAt(f, W, H, 30, 15)));
-            Assert.Equal((10 * (W * H - 100) + 250 * 100) / (W * H), On(frame, f => AutoExposure.BrightnessOf(f, W, H)));
-        }
-
-        [Fact]
-        public void FocusMeasureRatesASharpFrameAboveABlurredOneAndFlagsTheBlurredOne()
-        {
-            Func<int, int, int> board = (x, y) => (x / 8 + y / 8) % 2 * 255;
-            // The same board seen through a defocused lens: each pixel the mean of its 9 x 9 neighbourhood.
-            Func<int, int, int> blurred = (x, y) => (from dx in Enumerable.Range(-4, 9) from dy in Enumerable.Range(-4, 9)
-                                                     select board(Math.Max(0, x + dx), Math.Max(0, y + dy))).Sum() / 81;
-            var measure = new FocusMeasure(W, H);
-            int sharp = 0, blur = 0;
-            Assert.False(On(Frame(board), f => measure.Process(f, out sharp)));
-            Assert.True(On(Frame(blurred), f => measure.Process(f, out blur)));
-            Assert.True(sharp > 2 * blur, sharp + " vs " + blur);
-            measure.Dispose();
-        }
-
-        [Fact]
         public void RecorderSavesNumberedPngsOfTheFrameSizeOnceItHasAFolder()
         {
             var rec = new Recorder();

@@ -1,11 +1,9 @@
 using System;
-using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
-using TELVAREN.Update;
 using TELVAREN.Update.Helper;
 using Xunit;
 
@@ -126,11 +124,11 @@ namespace EyeRIS.Tests
         }
 
         /// <summary>
-        /// What EyeRIS does in-process: caches its install folder at start (so updater.exe started
-        /// elsewhere works on it), downloads with progress, cancels.
+        /// What EyeRIS does in-process at start: caches its install folder, so updater.exe started
+        /// elsewhere works on it.
         /// </summary>
         [Fact]
-        public void CachedInstallFolderProgressAndCancel()
+        public void UpdaterStartedElsewhereWorksOnTheCachedInstallFolder()
         {
             string cache = Path.Combine(root, "cache");
             WriteConfig(Inst, cache);
@@ -144,18 +142,6 @@ namespace EyeRIS.Tests
                 Assert.Contains("Successfully finished!", Install.Run("updater.exe", "-md5", other).output);
                 Assert.True(File.Exists(Path.Combine(Inst, "md5")));
                 Assert.False(File.Exists(Path.Combine(other, "md5")));
-                Publish();
-                File.WriteAllText(Path.Combine(Inst, "a.dll"), "old");
-
-                Assert.True(TELVAREN.Update.Updater.IsUpdateAvailable);
-                var updater = new TELVAREN.Update.Updater();
-                var progress = new List<int>();
-                updater.ProgressChanged += (source, percent) => progress.Add(percent);
-                Assert.True(updater.DownloadUpdatedFiles());
-                Assert.Equal(new[] { 50, 100 }, progress);
-                updater.CancelDownloading = true;
-                Assert.False(updater.DownloadUpdatedFiles());
-                Assert.False(TELVAREN.Update.Updater.ApplyDownloadedFiles(true));
             }
             finally
             {

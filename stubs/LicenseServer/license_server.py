@@ -16,7 +16,7 @@ class Refuse(BaseHTTPRequestHandler):
         self.end_headers()
         self.wfile.write(b'refused')
 
-    do_GET = do_POST = answer
+    do_POST = answer
 
     def log_message(self, *args):
         pass

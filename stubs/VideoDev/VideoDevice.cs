@@ -29,11 +29,6 @@ namespace TELVAREN.VideoDev
         private readonly Dictionary<PropertyValue, int> values = new Dictionary<PropertyValue, int>();
         private readonly Dictionary<PropertyValue, int> steps = new Dictionary<PropertyValue, int>();
 
-        public VideoDevice(string name)
-        {
-            Name = name;
-        }
-
         public string Name { get; }
 
         public int GetPropertyValue(PropertyValue val, PropertyType type)
