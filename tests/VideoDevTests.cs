@@ -2,7 +2,6 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Text;
 using Xunit;
 
 namespace EyeRIS.Tests
@@ -15,16 +14,6 @@ namespace EyeRIS.Tests
 
         public void Dispose() => Environment.SetEnvironmentVariable("EYERIS_SENSORS", null);
 
-        string Sensor(int n)
-        {
-            string dir = Path.Combine(sensors, n.ToString());
-            Directory.CreateDirectory(dir);
-            return dir;
-        }
-
-        static void WriteFrame(string sensor, int w, int h, byte value) =>
-            File.WriteAllBytes(Path.Combine(sensor, "frame.pgm"), Encoding.ASCII.GetBytes("P5\n# frame\n" + w + " " + h + "\n255\n").Concat(Enumerable.Repeat(value, w * h)).ToArray());
-
         [Fact]
         public void VideoDevTestWithoutSensorSaysNoDeviceConnected()
         {
@@ -34,8 +23,8 @@ namespace EyeRIS.Tests
         [Fact]
         public void VideoDevTestSwitchesTheFilterSavesTheValuesAndWaitsForTwoKeys()
         {
-            string sensor = Sensor(0);
-            WriteFrame(sensor, 4, 2, 10);
+            string sensor = Directory.CreateDirectory(Path.Combine(sensors, "0")).FullName;
+            Install.WriteFrame(sensor, 4, 2, Enumerable.Repeat((byte)10, 8).ToArray());
             var info = new ProcessStartInfo("mono", "\"" + Path.Combine(Install.Dir, "VideoDevTest.exe") + "\"")
                 { UseShellExecute = false, RedirectStandardInput = true, WorkingDirectory = Install.Dir };
             using (Process p = Process.Start(info))
