@@ -17,7 +17,7 @@ namespace EyeRIS.Tests
         /// </summary>
         static string FolderWithRecordingEyeRIS()
         {
-            string dir = Path.Combine(Install.Home, "install-" + Path.GetRandomFileName());
+            string dir = Path.Combine(Install.Home, "install " + Path.GetRandomFileName());
             Directory.CreateDirectory(dir);
             string src = Path.Combine(dir, "fake.cs");
             File.WriteAllText(src, "class P { static void Main(string[] a) { System.IO.File.WriteAllText(\"started.txt\", System.Environment.CurrentDirectory + \"|\" + string.Join(\" \", a)); } }");
@@ -48,7 +48,8 @@ namespace EyeRIS.Tests
                 run.Flush();
 
                 Assert.True(manager.IsAutoStart());
-                Assert.Equal(dir + "\\AutoStarter.exe", manager.GetAutoStartPath());
+                // Quoted, as the folder holds a space.
+                Assert.Equal("\"" + dir + "\\AutoStarter.exe\"", manager.GetAutoStartPath());
                 Assert.Equal(0, Install.Run("AutoStarter.exe").code);
                 Assert.Equal(dir + "|reboot", WaitForFile(Path.Combine(dir, "started.txt")));
 
@@ -62,8 +63,11 @@ namespace EyeRIS.Tests
             }
             finally
             {
-                if (before != null) run.SetValue("EyeRIS", before);
                 run.Close();
+                // Under Mono a key closed by the manager leaves other handles of it unusable.
+                if (before != null)
+                    using (RegistryKey again = Registry.CurrentUser.CreateSubKey(RunKey))
+                        again.SetValue("EyeRIS", before);
             }
         }
 

@@ -12,14 +12,14 @@ namespace AutoStarter
         public bool IsAutoStart()
         {
             // Returns null if the Run key cannot be opened, which would make the next line throw.
-            RegistryKey key = Registry.CurrentUser.OpenSubKey(RunRegDir, true);
+            using RegistryKey key = Registry.CurrentUser.OpenSubKey(RunRegDir, true);
             if (key.GetValue(AppName) == null)
                 return false;
             return true;
         }
         public string GetAutoStartPath()
         {
-            RegistryKey key = Registry.CurrentUser.OpenSubKey(RunRegDir, true);
+            using RegistryKey key = Registry.CurrentUser.OpenSubKey(RunRegDir, true);
             object value = key.GetValue(AppName);
             return value == null ? null : value.ToString();
         }
@@ -37,8 +37,9 @@ namespace AutoStarter
             if (YesOrNo)  {
                 try {
                     // Records the current directory, so this must be called while running from the
-                    // install folder, or logon starts a wrong path.
-                    key.SetValue(AppName, Environment.CurrentDirectory + "\\AutoStarter.exe");
+                    // install folder, or logon starts a wrong path. The path is quoted, so a folder
+                    // with spaces is not cut at its first space.
+                    key.SetValue(AppName, "\"" + Environment.CurrentDirectory + "\\AutoStarter.exe\"");
                 }
                 catch (Exception) {
                     MessageBox.Show(LangSource.Get("AutoStartConfigError"), LangSource.Get("Error"), MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
@@ -53,6 +54,7 @@ namespace AutoStarter
                     MessageBox.Show(LangSource.Get("AutoStartRemoveError"), LangSource.Get("Error"), MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
                 }
             }
+            key?.Close();
         }
     }
 }
