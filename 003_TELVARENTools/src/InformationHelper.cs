@@ -31,8 +31,8 @@ namespace TELVAREN.Tools
         public static string[] GetCPUIDs()
         {
             List<string> cpuIds = new List<string>();
-            ManagementClass mc = new ManagementClass("win32_processor");
-            ManagementObjectCollection moc = mc.GetInstances();
+            using ManagementClass mc = new ManagementClass("win32_processor");
+            using ManagementObjectCollection moc = mc.GetInstances();
             foreach (ManagementObject mo in moc)
             {
                 try
@@ -101,8 +101,8 @@ namespace TELVAREN.Tools
         public static string[] GetMACs()
         {
             List<string> macs = new List<string>();
-            ManagementClass mc = new ManagementClass("Win32_NetworkAdapter");
-            ManagementObjectCollection moc = mc.GetInstances();
+            using ManagementClass mc = new ManagementClass("Win32_NetworkAdapter");
+            using ManagementObjectCollection moc = mc.GetInstances();
             foreach (ManagementObject mo in moc)
             {
                 // Adapters without a hardware address report null and are skipped; the lookup by

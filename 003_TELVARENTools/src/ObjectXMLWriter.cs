@@ -17,8 +17,7 @@ namespace TELVAREN.Tools
         public static void write(object obj, String filename, Type type)
         {
             XmlSerializer serializer = new XmlSerializer(type);
-            // If Serialize throws, Close is skipped and the file stays open.
-            StreamWriter writer = new StreamWriter(filename);
+            using StreamWriter writer = new StreamWriter(filename);
             serializer.Serialize(writer, obj);            
             writer.Close();            
         }

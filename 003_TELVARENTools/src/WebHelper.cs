@@ -52,12 +52,13 @@ namespace TELVAREN.Tools
                     // Length counts characters, which matches the byte count only because the body is
                     // written as ASCII; characters outside ASCII become '?'.
                     webRequest.ContentLength = param.Length;
-                    StreamWriter requestWriter = new StreamWriter(webRequest.GetRequestStream(), Encoding.ASCII);
+                    using StreamWriter requestWriter = new StreamWriter(webRequest.GetRequestStream(), Encoding.ASCII);
                     requestWriter.Write(param);
                     requestWriter.Close();
                 }
 
-                StreamReader responseReader = new StreamReader(webRequest.GetResponse().GetResponseStream());
+                using WebResponse response = webRequest.GetResponse();
+                using StreamReader responseReader = new StreamReader(response.GetResponseStream());
                 string myString = responseReader.ReadToEnd();
                 responseReader.Close();
 
