@@ -30,17 +30,25 @@ namespace CleanSystem
             // folder existed.
             for (int i = 0; i < maxSystemCAssemblies; ++i)
             {
-                if (File.Exists(GlobalSettings.ExternalConfigBasePath + "/eeprom" + i))
+                try
                 {
-                    File.Delete(GlobalSettings.ExternalConfigBasePath + "/eeprom" + i);
+                    if (File.Exists(GlobalSettings.ExternalConfigBasePath + "/eeprom" + i))
+                    {
+                        File.Delete(GlobalSettings.ExternalConfigBasePath + "/eeprom" + i);
+                    }
+                    if (File.Exists(GlobalSettings.ExternalConfigBasePath + "/ACSRC" + i))
+                    {
+                        File.Delete(GlobalSettings.ExternalConfigBasePath + "/ACSRC" + i);
+                    }
+                    if (File.Exists(GlobalSettings.ExternalConfigBasePath + "/MCSRC" + i + ".calib"))
+                    {
+                        File.Delete(GlobalSettings.ExternalConfigBasePath + "/MCSRC" + i + ".calib");
+                    }
                 }
-                if (File.Exists(GlobalSettings.ExternalConfigBasePath + "/ACSRC" + i))
+                catch (Exception ex)
                 {
-                    File.Delete(GlobalSettings.ExternalConfigBasePath + "/ACSRC" + i);
-                }
-                if (File.Exists(GlobalSettings.ExternalConfigBasePath + "/MCSRC" + i + ".calib"))
-                {
-                    File.Delete(GlobalSettings.ExternalConfigBasePath + "/MCSRC" + i + ".calib");
+                    // A file that can't be deleted is printed, and the next index is still tried.
+                    Console.WriteLine(ex.Message);
                 }
             }
         }
