@@ -135,12 +135,14 @@ namespace TELVAREN.VideoDev.Viewer
                         }
 
                         // SensorNum is read for each model by switching the static Model in turn;
-                        // the value is left at Eyeris3 until a device connects and sets the model
-                        // it found.
+                        // then the model is set back, so a connected device keeps the model it
+                        // was found with.
+                        DeviceModel model = VideoSource.Model;
                         VideoSource.Model = DeviceModel.Eyeris3_e2k;
                         int sensorNum1 = VideoSource.SensorNum;
                         VideoSource.Model = DeviceModel.Eyeris3;
                         int sensorNum = VideoSource.SensorNum;
+                        VideoSource.Model = model;
 
                         // A device is only attached while nothing is connected, and the list grows
                         // by one source per pass, so a single sensor is handled at a time.
@@ -321,6 +323,10 @@ namespace TELVAREN.VideoDev.Viewer
                     this.FocusMeasureGrid.Visibility = System.Windows.Visibility.Hidden;
                 }));
 
+            // Frames stop before the lists they index are cleared.
+            foreach (IVideoSource src in Sources)
+                src.NewFrame -= source_NewFrame;
+
             this.Previews.Clear();
 
             this.Times.Clear();
@@ -333,7 +339,6 @@ namespace TELVAREN.VideoDev.Viewer
             this.IsConnected = false;
             foreach (IVideoSource src in Sources)
             {
-                src.NewFrame -= source_NewFrame;
                 // Stop is skipped for the E2 model, here and on closing.
                 if (VideoSource.Model != DeviceModel.Eyeris3_e2k)
                 {
@@ -359,6 +364,13 @@ namespace TELVAREN.VideoDev.Viewer
                         src.Stopped += source_Stopped;
                     }
                     DisposeDevices();
+                    // No source left, or E2 sources, which are not stopped, report no stop: the
+                    // list is emptied here instead.
+                    if (this.Sources.Count == 0 || VideoSource.Model == DeviceModel.Eyeris3_e2k)
+                    {
+                        this.Sources.Clear();
+                        this.HasDisconnected = true;
+                    }
 
                     while (this.HasDisconnected == false)
                     {
