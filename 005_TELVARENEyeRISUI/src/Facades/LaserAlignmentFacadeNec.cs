@@ -87,10 +87,9 @@ namespace TELVAREN.EyeRIS.UI.Facades
             Emitter = emitter;
             for (int i = 0; i < GlobalSettings.GetInstance().SensorNum; i++)
             {
-                // Only sensor 0's calibration is tested, yet every index i is written, so all
-                // sensors must exist once sensor 0 does. Each FingerTouchShift is reset to H*V
+                // A sensor without a calibration is skipped. Each FingerTouchShift is reset to H*V
                 // zero vectors, one per grid dot (9 for 3x3).
-                if (Emitter.GetCalibration(0) != null)
+                if (Emitter.GetCalibration(i) != null)
                 {
                     Emitter.GetCalibration(i).FingerTouchShift.Clear();
                     for (int j = 0; j < this.H * this.V; j++)
@@ -517,11 +516,13 @@ namespace TELVAREN.EyeRIS.UI.Facades
                     {
                         Blob blob = args.BlobList[i];
                         // In auto-correction, once every dot is done, the next touch-down moves to
-                        // the next step.
+                        // the next step, once: the state is left at once, so further touches before
+                        // the next step shows start nothing.
                         if (this.ActiveDots.Count == 0 && this.State == AlignState.AutoCorrection)
                         {
                             if (blob.Action == BlobAction.Blobdown)
                             {
+                                this.State = AlignState.None;
                                 Thread.Sleep(200);
                                 Continue();
                                 this.ResetAccuracies();
@@ -529,9 +530,9 @@ namespace TELVAREN.EyeRIS.UI.Facades
                         }
                         if (ActiveDots.Count > 0)
                         {
-                            // Blobs from sensors that do not belong to the current laser abort the
-                            // whole batch, not just this blob.
-                            if (this.Emitter.GetCalibration(blob.SensorID).ShiftXRatio != this.ScreenIndex) return;
+                            // Blobs from sensors that do not belong to the current laser are
+                            // skipped; the rest of the batch still counts.
+                            if (this.Emitter.GetCalibration(blob.SensorID).ShiftXRatio != this.ScreenIndex) continue;
                             // The 9999 sentinel makes the first active dot in range win the
                             // nearest-dot search.
                             EVector best = new EVector(9999, 9999);

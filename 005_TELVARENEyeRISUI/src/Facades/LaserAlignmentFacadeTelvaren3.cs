@@ -79,11 +79,11 @@ namespace TELVAREN.EyeRIS.UI.Facades
             Emitter = emitter;
             GlobalSettings.GetInstance().UseCbgs = false;
 
-            // Every sensor's FingerTouchShift is rebuilt as H*V zero vectors, one per alignment
-            // dot, and pushed to the engine so alignment starts from an unshifted state.
+            // Every calibrated sensor's FingerTouchShift is rebuilt as H*V zero vectors, one per
+            // alignment dot, and pushed to the engine so alignment starts from an unshifted state.
             for (int i = 0; i < GlobalSettings.GetInstance().SensorNum; i++)
             {
-                if (Emitter.GetCalibration(0) != null)
+                if (Emitter.GetCalibration(i) != null)
                 {
                     Emitter.GetCalibration(i).FingerTouchShift.Clear();
                     for (int j = 0; j < H * V; j++)
@@ -740,11 +740,12 @@ namespace TELVAREN.EyeRIS.UI.Facades
                         int activeIndex = -1;
 
                         // When all dots are done, the next touchDown advances the wizard from auto
-                        // correction.
+                        // correction, once: the state is left at once.
                         if (ActiveDots.Count == 0 && State == AlignState.AutoCorrection)
                         {
                             if (bv.Action == BlobAction.touchDown)
                             {
+                                State = AlignState.None;
                                 Thread.Sleep(200);
                                 Continue();
                                 ResetAccuracies();

@@ -75,10 +75,9 @@ namespace TELVAREN.EyeRIS.UI.Facades
          
            for (int i = 0; i < EyeRIS.Facade.Helpers.GlobalSettings.GetInstance().SensorNum; i++)
            {
-               // This checks calibration 0 on every pass but then changes calibration i. Each
-               // sensor's FingerTouchShift is reset to H*V zero vectors, one for each alignment
-               // dot.
-               if(Emitter.GetCalibration(0) != null)
+               // A sensor without a calibration is skipped. Each sensor's FingerTouchShift is
+               // reset to H*V zero vectors, one for each alignment dot.
+               if(Emitter.GetCalibration(i) != null)
                {	
                    Emitter.GetCalibration(i).FingerTouchShift.Clear();
                    for (int x = 0; x < H * V; x++)
@@ -322,7 +321,8 @@ namespace TELVAREN.EyeRIS.UI.Facades
 	 QtInterface.Instance.ShowHandOnDot(HorizontalAlignDotIdx, false);
 	 HorizontalAlignDotIdx2 = 8;
 
-	 QtInterface.Instance.ShowHandOnDot(HorizontalAlignDotIdx, false);
+	 // Both dots get a hand.
+	 QtInterface.Instance.ShowHandOnDots(new List<int> { HorizontalAlignDotIdx, HorizontalAlignDotIdx2 }, false);
          ActiveDots = new List<int> { HorizontalAlignDotIdx,HorizontalAlignDotIdx2 };
          QtInterface.Instance.SetActiveLaserAlignDots(ActiveDots);
          QtInterface.Instance.SetLaserAlignAccuracy(0, HorizontalAlignDotIdx);
@@ -594,12 +594,14 @@ namespace TELVAREN.EyeRIS.UI.Facades
                Blob blob = args.BlobList[i];
                // In auto correction the list of active dots empties as each dot meets the
                // threshold. Once it is empty, the next touch that ends (BlobAction.END) moves on
-               // to the next step.
+               // to the next step, once: the state is left at once, so further touches that end
+               // start nothing.
                if (ActiveDots.Count == 0 && State == AlignState.AutoCorrection)
                {
 		
                   if (blob.Action == BlobAction.END)
                   {
+                      State = AlignState.None;
                       System.Threading.Thread.Sleep(200);
                       Continue();
                      ResetAccuracies();
@@ -610,9 +612,8 @@ namespace TELVAREN.EyeRIS.UI.Facades
                if (ActiveDots.Count > 0)
                {
                      // Blobs from a sensor whose ShiftXRatio does not match the laser being
-                     // aligned end the whole batch. The rest of the blobs in the list are skipped
-                     // too, not just this one.
-                     if(Emitter.GetCalibration(blob.SensorID).ShiftXRatio!=ScreenIndex) return;
+                     // aligned are skipped; the rest of the batch still counts.
+                     if(Emitter.GetCalibration(blob.SensorID).ShiftXRatio!=ScreenIndex) continue;
                   // The sentinel (9999, 9999) lies far outside the screen, so the first active dot
                   // in range always replaces it as the nearest.
                   EVector nearest = new EVector(9999, 9999);
@@ -751,6 +752,8 @@ namespace TELVAREN.EyeRIS.UI.Facades
 						HorizontalAlignDotIdx=HorizontalAlignDotIdx2;
 					}
 					LeftAcc = RightAcc = AccumulatedCountLeft = AccumulatedCountRight = 0;
+					// Left at once, so blobs before the next step shows count nothing more.
+					State = AlignState.None;
 					Continue();
 				}
                                   QtInterface.Instance.ShowHandOnDots(null);

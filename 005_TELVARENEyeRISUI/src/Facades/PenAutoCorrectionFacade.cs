@@ -92,7 +92,7 @@ namespace TELVAREN.EyeRIS.UI.Facades
             {
                 // The loop index i is the sensor number; each sensor's PenShift list is rebuilt as
                 // H*V zero vectors (9 for the 3x3 grid), one per alignment dot.
-                if (Emitter.GetCalibration(0) != null)
+                if (Emitter.GetCalibration(i) != null)
                 {
                     Emitter.GetCalibration(i).PenShift.Clear();
                     for (int n = 0; n < H * V; n++)
