@@ -186,16 +186,25 @@ namespace EyeRIS.Tests
                 e.WaitFor(down.Replace("Down", "Up"));
                 e.WaitFor("qtui: setIsSignal(0)");
 
-                // Paused, a spot touches nothing (the signal still follows it); started again, it does.
+                // Paused while a spot is down, its touch ends at once (no held-touch right click
+                // later); paused, a spot touches nothing (the signal still follows it); started
+                // again, it does.
+                int rightClicks = e.Count("trigger right click");
+                Frame(p);
+                e.WaitFor(down, 2);
                 e.Press(11);
                 e.WaitFor("qtui: setIsCalibrated(0)");
-                Touch(p);
+                e.WaitFor(down.Replace("Down", "Up"), 2);
+                Frame(null);
                 e.WaitFor("qtui: setIsSignal(0)", 2);
-                Assert.Equal(1, e.Count(down));
+                Touch(p);
+                e.WaitFor("qtui: setIsSignal(0)", 3);
+                Assert.Equal(2, e.Count(down));
+                Assert.Equal(rightClicks, e.Count("trigger right click"));
                 e.Press(12);
                 e.WaitFor("[Controller] No disturbance on screen.", 2);
                 Touch(p);
-                e.WaitFor(down, 2);
+                e.WaitFor(down, 3);
 
                 // Mouse mode: the pointer follows; a tap clicks once, a double tap twice.
                 e.Press(30);
@@ -209,7 +218,7 @@ namespace EyeRIS.Tests
                 e.Press(31);
                 e.WaitFor("qtui: showTooltip(\"Touch input is active.\")");
                 Touch(p);
-                e.WaitFor(down, 3);
+                e.WaitFor(down, 4);
 
                 // Finger input is saved (the toolbar controller leaves the chain); auto sensing
                 // switches the laser off; stylus input is saved (the toolbar controller is back).

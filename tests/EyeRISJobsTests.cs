@@ -199,6 +199,8 @@ namespace EyeRIS.Tests
             Press(e, 5004, @"qtui: showAlignState\(6\)");
             Press(e, 6002, @"qtui: setLaserAlignDots\(9 dots: " + Math.Round(W / 10.0) + " " + Math.Round(H / 5.0) + " ");
             Press(e, 5004, @"qtui: showAlignState\(7\)");
+            // Both dots of the horizontal check get a hand.
+            Until(@"qtui: setShowHandOnDots\(2 8, inverted 0\)");
             List<EVector> dots = Dots();
             // Dot 2 seen half the distance at which a dot scores nothing away: dot 8 aligns
             // better and is kept for the horizontal step.
@@ -251,6 +253,16 @@ namespace EyeRIS.Tests
             Assert.Equal(1, Count(@"^ctrl\+z$"));
             Assert.Equal(new[] { "EyeRISTroubleshootingGuide.html" }, File.ReadAllLines(Path.Combine(home, "opened")));
             Assert.InRange(Count("^pagedown$"), 3, 4);
+
+            // Paused while a touch held on a bar repeats its action: the repetition ends.
+            rig.Frame(corners[2] + new EVector(30, H / 10));
+            Until("^pageup$", 2);
+            Press(e, 11, @"qtui: setIsCalibrated\(0\)");
+            Thread.Sleep(300);
+            int pageups = Count("^pageup$");
+            Thread.Sleep(2000);
+            Assert.Equal(pageups, Count("^pageup$"));
+            rig.Frame();
 
             // Escape leaves the saved points as they were.
             Press(e, 13, @"qtui: setOptiBarCrossHairNo\(1\)");
@@ -335,7 +347,9 @@ namespace EyeRIS.Tests
             EyeRISTests.EyeRIS second = rig.Start("", true);
             second.WaitFor("qtui: start(-1, ");
             Assert.Equal(0, second.Exit());
-            foreach (var button in new[] { (36, @"qtui: setAcDemoMode\(\)"), (8, @"qtui: exitapp\(\)") })
+            // A button that fails there (a step back with no OptiBar calibration open; nothing to
+            // wait for) ends only its own connection.
+            foreach (var button in new[] { (14, ""), (36, @"qtui: setAcDemoMode\(\)"), (8, @"qtui: exitapp\(\)") })
             {
                 using (var pipe = new NamedPipeClientStream(".", Path.Combine(home, "CoreFxPipe_EyeRIS"), PipeDirection.Out))
                 {

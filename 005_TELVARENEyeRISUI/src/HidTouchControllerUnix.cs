@@ -56,7 +56,7 @@ namespace TELVAREN.EyeRIS.UI
 			return supportsMultiTouch(TouchRef);
 		}
 
-		static ResolutionChangedHandler cw = null;
+		ResolutionChangedHandler cw = null;
 
 		BlobEventArgs LastArgs = null;
 
@@ -67,12 +67,13 @@ namespace TELVAREN.EyeRIS.UI
 			Mouse.Instance.ScreenHeight = (int)QtInterface.Instance.ScreenSize.Y;
 			// The handler also resizes the native reference, so touch coordinates follow
 			// resolution changes.
-			ResolutionChangeNotifier.Instance.ResolutionChanged += delegate(object sender, ResolutionChangedEventArgs args)
+			cw = delegate(object sender, ResolutionChangedEventArgs args)
 			{
 				Mouse.Instance.ScreenWidth = args.ScreenWidth;
 				Mouse.Instance.ScreenHeight = args.ScreenHeight;
                 setResolutionAPI(TouchRef, args.ScreenWidth, args.ScreenHeight);
 			};
+			ResolutionChangeNotifier.Instance.ResolutionChanged += cw;
 
 			// Created after the screen size is set on Mouse, so the native side starts with the
 			// current resolution.
@@ -106,6 +107,9 @@ namespace TELVAREN.EyeRIS.UI
 
 		public override void Dispose()
 		{
+			// Nothing reaches the freed reference afterwards.
+			ResolutionChangeNotifier.Instance.ResolutionChanged -= cw;
+			RightClickTimer.Stop();
 			dispose(TouchRef);
 		}
 

@@ -78,6 +78,19 @@ namespace TELVAREN.EyeRIS.UI
             // In these windows every touch is plain touch with no right-click hold. The flag is
             // reset on every up.
             NoRightClick = WindowHelper.ActiveWindowTitleContains("intellispace", "displaynote", "paint", "iscore");
+            // A further finger while a lone one is held back ends its hold: the held finger's
+            // buffered down and moves go to touch first.
+            if (args.BlobList.Count > 1 && AccPoints.Count > 0 && !IsRightDown && !IsMoving)
+            {
+                RightClickTimer.Stop();
+                for (int i = 0; i < AccPoints.Count; i++)
+                {
+                    var held = new BlobEventArgs(new Blob { ID = AccPoints[i].id, FilteredCenterX = AccPoints[i].posX, FilteredCenterY = AccPoints[i].posY }, args.BlobList, args.Blob.SensorID);
+                    if (i == 0)
+                        Hid.HandleDown(held, InputType.Touch);
+                    Hid.HandleMove(held, InputType.Touch);
+                }
+            }
             AccPoints.Clear();
             IsRightDown = false;
             IsMoving = false;

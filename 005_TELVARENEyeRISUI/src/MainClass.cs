@@ -225,7 +225,7 @@ namespace TELVAREN.EyeRIS.UI
 
         /// <summary>
         /// On Linux, an earlier process ID stored in processID.txt counts as running only if it
-        /// belongs to mono-sgen; any failure rewrites the file with the current ID.
+        /// belongs to mono-sgen; otherwise, or on any failure, the file gets the current ID.
         /// </summary>
         public static bool IsInstanceRunning()
         {
@@ -238,6 +238,8 @@ namespace TELVAREN.EyeRIS.UI
                     //Try to get the process based on that ID
                     if (Process.GetProcessById(int.Parse(id)).ProcessName.Equals("mono-sgen"))
                         return true;
+                    // The ID now belongs to another program: this instance takes it over.
+                    File.WriteAllText("processID.txt", Process.GetCurrentProcess().Id.ToString());
 
                 }
                 catch (Exception)

@@ -41,6 +41,7 @@ namespace TELVAREN.EyeRIS.UI
         public void Run(Action finished)
         {
             IsFinished = false;            
+            IsSuccessful = false;
             BackgroundWorker w = new BackgroundWorker();
             w.DoWork += delegate
             {

@@ -53,10 +53,12 @@ namespace TELVAREN.EyeRIS.UI
             //and its last action is same also, so we must repeat the action.
             //We may use a counter also. But our optirect actions do not have counters.
 
-            if (LastID != -1 && LastOptiRect != null)
+            // Read once: the blob thread may clear it meanwhile.
+            OptiRect rect = LastOptiRect;
+            if (LastID != -1 && rect != null)
             {
                 // Not wrapped in a try, unlike the first execution in CheckAndPressButton.
-                LastOptiRect.Action.Execute();
+                rect.Action.Execute();
             }
         }
 
@@ -241,14 +243,19 @@ namespace TELVAREN.EyeRIS.UI
         }
 
         /// <summary>
-        /// Also used by Start to reset, so it must leave the controller restartable: it only
-        /// unsubscribes and empties the list.
+        /// Also used by Start to reset, so it must leave the controller restartable: it
+        /// unsubscribes, ends a running repetition and empties the list.
         /// </summary>
         public void Dispose()
         {
             this.IsRunning = false;
 
             Emitter.RawBlobs -= Emitter_RawBlobs;
+            if (LastTimer != null)
+                LastTimer.Stop();
+            LastID = -1;
+            LastOptiRect = null;
+            LastTimer = null;
 
             if (OptiRectList != null)
                 OptiRectList.Clear();

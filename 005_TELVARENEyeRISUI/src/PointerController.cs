@@ -31,6 +31,11 @@ namespace TELVAREN.EyeRIS.UI
         /// </summary>
         private List<int> DownIDs = new List<int>();
 
+        /// <summary>
+        /// The last event of each ID in DownIDs, so that Stop can release it where it was.
+        /// </summary>
+        private Dictionary<int, BlobEventArgs> DownArgs = new Dictionary<int, BlobEventArgs>();
+
         private IBlobEmitter Emitter;
         private bool m_IsRunning;
 
@@ -80,6 +85,12 @@ namespace TELVAREN.EyeRIS.UI
         {
             Console.WriteLine("Pointer Controller stopped");
             this.IsRunning = false;
+            // Blobs still down get their up, so no pointer stays pressed and a blob still there
+            // after a restart starts with a down.
+            foreach (int id in DownIDs.ToArray())
+                HandleUp(DownArgs[id]);
+            DownIDs.Clear();
+            DownArgs.Clear();
             if (Stopped != null)
                 Stopped(this, null);
         }
@@ -92,6 +103,7 @@ namespace TELVAREN.EyeRIS.UI
                 return;
             HandleUp(args);
             DownIDs.Remove(args.Blob.ID);
+            DownArgs.Remove(args.Blob.ID);
         }
         public abstract void HandleDown(BlobEventArgs args);
         public abstract void HandleMove(BlobEventArgs args);
@@ -115,6 +127,7 @@ namespace TELVAREN.EyeRIS.UI
                 else
                 {
                     HandleMove(args);
+                    DownArgs[args.Blob.ID] = args;
                 }
             }
             else
@@ -130,6 +143,7 @@ namespace TELVAREN.EyeRIS.UI
                     args.Blob.Action = BlobAction.ba_Up;
                     HandleUp(args);
                     DownIDs.Remove(args.Blob.ID);
+                    DownArgs.Remove(args.Blob.ID);
                 }
             }
         }
@@ -140,6 +154,7 @@ namespace TELVAREN.EyeRIS.UI
                 return;
             HandleDown(args);
             DownIDs.Add(args.Blob.ID);
+            DownArgs[args.Blob.ID] = args;
         }
 
     
@@ -148,13 +163,17 @@ namespace TELVAREN.EyeRIS.UI
 
         public virtual void Dispose()
         {
-            this.Emitter.BlobDown -= new BlobEventHandler(emitter_BlobDown);
-            this.Emitter.BlobMove -= new BlobEventHandler(emitter_BlobMove);
-            this.Emitter.BlobUp -= new BlobEventHandler(emitter_BlobUp);
-            this.Emitter.RawBlobs -= new BlobEventHandler(Emitter_RawBlobs);
-            Console.WriteLine("Dispose emitter ");
-            Emitter.Dispose();
-            IsRunning = true;
+            // A controller built without an emitter has nothing to unsubscribe.
+            if (this.Emitter != null)
+            {
+                this.Emitter.BlobDown -= new BlobEventHandler(emitter_BlobDown);
+                this.Emitter.BlobMove -= new BlobEventHandler(emitter_BlobMove);
+                this.Emitter.BlobUp -= new BlobEventHandler(emitter_BlobUp);
+                this.Emitter.RawBlobs -= new BlobEventHandler(Emitter_RawBlobs);
+                Console.WriteLine("Dispose emitter ");
+                Emitter.Dispose();
+            }
+            IsRunning = false;
         }
 
         /// <summary>

@@ -412,7 +412,7 @@ namespace TELVAREN.EyeRIS.UI
             
             // The GlobalSettings values are read at call time. The enum casts must match the
             // numbering the native start expects.
-            start(numConnected, Encoding.UTF8.GetBytes(appname), appname.Length, Encoding.UTF8.GetBytes(notConnectedText), notConnectedText.Length, Encoding.UTF8.GetBytes(alreadyRunningText), alreadyRunningText.Length, Encoding.UTF8.GetBytes(openBtnText), openBtnText.Length, Encoding.UTF8.GetBytes(exitBtnText), exitBtnText.Length, Encoding.UTF8.GetBytes(version), version.Length, (int)GlobalSettings.GetInstance().Splash, GlobalSettings.GetInstance().IsLC, (int) GlobalSettings.GetInstance().LaserAlign, GlobalSettings.GetInstance().AutoStartVisible, GlobalSettings.GetInstance().CpuModeVisible);
+            start(numConnected, Encoding.UTF8.GetBytes(appname), Encoding.UTF8.GetByteCount(appname), Encoding.UTF8.GetBytes(notConnectedText), Encoding.UTF8.GetByteCount(notConnectedText), Encoding.UTF8.GetBytes(alreadyRunningText), Encoding.UTF8.GetByteCount(alreadyRunningText), Encoding.UTF8.GetBytes(openBtnText), Encoding.UTF8.GetByteCount(openBtnText), Encoding.UTF8.GetBytes(exitBtnText), Encoding.UTF8.GetByteCount(exitBtnText), Encoding.UTF8.GetBytes(version), Encoding.UTF8.GetByteCount(version), (int)GlobalSettings.GetInstance().Splash, GlobalSettings.GetInstance().IsLC, (int) GlobalSettings.GetInstance().LaserAlign, GlobalSettings.GetInstance().AutoStartVisible, GlobalSettings.GetInstance().CpuModeVisible);
         }
 
         private void ButtonClickedCB(int id, string str)
@@ -634,7 +634,7 @@ namespace TELVAREN.EyeRIS.UI
 
         public void ShowTooltip(string text)
         {   
-            showTooltip(Encoding.UTF8.GetBytes(text), text.Length);
+            showTooltip(Encoding.UTF8.GetBytes(text), Encoding.UTF8.GetByteCount(text));
         }
 
         public void ShowUpdatesAvailable()
@@ -825,8 +825,7 @@ namespace TELVAREN.EyeRIS.UI
 
         public void SetCustomAccuracyText(int index, string text)
         {
-            // Only the empty string gets an explicit single zero byte. Non-empty text is sent as
-            // raw UTF-8 bytes with no terminator added here.
+            // Sent as UTF-8 bytes ending in a zero byte; the empty string is that byte alone.
             if (text == "")
             {
                 Console.WriteLine("null string");
@@ -836,7 +835,7 @@ namespace TELVAREN.EyeRIS.UI
             }
             else
             {
-                setCustomAccuracyText(index, Encoding.UTF8.GetBytes(text));
+                setCustomAccuracyText(index, Encoding.UTF8.GetBytes(text + "\0"));
             }
         }
 
@@ -992,7 +991,7 @@ namespace TELVAREN.EyeRIS.UI
 
         /// <summary>
         /// Sends every text of the resources (LangSource.GetAll) to the native side: keys and
-        /// values as UTF-8 bytes, each with its length in characters, as Run sends its texts.
+        /// values as UTF-8 bytes, each with its length in bytes, as Run sends its texts.
         /// </summary>
         unsafe public void SetText()
         {
@@ -1002,7 +1001,7 @@ namespace TELVAREN.EyeRIS.UI
             try
             {
                 IntPtr[] pointers = pins.Select(p => p.AddrOfPinnedObject()).ToArray();
-                int[] lengths = strings.Select(t => t.Length).ToArray();
+                int[] lengths = strings.Select(t => Encoding.UTF8.GetByteCount(t)).ToArray();
                 fixed (IntPtr* all = pointers)
                 {
                     setText((byte**)all, (byte**)(all + texts.Count), lengths.Take(texts.Count).ToArray(), lengths.Skip(texts.Count).ToArray(), texts.Count);

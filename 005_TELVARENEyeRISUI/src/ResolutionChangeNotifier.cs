@@ -78,6 +78,7 @@ namespace TELVAREN.EyeRIS.UI
             
             //start background thread
             th = new Thread(new ThreadStart(CheckResolution));
+            th.IsBackground = true;
             th.Start();
         }
 
@@ -110,9 +111,7 @@ namespace TELVAREN.EyeRIS.UI
                         if (this.HasRatioChanged == true)
                             log.Warn("Ratio of screen-resolution has changed, the cursor might have an offset, try to recalibrate");
 
-                        // Raises without a null check, so with no subscriber this throws and the
-                        // catch below only logs it.
-                        this.ResolutionChanged(this, new ResolutionChangedEventArgs((int)this.ScreenWidth, (int)this.ScreenHeight));
+                        this.ResolutionChanged?.Invoke(this, new ResolutionChangedEventArgs((int)this.ScreenWidth, (int)this.ScreenHeight));
                     }
                 }
                 catch (Exception e)

@@ -56,6 +56,7 @@ namespace TELVAREN.EyeRIS.UI
 
         public override void Dispose()
         {
+            RightClickTimer.Stop();
             Hid.Dispose();
         }
 

@@ -289,7 +289,7 @@ namespace TELVAREN.EyeRIS.UI
                         if (GlobalSettings.GetInstance().SensorNum > 1)
                         {
                             ProcessStartInfo start = new ProcessStartInfo();
-                            start.FileName = AppDomain.CurrentDomain.FriendlyName;
+                            start.FileName = System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, AppDomain.CurrentDomain.FriendlyName);
                             start.Arguments = "restart_ac";
                             Process proc = new Process();
                             proc.StartInfo = start;
@@ -335,10 +335,9 @@ namespace TELVAREN.EyeRIS.UI
             }
             catch (Exception e)
             {
-                // Errors during setup are only logged before exiting. The exit code is 0, so the
-                // failure is not visible in the process result.
-                log.Debug (e.Message); log.Debug (e.StackTrace);
-                Environment.Exit(0);
+                // Errors during setup are logged before exiting with code 1.
+                log.Error (e.Message); log.Error (e.StackTrace);
+                Environment.Exit(1);
             }
 
             // The HID controller chosen below depends on the OS, whether the driver is installed,

@@ -36,19 +36,15 @@ static void say(const char *fmt, ...)
     pthread_mutex_unlock(&out_lock);
 }
 
-/* Copies text of `chars` characters (UTF-8, so possibly more bytes: as many as each lead byte
- * says, never a byte past the text) into buf; chars < 0: up to a NUL or a control byte. */
-static const char *text(const unsigned char *s, int chars, char *buf, size_t size)
+/* Copies text of `bytes` bytes (UTF-8) into buf, never a byte past the text; bytes < 0: up to a
+ * NUL or a control byte. */
+static const char *text(const unsigned char *s, int bytes, char *buf, size_t size)
 {
     size_t n = 0;
     if (!s) return "";
-    while (chars < 0 ? n + 1 < size && s[n] >= 0x20 : chars-- > 0) {
-        int len = s[n] >= 0xF0 ? 4 : s[n] >= 0xE0 ? 3 : s[n] >= 0xC0 ? 2 : 1;
-        if (n + len >= size) break;
-        while (len--) {
-            buf[n] = (char)s[n];
-            n++;
-        }
+    while (n + 1 < size && (bytes < 0 ? s[n] >= 0x20 : n < (size_t)bytes)) {
+        buf[n] = (char)s[n];
+        n++;
     }
     buf[n] = 0;
     return buf;

@@ -44,6 +44,8 @@ namespace TELVAREN.EyeRIS.UI.Controller
         {
             Emitter.BlobDown -= new BlobEventHandler(emitter_BlobDown);
             Emitter.BlobUp -= new BlobEventHandler(emitter_BlobUp);
+            Emitter.RawBlobs -= new BlobEventHandler(Emitter_RawBlobs);
+            ResolutionChangeNotifier.Instance.ResolutionChanged -= new ResolutionChangedHandler(Instance_ResolutionChanged);
         }
 
         void emitter_BlobUp(object sender, BlobEventArgs args)

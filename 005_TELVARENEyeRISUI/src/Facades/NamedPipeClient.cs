@@ -19,24 +19,34 @@ namespace TELVAREN.EyeRIS.UI.Facades
             worker.DoWork += (param0, param1) =>
             {
                 // Only one connection is handled at a time; a new pipe instance is created for
-                // each client and disposed after its first line.
+                // each client and disposed after its first line. A line whose reading or handling
+                // fails ends only its own connection.
                 while (true)
                 {
                     var serverPipe = new NamedPipeServerStream("EyeRIS", PipeDirection.InOut);
                     serverPipe.WaitForConnection();
-                    var rdr = new StreamReader(serverPipe);
-                    var value = rdr.ReadLine();
-                    int command;
-                    // Lines that are not integers are ignored; any integer is cast to ButtonType
-                    // without a range check.
-                    if (int.TryParse(value, out command))
+                    try
                     {
-                        if (PipeMessageReceived != null)
+                        var rdr = new StreamReader(serverPipe);
+                        var value = rdr.ReadLine();
+                        int command;
+                        // Lines that are not integers are ignored; any integer is cast to ButtonType
+                        // without a range check.
+                        if (int.TryParse(value, out command))
                         {
-                            this.PipeMessageReceived(this, new ButtonClickedEventArgs((ButtonType)command, ""));
+                            if (PipeMessageReceived != null)
+                            {
+                                this.PipeMessageReceived(this, new ButtonClickedEventArgs((ButtonType)command, ""));
+                            }
                         }
                     }
-                    serverPipe.Dispose();
+                    catch (System.Exception)
+                    {
+                    }
+                    finally
+                    {
+                        serverPipe.Dispose();
+                    }
                 }
             };
             worker.RunWorkerAsync();

@@ -80,8 +80,7 @@ namespace TELVAREN.EyeRIS.UI.Facades
 
         public ResolutionOffsetCorrection2(IBlobEmitter emitter)
         {
-            // The annotation toolbar is hidden for the whole run and shown again at the end of
-            // EmulateTouchEvents.
+            // The annotation toolbar is hidden for the whole run and shown again by Dispose.
             SDKHelper.HideIntelliSpaceAnnotationToolbar();
 
             Started = false;
@@ -125,9 +124,11 @@ namespace TELVAREN.EyeRIS.UI.Facades
                 Started = false;
 
                 // The work runs on a BackgroundWorker, so aborting the calibration thread does not
-                // end the code that writes the results.
+                // end the code that writes the results. The toolbar is shown again here, as the
+                // aborted thread may not reach its own call.
                 SendTouchEvents.Abort();
                 Thread.Sleep(100);
+                SDKHelper.ShowIntelliSpaceAnnotationToolbar();
 
                 if (CurrentHidMode == HidMode.VirtualDesktop)
                 {

@@ -72,13 +72,15 @@ namespace TELVAREN.EyeRIS.UI.Helper
         public void AddCurrentIntensityVal(double intensity)
         {
            
-            // When lastIntensity is non-zero, a reading that jumps by more than 14 from it is
-            // dropped entirely. It is not averaged or counted.
+            // When lastIntensity, the previous frame's reading, is non-zero, a reading that jumps
+            // by more than 14 from it is dropped entirely. It is not averaged or counted.
             if (lastIntensity != 0 && Math.Abs(intensity - lastIntensity) > maxIntensityChangeInFrames)
             {
                 Console.WriteLine(name + "Ignoring Current intensity: " + intensity + " last intensity reported: " + lastIntensity);
+                lastIntensity = intensity;
                 return;
             }                
+            lastIntensity = intensity;
 
             // Exponential moving average with weight 1/5. Example: average 100 and reading 110
             // give (4*100+110)/5 = 102.
