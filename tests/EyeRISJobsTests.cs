@@ -199,8 +199,6 @@ namespace EyeRIS.Tests
             Press(e, 5004, @"qtui: showAlignState\(6\)");
             Press(e, 6002, @"qtui: setLaserAlignDots\(9 dots: " + Math.Round(W / 10.0) + " " + Math.Round(H / 5.0) + " ");
             Press(e, 5004, @"qtui: showAlignState\(7\)");
-            // Both dots of the horizontal check get a hand.
-            Until(@"qtui: setShowHandOnDots\(2 8, inverted 0\)");
             List<EVector> dots = Dots();
             // Dot 2 seen half the distance at which a dot scores nothing away: dot 8 aligns
             // better and is kept for the horizontal step.

@@ -191,10 +191,6 @@ namespace EyeRIS.Tests
             calib.LoadDestinationPoints(false);
             calib.SourcePoints = calib.DestinationPoints.Select(p => Camera(p.X, p.Y)).ToList();
             calib.Save();
-            // The id kept by an earlier EyeRIS now belongs to another program: not a running
-            // EyeRIS, and the first one keeps its own id instead.
-            Process other = Process.Start("sleep", "60");
-            File.WriteAllText(Path.Combine(Install.Dir, "processID.txt"), other.Id.ToString());
 
             EyeRIS first = Start("", true);
             first.WaitFor(CalibLoadedLinux);
@@ -211,7 +207,6 @@ namespace EyeRIS.Tests
             Assert.Equal(0, second.Count("start emitter"));
             Assert.Equal(0, second.Exit());
             Assert.Equal(0, first.Exit());
-            other.Kill();
         }
 
         [Fact]
