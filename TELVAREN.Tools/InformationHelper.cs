@@ -19,9 +19,9 @@ namespace TELVAREN.Tools
         public static string GetFirstCPUID()
         {
             // Returns the empty string when no processor id could be read, never null.
-            string[] cupIds = GetCPUIDs();
-            if (cupIds.Length > 0)
-                return cupIds[0];
+            string[] cpuIds = GetCPUIDs();
+            if (cpuIds.Length > 0)
+                return cpuIds[0];
             return string.Empty;
         }
 
@@ -55,14 +55,14 @@ namespace TELVAREN.Tools
         /// <returns> 指定驱动器的序列号 </returns>
         public static string GetHDDID(string drive)
         {
-            string str = drive;
-            if (str.EndsWith(@":\"))
-                str = str.Substring(0, str.Length - 2);
+            string driveLetter = drive;
+            if (driveLetter.EndsWith(@":\"))
+                driveLetter = driveLetter.Substring(0, driveLetter.Length - 2);
 
             // WMI object path needs the device id in the form letter plus colon, so "C:\" and "C"
             // both become deviceid="C:"; a longer path such as "C:\Windows" is not trimmed and
             // fails the lookup.
-            ManagementObject disk = new ManagementObject(@"win32_logicaldisk.deviceid=""" + str + @":""");
+            ManagementObject disk = new ManagementObject(@"win32_logicaldisk.deviceid=""" + driveLetter + @":""");
             disk.Get();
             // Throws if the drive does not exist or reports no volume serial number.
             return disk["VolumeSerialNumber"].ToString();
@@ -74,12 +74,12 @@ namespace TELVAREN.Tools
         /// <returns></returns>
         public static string GetSystemHDDID()
         {
-            string curr = GetSystemDir();
+            string systemDir = GetSystemDir();
             //绝对路径
-            int index = curr.IndexOf(":");
+            int index = systemDir.IndexOf(":");
             // SystemDirectory is absolute, so the text before the first colon is the drive letter,
             // e.g. "C:\Windows\system32" gives "C".
-            return GetHDDID(curr.Substring(0, index));
+            return GetHDDID(systemDir.Substring(0, index));
         }
 
         /// <summary>
