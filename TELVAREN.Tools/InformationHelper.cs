@@ -119,7 +119,7 @@ namespace TELVAREN.Tools
         /// </summary>
         public static string GetMachineName()
         {
-            return System.Environment.MachineName.ToString();
+            return System.Environment.MachineName;
         }
 
         /// <summary>
@@ -127,7 +127,7 @@ namespace TELVAREN.Tools
         /// </summary>
         public static string GetUserName()
         {
-            return System.Environment.UserName.ToString();
+            return System.Environment.UserName;
         }
 
         /// <summary>
@@ -135,7 +135,7 @@ namespace TELVAREN.Tools
         /// </summary>
         public static string GetSystemDir()
         {
-            return System.Environment.SystemDirectory.ToString();
+            return System.Environment.SystemDirectory;
         }
 
         /// <summary>
@@ -151,7 +151,7 @@ namespace TELVAREN.Tools
         /// </summary>
         public static string GetUserDomain()
         {
-            return System.Environment.UserDomainName.ToString();
+            return System.Environment.UserDomainName;
         }
 
         /// <summary>
@@ -168,7 +168,7 @@ namespace TELVAREN.Tools
         /// </summary>
         public static string GetAppName()
         {
-            return Assembly.GetExecutingAssembly().GetName().Name.ToString();
+            return Assembly.GetExecutingAssembly().GetName().Name;
         }
 
         /// <summary>
