@@ -59,10 +59,10 @@ namespace TELVAREN.Tools
 
                 using WebResponse response = webRequest.GetResponse();
                 using StreamReader responseReader = new StreamReader(response.GetResponseStream());
-                string myString = responseReader.ReadToEnd();
+                string responseText = responseReader.ReadToEnd();
                 responseReader.Close();
 
-                result = myString.ToString();
+                result = responseText;
             }
             catch (Exception)
             {
