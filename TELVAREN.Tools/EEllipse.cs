@@ -49,8 +49,7 @@ namespace TELVAREN.Tools
             for (int i = 0; i < 360; i += 2)
             {
                 EVector t = new EVector(Math.Cos(Angles.ToRadians(i)) * RadiusX + Center.X, Math.Sin(Angles.ToRadians(i)) * RadiusY + Center.Y);
-                bool test = GeometryHelper.PointInEllipse(t, ell.Center, ell.RadiusX, ell.RadiusY);
-                if (test)
+                if (GeometryHelper.PointInEllipse(t, ell.Center, ell.RadiusX, ell.RadiusY))
                 {
                     return true;
                 }
