@@ -194,8 +194,7 @@ namespace VirtualHID
                                 // Touch contacts on add and move carry confidence, in range and
                                 // tip switch together; removal sends zero status with the same id
                                 // so the contact is released.
-                                byte flag = (byte)(MULTI_CONFIDENCE_BIT | MULTI_IN_RANGE_BIT | MULTI_TIPSWITCH_BIT);
-                                forwardTouch(Ref, flag, X, Y, id);
+                                forwardTouch(Ref, MULTI_CONFIDENCE_BIT | MULTI_IN_RANGE_BIT | MULTI_TIPSWITCH_BIT, X, Y, id);
                                 break;
                             case BlobAction.BlobRemove:
                                 forwardTouch(Ref, 0, X, Y, id);
