@@ -11,13 +11,13 @@ namespace AutoStarter
         {
             ProcessStartInfo info = new ProcessStartInfo();
             AutoStartManager manager = new AutoStartManager();
-            string dir = manager.GetAutoStartPath();
+            string autoStartPath = manager.GetAutoStartPath();
             // With no startup entry there is nowhere to change to, so nothing is started.
-            if (dir != null)
+            if (autoStartPath != null)
             {
                 // The stored value is a full path to AutoStarter.exe, in quotes; dropping the last
                 // segment leaves its folder, so EyeRIS.exe is resolved relative to that folder.
-                string[] exePath = dir.Trim('"').Split('\\');
+                string[] exePath = autoStartPath.Trim('"').Split('\\');
                 string fileDir = String.Join("\\", exePath, 0, exePath.Length - 1);
                 Environment.CurrentDirectory = fileDir;
                 // A relative file name works only because the working directory was set just
