@@ -33,8 +33,8 @@ namespace TELVAREN.Update.Run {
                 if (Updater.IsUpdateAvailable)
                 {
                     Console.WriteLine("Yes, an update is available, start downloading...");
-                    Updater u = new Updater();
-                    bool result = u.DownloadUpdatedFiles();
+                    Updater updater = new Updater();
+                    bool result = updater.DownloadUpdatedFiles();
                     // A failed download prints nothing extra. Neither does the case where no
                     // update is available.
                     if (result)
