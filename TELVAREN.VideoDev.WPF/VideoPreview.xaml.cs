@@ -106,14 +106,12 @@ namespace TELVAREN.VideoDev.WPF
         public void DrawFrame(IntPtr img)
         {
             
-            Int32 stride = 0;
             Int32 h = 0;
             Int32 w = 0;
             // Runs synchronously on the UI thread, so a caller on a capture thread blocks until
             // the frame is copied; the bitmap may only be touched from its owning dispatcher.
             this.Dispatcher.Invoke(new Action(() => {
                 FrameBitmapWriter.Lock();
-                stride = FrameBitmapWriter.BackBufferStride;
                 w = (int)FrameBitmapWriter.Width;
                 h = (int)FrameBitmapWriter.Height;
                 // The source is read as tightly packed Gray8, one byte per pixel, so img must hold
