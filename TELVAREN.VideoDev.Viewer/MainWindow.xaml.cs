@@ -139,24 +139,24 @@ namespace TELVAREN.VideoDev.Viewer
                         // was found with.
                         DeviceModel model = VideoSource.Model;
                         VideoSource.Model = DeviceModel.Eyeris3_e2k;
-                        int sensorNum1 = VideoSource.SensorNum;
+                        int sensorNumE2 = VideoSource.SensorNum;
                         VideoSource.Model = DeviceModel.Eyeris3;
-                        int sensorNum = VideoSource.SensorNum;
+                        int sensorNumE3 = VideoSource.SensorNum;
                         VideoSource.Model = model;
 
                         // A device is only attached while nothing is connected, and the list grows
                         // by one source per pass, so a single sensor is handled at a time.
-                        if (sensorNum > 0 && sensorNum >= Sources.Count || sensorNum1 > 0 && sensorNum1 >= Sources.Count)
+                        if (sensorNumE3 > 0 && sensorNumE3 >= Sources.Count || sensorNumE2 > 0 && sensorNumE2 >= Sources.Count)
                         {
                             if (this.IsConnected == false)
                             {
                                 Console.WriteLine("New device found, connecting");
 
                                 VideoSource source = null;
-                                if (sensorNum > 0) {
+                                if (sensorNumE3 > 0) {
                                     VideoSource.Model = DeviceModel.Eyeris3; //Remember which sensor model just connected
                                     source = new CySensorWindowsVideoSource3(this.Sources.Count);
-                                } else if(sensorNum1 > 0) {
+                                } else if(sensorNumE2 > 0) {
                                     VideoSource.Model = DeviceModel.Eyeris3_e2k; //Remember which sensor model just connected
                                     source = new CySensorWindowsVideoSource(this.Sources.Count);
                                 }
