@@ -683,22 +683,22 @@ namespace TELVAREN.VideoDev.Viewer
             int w = 0;
             int h = 0;
 
-            int r = 1;
-            int c = 1;
+            int rowBinning = 1;
+            int colBinning = 1;
 
             if (Int32.TryParse(this.XText.Text, out x) &&
                 Int32.TryParse(this.YText.Text, out y) &&
                 Int32.TryParse(this.WidthText.Text, out w) &&
                 Int32.TryParse(this.HeightText.Text, out h) &&
-                Int32.TryParse(this.RowBinningText.Text, out r) &&
-                Int32.TryParse(this.ColBinningText.Text, out c) &&
+                Int32.TryParse(this.RowBinningText.Text, out rowBinning) &&
+                Int32.TryParse(this.ColBinningText.Text, out colBinning) &&
                 w > 0 && h > 0)
             {
                 foreach (IVideoSource src in Sources)
                 {
                     bool succesful = src.SetWindow(x, y, w, h);
                     Console.WriteLine("Setting windows size: " + succesful);
-                    Console.WriteLine("Setting binning: " + r + " x " + c);
+                    Console.WriteLine("Setting binning: " + rowBinning + " x " + colBinning);
                 }
             }
         }
