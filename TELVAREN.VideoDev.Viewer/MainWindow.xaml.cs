@@ -226,8 +226,7 @@ namespace TELVAREN.VideoDev.Viewer
                                                     // The E2 model takes a larger exposure value than
                                                     // the 16-bit one E3 accepts, so its default is set
                                                     // before the exposure is applied.
-                                                    int num = 200000;
-                                                    this.ShutterBox.Text = num.ToString();
+                                                    this.ShutterBox.Text = "200000";
                                                 }
                                                 // Applies the exposure in the box to the new source,
                                                 // using the model just recorded above.
