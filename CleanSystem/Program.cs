@@ -9,7 +9,7 @@ namespace CleanSystem
         static void Main(string[] args)
         {
             // Module indices 0 to 4 are checked, for example "/eeprom3".
-            const int maxSystemCAssemblies = 5;
+            const int maxModules = 5;
             if (Directory.Exists(GlobalSettings.ExternalConfigBasePath))
             {
                 try
@@ -28,7 +28,7 @@ namespace CleanSystem
             // After a successful recursive delete none of these files remain, so this loop only
             // clears leftovers when the folder delete failed partway. It runs whether or not the
             // folder existed.
-            for (int i = 0; i < maxSystemCAssemblies; ++i)
+            for (int i = 0; i < maxModules; ++i)
             {
                 try
                 {
