@@ -50,7 +50,7 @@ namespace TELVAREN.EyeRIS.UI
             RightClickTimer.Interval = Facade.Helpers.GlobalSettings.GetInstance().RightClickTriggerDelay;
             // Runs on a timer thread. After this the finger counts as used up: its moves are not
             // forwarded, and its up only drops HID buffers.
-            RightClickTimer.Elapsed += delegate(object param0, System.Timers.ElapsedEventArgs param1)
+            RightClickTimer.Elapsed += delegate(object sender, System.Timers.ElapsedEventArgs e)
             {
                 IsRightDown = true;
                 RightClickTimer.Stop();

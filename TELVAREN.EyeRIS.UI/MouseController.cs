@@ -54,7 +54,7 @@ namespace TELVAREN.EyeRIS.UI
             // A contact held for 700 ms without moving past RightClickMoveTolerance fires a right
             // click from the timer thread.
             RightClickTimer.Interval = 700; 
-            RightClickTimer.Elapsed += (EventS, args) => 
+            RightClickTimer.Elapsed += (sender, e) => 
             { 
                 Mouse.Instance.RightPress();
                 Mouse.Instance.RightRelease();

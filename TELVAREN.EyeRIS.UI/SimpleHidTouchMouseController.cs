@@ -31,7 +31,7 @@ namespace TELVAREN.EyeRIS.UI
             // Runs on a timer thread once a touch has been held still for the delay. It stops the
             // timer so only one right-click fires per press, then releases the left press with the
             // latest touch data before clicking right at the press point.
-            RightClickTimer.Elapsed += (param0, param1) =>
+            RightClickTimer.Elapsed += (sender, e) =>
                 {
                     IsRightDown = true;
                     RightClickTimer.Stop();

@@ -107,7 +107,7 @@ namespace TELVAREN.EyeRIS.UI.Facades
             // The step runs on a background thread because its cases sleep and call the
             // disturbance check, which would block the caller.
             BackgroundWorker worker = new BackgroundWorker();
-            worker.DoWork += (param0, param1) =>
+            worker.DoWork += (sender, e) =>
             {
 				Emitter.IsSwapBlobIds = true;
                 // Step is incremented before the switch, so setting Step to -1 makes the next call
@@ -361,7 +361,7 @@ namespace TELVAREN.EyeRIS.UI.Facades
         public void Run()
         {
             BackgroundWorker worker = new BackgroundWorker();
-            worker.DoWork += (param0, param1) =>
+            worker.DoWork += (sender, e) =>
             {
                 log.Info("LaserAlignmentFacade Run - start");
                 // Normal calibration is stopped while aligning and restarted in Dispose only when

@@ -103,7 +103,7 @@ namespace TELVAREN.EyeRIS.UI.Facades
 		public void Continue()
 		{
 			BackgroundWorker bw = new BackgroundWorker();
-			bw.DoWork += (param0, param1) =>
+			bw.DoWork += (sender, e) =>
 			{
 				Step++;
 				switch (Step)
@@ -494,7 +494,7 @@ namespace TELVAREN.EyeRIS.UI.Facades
 		public void Run()
 		{
 			BackgroundWorker bw = new BackgroundWorker();
-			bw.DoWork += (param0, param1) =>
+			bw.DoWork += (sender, e) =>
 			{
 				Emitter.RawBlobs += Emitter_Blob;
                 QtInterface.Instance.ShowLaserAlignWindow(true);

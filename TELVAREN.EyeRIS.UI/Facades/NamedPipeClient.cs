@@ -16,7 +16,7 @@ namespace TELVAREN.EyeRIS.UI.Facades
         public NamedPipeClient()
         {
             BackgroundWorker worker = new BackgroundWorker();
-            worker.DoWork += (param0, param1) =>
+            worker.DoWork += (sender, e) =>
             {
                 // Only one connection is handled at a time; a new pipe instance is created for
                 // each client and disposed after its first line. A line whose reading or handling
