@@ -27,7 +27,7 @@ namespace TELVAREN.EyeRIS.UI
             Hid = hid;
             RightClickTimer = new System.Timers.Timer();
             // The delay is read once, when the controller is built.
-            RightClickTimer.Interval = (double)GlobalSettings.GetInstance().RightClickTriggerDelay;
+            RightClickTimer.Interval = GlobalSettings.GetInstance().RightClickTriggerDelay;
             // Runs on a timer thread once a touch has been held still for the delay. It stops the
             // timer so only one right-click fires per press, then releases the left press with the
             // latest touch data before clicking right at the press point.

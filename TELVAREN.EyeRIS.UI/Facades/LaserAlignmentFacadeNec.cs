@@ -581,7 +581,7 @@ namespace TELVAREN.EyeRIS.UI.Facades
                                         // Below the threshold, each blob nudges the dot's finger
                                         // shift by one step toward the dot, with an axis left
                                         // unchanged when it is already within 1 px.
-                                        if (close < ((double)(GlobalSettings.GetInstance().LaserAlignAutoCorrectionThreshold / 100.0)))
+                                        if (close < GlobalSettings.GetInstance().LaserAlignAutoCorrectionThreshold / 100.0)
                                         {
                                             List<double> xShifts = this.Emitter.GetCalibration(blob.SensorID).FingerXShift;
                                             List<double> yShifts = this.Emitter.GetCalibration(blob.SensorID).FingerYShift;

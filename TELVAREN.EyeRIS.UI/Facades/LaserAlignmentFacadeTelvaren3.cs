@@ -874,7 +874,7 @@ namespace TELVAREN.EyeRIS.UI.Facades
                                         // within 1 pixel gets no step. Once v reaches the
                                         // threshold, the dot is removed from ActiveDots and shown
                                         // as 100.
-                                        if (v < (double)(GlobalSettings.GetInstance().LaserAlignAutoCorrectionThreshold / 100.0))
+                                        if (v < GlobalSettings.GetInstance().LaserAlignAutoCorrectionThreshold / 100.0)
                                         {
                                             List<double> finsX = Emitter.GetCalibration(bv.SensorID).FingerXShift;
                                             List<double> finsY = Emitter.GetCalibration(bv.SensorID).FingerYShift;

@@ -646,7 +646,7 @@ namespace TELVAREN.EyeRIS.UI.Facades
                         // Accuracy falls linearly from 1 at the target to 0 at MaxDistance, which
                         // is one twelfth of the screen height. On a 1080 pixel screen MaxDistance
                         // is 90, so a distance of 9 gives an accuracy of 0.9.
-                        double acc = (double)dist / MaxDistance;
+                        double acc = dist / MaxDistance;
                         if (acc > 1) acc = 1; else acc = 1 - acc;
 
 
@@ -667,7 +667,7 @@ namespace TELVAREN.EyeRIS.UI.Facades
                            // nudges the per-dot finger shift by one AutoCorrectionSteps toward the
                            // dot. The shift is applied to the dot's index in the lists, and
                            // indexes past the end of a list are ignored.
-                           if (acc < ((double)EyeRIS.Facade.Helpers.GlobalSettings.GetInstance().LaserAlignAutoCorrectionThreshold / 100.0))
+                           if (acc < EyeRIS.Facade.Helpers.GlobalSettings.GetInstance().LaserAlignAutoCorrectionThreshold / 100.0)
                            {
                               List<double> x = Emitter.GetCalibration(blob.SensorID).FingerXShift;
                               List<double> y = Emitter.GetCalibration(blob.SensorID).FingerYShift;
@@ -729,13 +729,13 @@ namespace TELVAREN.EyeRIS.UI.Facades
 				{
 					LeftAcc+=value1/100.0;
 				        AccumulatedCountLeft++;
-				        QtInterface.Instance.SetLaserAlignAccuracy((int)AccumulatedCountLeft, nearestId, blob.FilteredCenter);
+				        QtInterface.Instance.SetLaserAlignAccuracy(AccumulatedCountLeft, nearestId, blob.FilteredCenter);
 				}
 	                        else if(nearestId == HorizontalAlignDotIdx2 && AccumulatedCountRight<100)
 				{
 					RightAcc+=value1/100.0;
 	                                AccumulatedCountRight++;
-                                  	QtInterface.Instance.SetLaserAlignAccuracy((int)AccumulatedCountRight, nearestId, blob.FilteredCenter);
+                                  	QtInterface.Instance.SetLaserAlignAccuracy(AccumulatedCountRight, nearestId, blob.FilteredCenter);
 
 				}
 
@@ -765,7 +765,7 @@ namespace TELVAREN.EyeRIS.UI.Facades
                         {
 
                             int value = (int)(Math.Round(acc * 100.0, 1));
-                            QtInterface.Instance.SetLaserAlignAccuracy((int)value, nearestId, blob.FilteredCenter);
+                            QtInterface.Instance.SetLaserAlignAccuracy(value, nearestId, blob.FilteredCenter);
                            QtInterface.Instance.ShowHandOnDots(null);
 
                         }

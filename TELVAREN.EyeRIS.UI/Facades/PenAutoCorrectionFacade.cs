@@ -445,7 +445,7 @@ namespace TELVAREN.EyeRIS.UI.Facades
                                         // The dot is shown as 100 and stays removed from
                                         // ActiveDots, so later blobs near it no longer change its
                                         // shift.
-                                        QtInterface.Instance.SetLaserAlignAccuracy(100, (int) nearestDotIndex);
+                                        QtInterface.Instance.SetLaserAlignAccuracy(100, nearestDotIndex);
 
                                         // Check if we have aligned all dots
                                         if (ActiveDots.Count == 0)
