@@ -56,7 +56,7 @@ namespace TELVAREN.EyeRIS.UI
 			return supportsMultiTouch(TouchRef);
 		}
 
-		ResolutionChangedHandler cw = null;
+		ResolutionChangedHandler ResolutionHandler = null;
 
 		BlobEventArgs LastArgs = null;
 
@@ -67,13 +67,13 @@ namespace TELVAREN.EyeRIS.UI
 			Mouse.Instance.ScreenHeight = (int)QtInterface.Instance.ScreenSize.Y;
 			// The handler also resizes the native reference, so touch coordinates follow
 			// resolution changes.
-			cw = delegate(object sender, ResolutionChangedEventArgs args)
+			ResolutionHandler = delegate(object sender, ResolutionChangedEventArgs args)
 			{
 				Mouse.Instance.ScreenWidth = args.ScreenWidth;
 				Mouse.Instance.ScreenHeight = args.ScreenHeight;
                 setResolutionAPI(TouchRef, args.ScreenWidth, args.ScreenHeight);
 			};
-			ResolutionChangeNotifier.Instance.ResolutionChanged += cw;
+			ResolutionChangeNotifier.Instance.ResolutionChanged += ResolutionHandler;
 
 			// Created after the screen size is set on Mouse, so the native side starts with the
 			// current resolution.
@@ -108,7 +108,7 @@ namespace TELVAREN.EyeRIS.UI
 		public override void Dispose()
 		{
 			// Nothing reaches the freed reference afterwards.
-			ResolutionChangeNotifier.Instance.ResolutionChanged -= cw;
+			ResolutionChangeNotifier.Instance.ResolutionChanged -= ResolutionHandler;
 			RightClickTimer.Stop();
 			dispose(TouchRef);
 		}
