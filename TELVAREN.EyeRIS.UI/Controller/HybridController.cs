@@ -37,12 +37,12 @@ namespace TELVAREN.EyeRIS.UI.Controller
 
         public override void HandleDown(BlobEventArgs args)
         {
-            int num = BlobCountInsideScreen(args.BlobList);
-            if (IsMT || num > 1)
+            int onScreen = BlobCountInsideScreen(args.BlobList);
+            if (IsMT || onScreen > 1)
             {
                 // On switching, the mouse button is released and 200 ms pass before the first
                 // touch down.
-                if (!IsMT && num > 1)
+                if (!IsMT && onScreen > 1)
                 {
                     Mouse.HandleUp(null);
                     Thread.Sleep(200);
@@ -94,11 +94,11 @@ namespace TELVAREN.EyeRIS.UI.Controller
         {
             int screenW = (int)QtInterface.Instance.ScreenSize.X;
             int screenH = (int)QtInterface.Instance.ScreenSize.Y;
-            int num = 0;
+            int count = 0;
             foreach (Blob b in list)
                 if (!b.IsOutOfScreen(screenW, screenH))
-                    num++;
-            return num;
+                    count++;
+            return count;
         }
     }
 }
