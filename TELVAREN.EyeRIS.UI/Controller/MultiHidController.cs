@@ -232,14 +232,14 @@ namespace TELVAREN.EyeRIS.UI.Controller
         }
 
         /// <summary>
-        /// v is written as a DWORD hold time alongside enabling press-and-hold. The value is not
+        /// holdTime is written as a DWORD hold time alongside enabling press-and-hold. The value is not
         /// range-checked.
         /// </summary>
-        public static void TurnOnTapAndHold(int v)
+        public static void TurnOnTapAndHold(int holdTime)
         {
             RegistryKey rk = Registry.CurrentUser.OpenSubKey("Software\\Microsoft\\Wisp\\Touch", true);
             rk.SetValue("TouchMode_hold", 1, RegistryValueKind.DWord);
-            rk.SetValue("TouchModeN_HoldTime_BeforeAnimation", v, RegistryValueKind.DWord);
+            rk.SetValue("TouchModeN_HoldTime_BeforeAnimation", holdTime, RegistryValueKind.DWord);
             rk.Close();
             rk.Dispose();
         }
