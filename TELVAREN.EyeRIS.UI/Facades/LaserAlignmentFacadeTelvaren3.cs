@@ -732,7 +732,7 @@ namespace TELVAREN.EyeRIS.UI.Facades
 				{
 					for (int j = 0; j < args.BlobList.Count; j++)
 					{
-						Blob bv = args.BlobList[j];
+						Blob blob = args.BlobList[j];
 
 
 						EVector nearestDot = null;
@@ -743,7 +743,7 @@ namespace TELVAREN.EyeRIS.UI.Facades
                         // correction, once: the state is left at once.
                         if (ActiveDots.Count == 0 && State == AlignState.AutoCorrection)
                         {
-                            if (bv.Action == BlobAction.touchDown)
+                            if (blob.Action == BlobAction.touchDown)
                             {
                                 State = AlignState.None;
                                 Thread.Sleep(200);
@@ -755,7 +755,7 @@ namespace TELVAREN.EyeRIS.UI.Facades
                         // Only blobs inside the sensor's calibrated area, with a tolerance of 5,
                         // are matched. The 9999 start value makes the first active dot the nearest
                         // candidate.
-                        if (ActiveDots.Count > 0 && Emitter.GetCalibration(bv.SensorID).IsPointInside(bv.FilteredCenter, 5))
+                        if (ActiveDots.Count > 0 && Emitter.GetCalibration(blob.SensorID).IsPointInside(blob.FilteredCenter, 5))
 						{
 							nearestDot = new EVector(9999.0, 9999.0);
 							for (int k = 0; k < ActiveDots.Count; k++)
@@ -763,7 +763,7 @@ namespace TELVAREN.EyeRIS.UI.Facades
 								if (ActiveDots[k] < AlignDots.Count)
 								{
 									EVector candidate = AlignDots[ActiveDots[k]];
-									if ((bv.FilteredCenter - candidate).Length < (bv.FilteredCenter - nearestDot).Length)
+									if ((blob.FilteredCenter - candidate).Length < (blob.FilteredCenter - nearestDot).Length)
 									{
 										nearestDot = candidate;
 										dotIndex = ActiveDots[k];
@@ -774,7 +774,7 @@ namespace TELVAREN.EyeRIS.UI.Facades
                
                             if (State == AlignState.PhysicalAlignLeftDotVisible || State == AlignState.PhysicalAlignRightDotVisible)
                             {
-                                if ((bv.FilteredCenter - nearestDot).Length < MaxDistance)
+                                if ((blob.FilteredCenter - nearestDot).Length < MaxDistance)
                                 {
                                     // Only the first active dot counts. A blob nearer to another
                                     // active dot does not turn it green.
@@ -796,7 +796,7 @@ namespace TELVAREN.EyeRIS.UI.Facades
 
                             if (State == AlignState.PhysicalAlignLeftDotInVisible)
                             {
-                                if ((bv.FilteredCenter - nearestDot).Length < MaxDistance && dotIndex == ActiveDots[0])
+                                if ((blob.FilteredCenter - nearestDot).Length < MaxDistance && dotIndex == ActiveDots[0])
                                 {
                                     if (FrameWaitBeforeChangingColour > 3) PhysicalAlignLeftDotSeen = true;
                                     QtInterface.Instance.SetGreenDot(false, ActiveDots[0]);
@@ -816,7 +816,7 @@ namespace TELVAREN.EyeRIS.UI.Facades
                             {
                                 // In the last right-dot step the dot turns green only after more
                                 // than 7 consecutive matched frames.
-                                if ((bv.FilteredCenter - nearestDot).Length < MaxDistance && dotIndex == ActiveDots[0])
+                                if ((blob.FilteredCenter - nearestDot).Length < MaxDistance && dotIndex == ActiveDots[0])
                                 {
                                     FrameWithoutActiveBlob = false;
                                     if (FrameWaitBeforeChangingColour < 0) FrameWaitBeforeChangingColour = 0;
@@ -831,7 +831,7 @@ namespace TELVAREN.EyeRIS.UI.Facades
 
                             if (dotIndex >= 0 && activeIndex >= 0)
                             {
-                                double d = (bv.FilteredCenter - nearestDot).Length;
+                                double d = (blob.FilteredCenter - nearestDot).Length;
                                 if (State != AlignState.AutoCorrection)
                                     d = Math.Abs(d - GlobalSettings.GetInstance().PhysicalAlignmentDotShift[SelectedDotShift] * QtInterface.Instance.ScreenSize.Y);
 
@@ -865,7 +865,7 @@ namespace TELVAREN.EyeRIS.UI.Facades
                                     {
                                         AvgIntensities[dotIndex].Dequeue();
                                     }
-                                    AvgIntensities[dotIndex].Enqueue(bv.Intensity);
+                                    AvgIntensities[dotIndex].Enqueue(blob.Intensity);
 
                                     if (State == AlignState.AutoCorrection)
                                     {
@@ -876,20 +876,20 @@ namespace TELVAREN.EyeRIS.UI.Facades
                                         // as 100.
                                         if (v < GlobalSettings.GetInstance().LaserAlignAutoCorrectionThreshold / 100.0)
                                         {
-                                            List<double> finsX = Emitter.GetCalibration(bv.SensorID).FingerXShift;
-                                            List<double> finsY = Emitter.GetCalibration(bv.SensorID).FingerYShift;
+                                            List<double> finsX = Emitter.GetCalibration(blob.SensorID).FingerXShift;
+                                            List<double> finsY = Emitter.GetCalibration(blob.SensorID).FingerYShift;
 
                                             double stepX = GlobalSettings.GetInstance().AutoCorrectionSteps;
                                             double stepY = GlobalSettings.GetInstance().AutoCorrectionSteps;
 
-                                            if (Math.Abs(nearestDot.Y - bv.FilteredCenter.Y) < 1) stepY = 0;
-                                            if (Math.Abs(nearestDot.X - bv.FilteredCenter.X) < 1) stepX = 0;
+                                            if (Math.Abs(nearestDot.Y - blob.FilteredCenter.Y) < 1) stepY = 0;
+                                            if (Math.Abs(nearestDot.X - blob.FilteredCenter.X) < 1) stepX = 0;
 
                                             // The step is negative when the blob lies at a larger
                                             // coordinate than the dot, so the shift moves the
                                             // reported touch toward the dot.
-                                            if (nearestDot.X < bv.FilteredCenter.X) stepX *= -1;
-                                            if (nearestDot.Y < bv.FilteredCenter.Y) stepY *= -1;
+                                            if (nearestDot.X < blob.FilteredCenter.X) stepX *= -1;
+                                            if (nearestDot.Y < blob.FilteredCenter.Y) stepY *= -1;
 
                                             // Dots beyond the length of the shift lists are scored
                                             // but not corrected.
@@ -898,13 +898,13 @@ namespace TELVAREN.EyeRIS.UI.Facades
                                             if (finsY.Count > dotIndex)
                                                 finsY[dotIndex] += stepY;
 
-                                            Emitter.GetCalibration(bv.SensorID).FingerXShift = finsX;
-                                            Emitter.GetCalibration(bv.SensorID).FingerYShift = finsY;
+                                            Emitter.GetCalibration(blob.SensorID).FingerXShift = finsX;
+                                            Emitter.GetCalibration(blob.SensorID).FingerYShift = finsY;
 
-                                            Emitter.UpdateEngineParams(true, bv.SensorID);
+                                            Emitter.UpdateEngineParams(true, blob.SensorID);
 
 
-                                            QtInterface.Instance.SetLaserAlignAccuracy((int)(v * 100.0), dotIndex, bv.FilteredCenter);
+                                            QtInterface.Instance.SetLaserAlignAccuracy((int)(v * 100.0), dotIndex, blob.FilteredCenter);
                                             string text = "";
                                             int shiftIndex = 0;
                                             // The debug text assumes a square number of shifts,
@@ -947,7 +947,7 @@ namespace TELVAREN.EyeRIS.UI.Facades
                                                 DotProgress[dotIndex] = n;
                                             }
                                         }
-                                        QtInterface.Instance.SetLaserAlignDotIntensity(bv.Intensity, DotMaxIntensity[dotIndex], dotIndex);
+                                        QtInterface.Instance.SetLaserAlignDotIntensity(blob.Intensity, DotMaxIntensity[dotIndex], dotIndex);
                                         QtInterface.Instance.ShowHandOnDots(null);
                                     }
                                 }
