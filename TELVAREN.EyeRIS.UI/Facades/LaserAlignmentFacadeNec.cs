@@ -609,15 +609,15 @@ namespace TELVAREN.EyeRIS.UI.Facades
 
                                             QtInterface.Instance.SetLaserAlignAccuracy((int)(close * 100), bestID, blob.FilteredCenter);
                                             string s = "";
-                                            int rebuilder = 0;
+                                            int shiftIndex = 0;
                                             // The debug text assumes a square shift grid, reading
                                             // the root of Count rows by columns.
                                             for (int k = 0; k < Math.Sqrt(xShifts.Count); k++)
                                             {
                                                 for (int l = 0; l < Math.Sqrt(xShifts.Count); l++)
                                                 {
-                                                    s += xShifts[rebuilder] + "/" + yShifts[rebuilder] + "  ";
-                                                    rebuilder++;
+                                                    s += xShifts[shiftIndex] + "/" + yShifts[shiftIndex] + "  ";
+                                                    shiftIndex++;
                                                 }
                                                 s += "    ;    ";
                                             }
