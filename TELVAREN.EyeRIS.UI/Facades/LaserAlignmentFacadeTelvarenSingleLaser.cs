@@ -669,8 +669,8 @@ namespace TELVAREN.EyeRIS.UI.Facades
                            // indexes past the end of a list are ignored.
                            if (acc < EyeRIS.Facade.Helpers.GlobalSettings.GetInstance().LaserAlignAutoCorrectionThreshold / 100.0)
                            {
-                              List<double> x = Emitter.GetCalibration(blob.SensorID).FingerXShift;
-                              List<double> y = Emitter.GetCalibration(blob.SensorID).FingerYShift;
+                              List<double> xShifts = Emitter.GetCalibration(blob.SensorID).FingerXShift;
+                              List<double> yShifts = Emitter.GetCalibration(blob.SensorID).FingerYShift;
                               double xShift = EyeRIS.Facade.Helpers.GlobalSettings.GetInstance().AutoCorrectionSteps;
                               double yShift = EyeRIS.Facade.Helpers.GlobalSettings.GetInstance().AutoCorrectionSteps;
 
@@ -684,24 +684,24 @@ namespace TELVAREN.EyeRIS.UI.Facades
                               // negative shift.
                               if (nearest.X < blob.FilteredCenter.X) xShift *= -1;
                               if (nearest.Y < blob.FilteredCenter.Y) yShift *= -1;
-                              if (x.Count > nearestId) x[nearestId] += xShift;
-                              if (y.Count > nearestId) y[nearestId] += yShift;
+                              if (xShifts.Count > nearestId) xShifts[nearestId] += xShift;
+                              if (yShifts.Count > nearestId) yShifts[nearestId] += yShift;
                               // The lists are assigned back and the engine parameters are updated
                               // so the new shifts apply to the next touches from this sensor.
-                              Emitter.GetCalibration(blob.SensorID).FingerXShift = x;
-                              Emitter.GetCalibration(blob.SensorID).FingerYShift = y;
+                              Emitter.GetCalibration(blob.SensorID).FingerXShift = xShifts;
+                              Emitter.GetCalibration(blob.SensorID).FingerYShift = yShifts;
                               Emitter.UpdateEngineParams(true,blob.SensorID);
 
                               QtInterface.Instance.SetLaserAlignAccuracy((int)(acc * 100), nearestId, blob.FilteredCenter);
                               string debug = "";
-                              // The debug text assumes x.Count is a perfect square, which matches
-                              // the H*V grid of 9 set up in the constructor, and that y is at
-                              // least as long as x.
-                              for (int _y = 0, it = 0; _y < Math.Sqrt(x.Count); _y++)
+                              // The debug text assumes xShifts.Count is a perfect square, which matches
+                              // the H*V grid of 9 set up in the constructor, and that yShifts is at
+                              // least as long as xShifts.
+                              for (int _y = 0, it = 0; _y < Math.Sqrt(xShifts.Count); _y++)
                               {
-                                 for (int _x = 0; _x < Math.Sqrt(x.Count); _x++, it++)
+                                 for (int _x = 0; _x < Math.Sqrt(xShifts.Count); _x++, it++)
                                  {
-                                    debug += x[it] + "/" + y[it] + "  ";
+                                    debug += xShifts[it] + "/" + yShifts[it] + "  ";
                                  }
                                  debug += "    ;    ";
                               }
@@ -723,17 +723,17 @@ namespace TELVAREN.EyeRIS.UI.Facades
 				// For this check each of the two dots collects 100 samples. The on-screen accuracy
 				// for each dot is set to its running sample count, which doubles as a progress bar
 				// from 0 to 100.
-				int value1 = (int)(Math.Round(acc * 100.0, 1));
+				int percent = (int)(Math.Round(acc * 100.0, 1));
 
 	                        if(nearestId == HorizontalAlignDotIdx && AccumulatedCountLeft<100)
 				{
-					LeftAcc+=value1/100.0;
+					LeftAcc+=percent/100.0;
 				        AccumulatedCountLeft++;
 				        QtInterface.Instance.SetLaserAlignAccuracy(AccumulatedCountLeft, nearestId, blob.FilteredCenter);
 				}
 	                        else if(nearestId == HorizontalAlignDotIdx2 && AccumulatedCountRight<100)
 				{
-					RightAcc+=value1/100.0;
+					RightAcc+=percent/100.0;
 	                                AccumulatedCountRight++;
                                   	QtInterface.Instance.SetLaserAlignAccuracy(AccumulatedCountRight, nearestId, blob.FilteredCenter);
 
