@@ -26,16 +26,15 @@ namespace TELVAREN.EyeRIS.UI.Helper
 
         public static void CountOrAdd(List<BlobCounter> blobList, Blob b)
         {
-            foreach (BlobCounter i in blobList)
+            foreach (BlobCounter entry in blobList)
             {
-                if (i.ID == b.ID)
+                if (entry.ID == b.ID)
                 {
-                    i.Counter++;
+                    entry.Counter++;
                     return;
                 }
             }
-            BlobCounter bc = new BlobCounter(b);
-            blobList.Add(bc);
+            blobList.Add(new BlobCounter(b));
         }
 
         /// <summary>
