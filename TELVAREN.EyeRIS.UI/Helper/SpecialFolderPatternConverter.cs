@@ -15,17 +15,17 @@ namespace TELVAREN.EyeRIS.UI.Helper
         /// </summary>
         public override void Convert(TextWriter writer, object state)
         {
-            string s = "";
+            string path = "";
             if (this.Option == "PublicEyeRISLog")
             {
-                s = TELVAREN.EyeRIS.Facade.Helpers.GlobalSettings.ExternalConfigBasePath;
+                path = TELVAREN.EyeRIS.Facade.Helpers.GlobalSettings.ExternalConfigBasePath;
                 if (OSHelper.GetCurrentOS() == OS.OSWin)
                 {
-                    s += "\\log.txt";
+                    path += "\\log.txt";
                 }
                 else
                 {
-                    s += "/log.txt";
+                    path += "/log.txt";
                 }
             }
             else
@@ -33,10 +33,10 @@ namespace TELVAREN.EyeRIS.UI.Helper
                 // Parsing ignores case. An option that is not a SpecialFolder name makes
                 // Enum.Parse throw.
                 Environment.SpecialFolder specialFolder = (Environment.SpecialFolder)Enum.Parse(typeof(Environment.SpecialFolder), this.Option, true);
-                s = Environment.GetFolderPath(specialFolder);
+                path = Environment.GetFolderPath(specialFolder);
             }
-            Console.WriteLine("Log folder: " + s);
-            writer.Write(s);
+            Console.WriteLine("Log folder: " + path);
+            writer.Write(path);
         }
     }
 }
