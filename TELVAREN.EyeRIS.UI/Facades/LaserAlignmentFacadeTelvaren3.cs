@@ -831,25 +831,25 @@ namespace TELVAREN.EyeRIS.UI.Facades
 
                             if (dotIndex >= 0 && activeIndex >= 0)
                             {
-                                double d = (blob.FilteredCenter - nearestDot).Length;
+                                double distance = (blob.FilteredCenter - nearestDot).Length;
                                 if (State != AlignState.AutoCorrection)
-                                    d = Math.Abs(d - GlobalSettings.GetInstance().PhysicalAlignmentDotShift[SelectedDotShift] * QtInterface.Instance.ScreenSize.Y);
+                                    distance = Math.Abs(distance - GlobalSettings.GetInstance().PhysicalAlignmentDotShift[SelectedDotShift] * QtInterface.Instance.ScreenSize.Y);
 
-                                if (d < MaxDistance)
+                                if (distance < MaxDistance)
                                 {
-                                    // For example, with MaxDistance 240 and d 60, v = 1 - 0.25 =
-                                    // 0.75, which gives a progress of 75.
-                                    double u = d / MaxDistance;
-                                    double v;
-                                    if (u > 1.0)
+                                    // For example, with MaxDistance 240 and distance 60,
+                                    // closeness = 1 - 0.25 = 0.75, which gives a progress of 75.
+                                    double ratio = distance / MaxDistance;
+                                    double closeness;
+                                    if (ratio > 1.0)
                                     {
-                                        v = 1.0;
+                                        closeness = 1.0;
                                     }
                                     else
                                     {
-                                        v = 1.0 - u;
+                                        closeness = 1.0 - ratio;
                                     }
-                                    DotProgress[dotIndex] = (int)(v * 100.0);
+                                    DotProgress[dotIndex] = (int)(closeness * 100.0);
                                     double avgIntensity;
                                     // The maximum is updated from the average before the current
                                     // sample is added. The queue keeps at most 61 samples.
@@ -871,13 +871,13 @@ namespace TELVAREN.EyeRIS.UI.Facades
                                     {
                                         // Below the threshold, each frame nudges this dot's finger
                                         // shift by AutoCorrectionSteps toward the dot. An axis
-                                        // within 1 pixel gets no step. Once v reaches the
+                                        // within 1 pixel gets no step. Once closeness reaches the
                                         // threshold, the dot is removed from ActiveDots and shown
                                         // as 100.
-                                        if (v < GlobalSettings.GetInstance().LaserAlignAutoCorrectionThreshold / 100.0)
+                                        if (closeness < GlobalSettings.GetInstance().LaserAlignAutoCorrectionThreshold / 100.0)
                                         {
-                                            List<double> finsX = Emitter.GetCalibration(blob.SensorID).FingerXShift;
-                                            List<double> finsY = Emitter.GetCalibration(blob.SensorID).FingerYShift;
+                                            List<double> xShifts = Emitter.GetCalibration(blob.SensorID).FingerXShift;
+                                            List<double> yShifts = Emitter.GetCalibration(blob.SensorID).FingerYShift;
 
                                             double stepX = GlobalSettings.GetInstance().AutoCorrectionSteps;
                                             double stepY = GlobalSettings.GetInstance().AutoCorrectionSteps;
@@ -893,27 +893,27 @@ namespace TELVAREN.EyeRIS.UI.Facades
 
                                             // Dots beyond the length of the shift lists are scored
                                             // but not corrected.
-                                            if (finsX.Count > dotIndex)
-                                                finsX[dotIndex] += stepX;
-                                            if (finsY.Count > dotIndex)
-                                                finsY[dotIndex] += stepY;
+                                            if (xShifts.Count > dotIndex)
+                                                xShifts[dotIndex] += stepX;
+                                            if (yShifts.Count > dotIndex)
+                                                yShifts[dotIndex] += stepY;
 
-                                            Emitter.GetCalibration(blob.SensorID).FingerXShift = finsX;
-                                            Emitter.GetCalibration(blob.SensorID).FingerYShift = finsY;
+                                            Emitter.GetCalibration(blob.SensorID).FingerXShift = xShifts;
+                                            Emitter.GetCalibration(blob.SensorID).FingerYShift = yShifts;
 
                                             Emitter.UpdateEngineParams(true, blob.SensorID);
 
 
-                                            QtInterface.Instance.SetLaserAlignAccuracy((int)(v * 100.0), dotIndex, blob.FilteredCenter);
+                                            QtInterface.Instance.SetLaserAlignAccuracy((int)(closeness * 100.0), dotIndex, blob.FilteredCenter);
                                             string text = "";
                                             int shiftIndex = 0;
                                             // The debug text assumes a square number of shifts,
                                             // laid out as rows of sqrt(count) entries.
-                                            for (int ii = 0; ii < Math.Sqrt(finsX.Count); ii++)
+                                            for (int ii = 0; ii < Math.Sqrt(xShifts.Count); ii++)
                                             {
-                                                for (int jj = 0; jj < Math.Sqrt(finsX.Count); jj++)
+                                                for (int jj = 0; jj < Math.Sqrt(xShifts.Count); jj++)
                                                 {
-                                                    text = text + finsX[shiftIndex] + "/" + finsY[shiftIndex] + "  ";
+                                                    text = text + xShifts[shiftIndex] + "/" + yShifts[shiftIndex] + "  ";
                                                     shiftIndex++;
                                                 }
                                                 text += "    ;    ";
@@ -929,22 +929,22 @@ namespace TELVAREN.EyeRIS.UI.Facades
                                     }
                                     else
                                     {
-                                        int n = (int)(v * 100.0);
+                                        int progress = (int)(closeness * 100.0);
                                         // Above 30, progress is capped by how close the recent
                                         // average intensity is to 80% of the best seen. For
                                         // example, an average of 40 with a maximum of 100 gives
                                         // 40/80 = 50.
-                                        if (GlobalSettings.GetInstance().UseIntensityInPhysicalAlign && n > 30 && AvgIntensities[dotIndex].Count > 0)
+                                        if (GlobalSettings.GetInstance().UseIntensityInPhysicalAlign && progress > 30 && AvgIntensities[dotIndex].Count > 0)
                                         {
                                             int intensityProgress = (int)(AvgIntensities[dotIndex].Average() / (DotMaxIntensity[dotIndex] * 0.8) * 100.0);
                                             if (intensityProgress > 100)
                                             {
                                                 intensityProgress = 100;
                                             }
-                                            if (intensityProgress < n)
+                                            if (intensityProgress < progress)
                                             {
-                                                n = intensityProgress;
-                                                DotProgress[dotIndex] = n;
+                                                progress = intensityProgress;
+                                                DotProgress[dotIndex] = progress;
                                             }
                                         }
                                         QtInterface.Instance.SetLaserAlignDotIntensity(blob.Intensity, DotMaxIntensity[dotIndex], dotIndex);
