@@ -701,7 +701,7 @@ namespace TELVAREN.EyeRIS.UI.Facades
                             FrameWaitBeforeChangingColour--;
                             if (FrameWaitBeforeChangingColour < -MaxFrameWaitBeforeChangingColour) QtInterface.Instance.SetGreenDot(true, ActiveDots[0]);
                         }
-                        FrameWithoutActiveBlob = true; ;
+                        FrameWithoutActiveBlob = true;
                     }
                     else
                         if ((State == AlignState.PhysicalAlignRightDotVisibleLast) && (args.BlobList.Count <= 0))

@@ -384,7 +384,7 @@ namespace TELVAREN.EyeRIS.UI.Facades
                                         List<double> newXShift = Emitter.GetCalibration(b.SensorID).PenXShift;
                                         List<double> newYShift = Emitter.GetCalibration(b.SensorID).PenYShift;
                                         double deltaX = GlobalSettings.GetInstance().AutoCorrectionSteps;
-                                        double deltaY = GlobalSettings.GetInstance().AutoCorrectionSteps; ;
+                                        double deltaY = GlobalSettings.GetInstance().AutoCorrectionSteps;
                                         // Each axis moves by one fixed step toward the dot. The
                                         // step is negative when the blob lies right of or below
                                         // the target, so the correction converges over many
