@@ -276,7 +276,7 @@ namespace TELVAREN.EyeRIS.UI
 							QtInterface.Instance.IsCalibrated = true;
 	                   
 							QtInterface.Instance.HideWindow();
-                            if (OSHelper.GetCurrentOS() == OS.Lin)
+                            if (OSHelper.GetCurrentOS() == OS.Linux)
                                 QtInterface.Instance.ShowTooltip(LangSource.Get("calibLoadedLinux"));
                             else
                                 QtInterface.Instance.ShowTooltip(LangSource.Get("calibLoaded"));
@@ -689,7 +689,7 @@ namespace TELVAREN.EyeRIS.UI
                             QtInterface.Instance.IsOptibar = true;
                         QtInterface.Instance.IsCalibrated = true;
                         QtInterface.Instance.HideWindow();
-                        if (OSHelper.GetCurrentOS() == OS.Lin)
+                        if (OSHelper.GetCurrentOS() == OS.Linux)
                             QtInterface.Instance.ShowTooltip(LangSource.Get("calibLoadedLinux"));
                         else
                             QtInterface.Instance.ShowTooltip(LangSource.Get("calibLoaded"));
@@ -732,14 +732,14 @@ namespace TELVAREN.EyeRIS.UI
                     
                     ////(Windows-Specific + Common) Write to registry key
                    
-                    if (OSHelper.GetCurrentOS() == OS.Win7)
+                    if (OSHelper.GetCurrentOS() == OS.Windows)
                     {
                         var autoStarter = new AutoStartManager();
                         autoStarter.SetAutoStart(true);
                     }
 
                     ////(Linux Only) Create autostart on file
-                    if (OSHelper.GetCurrentOS() == OS.Lin)
+                    if (OSHelper.GetCurrentOS() == OS.Linux)
                     {
                         // The Linux autostart is toggled by rewriting the desktop entry with
                         // X-GNOME-Autostart-enabled set to true or false, not by deleting the
@@ -768,14 +768,14 @@ namespace TELVAREN.EyeRIS.UI
                     
                     ////(Windows-Specific + Common) Remove registry key
                    
-                    if (OSHelper.GetCurrentOS() == OS.Win7)
+                    if (OSHelper.GetCurrentOS() == OS.Windows)
                     {
                         var autoStarter = new AutoStartManager();
                         autoStarter.SetAutoStart(false);
                     }
 
                     ////(Linux Only) Remove autostart file
-                    if (OSHelper.GetCurrentOS() == OS.Lin)
+                    if (OSHelper.GetCurrentOS() == OS.Linux)
                     {
                         var filePath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.DoNotVerify), "autostart", "EyeRIS.desktop");
                         var fileContents = new string[]
@@ -813,7 +813,7 @@ namespace TELVAREN.EyeRIS.UI
                     process.StartInfo.Arguments = "-apply -restartapp";
                     // On Linux and Mac the update script is used, elsewhere updater.exe, each with
                     // the same apply-and-restart arguments.
-                    if (OSHelper.GetCurrentOS() == OS.Lin || OSHelper.GetCurrentOS() == OS.Mac)
+                    if (OSHelper.GetCurrentOS() == OS.Linux || OSHelper.GetCurrentOS() == OS.Mac)
                     {
                         process.StartInfo.FileName = "update-script";
                     }

@@ -852,7 +852,7 @@ namespace TELVAREN.EyeRIS.UI
                     string doc = String.Format(@"""file:///{0}/EyeRISTroubleshootingGuide.html""", Environment.CurrentDirectory.ToString().Replace("\\", "/"));
                     System.Diagnostics.Process.Start(doc);
                 }
-                else if (OSHelper.GetCurrentOS() == OS.Lin)
+                else if (OSHelper.GetCurrentOS() == OS.Linux)
                 {
                     // Mono opens no document by itself: xdg-open, the desktop's opener, does.
                     System.Diagnostics.Process.Start("xdg-open", "EyeRISTroubleshootingGuide.html");
@@ -900,7 +900,7 @@ namespace TELVAREN.EyeRIS.UI
                 // the current working directory, with backslashes turned into forward slashes.
                 // With an empty section the URL ends in a bare '#'.
                 string doc = String.Format(@"""file:///{0}/EyeRISTroubleshootingGuide.html#"+section+"\"", Environment.CurrentDirectory.ToString().Replace("\\", "/"));
-                if (OSHelper.GetCurrentOS() == OS.Lin)
+                if (OSHelper.GetCurrentOS() == OS.Linux)
                     System.Diagnostics.Process.Start("xdg-open", doc);
                 else
                 System.Diagnostics.Process.Start(doc);

@@ -348,7 +348,7 @@ namespace TELVAREN.EyeRIS.UI
                 optiController = new OptiBarController(emitter);
 
                 IController hidController = null;
-                if (GlobalSettings.GetInstance().UsePermanentMTInput && OSHelper.GetCurrentOS().Equals(OS.WINOS))
+                if (GlobalSettings.GetInstance().UsePermanentMTInput && OSHelper.GetCurrentOS().Equals(OS.Windows))
                 {
                     // On Windows 7 with the driver installed, touch is used unless mouse mode was
                     // stored. Tap-and-hold is turned off first, with a 100 ms pause before the
@@ -419,11 +419,11 @@ namespace TELVAREN.EyeRIS.UI
                 }
                 else
                 {
-                    if (OSHelper.GetCurrentOS().Equals(OS.MACOS) || OSHelper.GetCurrentOS().Equals(OS.HAIKU))
+                    if (OSHelper.GetCurrentOS().Equals(OS.Mac) || OSHelper.GetCurrentOS().Equals(OS.Linux))
                     {
-                        if (OSHelper.GetCurrentOS().Equals(OS.HAIKU))
+                        if (OSHelper.GetCurrentOS().Equals(OS.Linux))
                         {
-                            // On Haiku touch is used only if multi-touch is supported; otherwise
+                            // On Linux touch is used only if multi-touch is supported; otherwise
                             // mouse mode is used and the HID mode option is hidden.
                             hidController = new HidTouchControllerUnix(emitter);
                             if (!((HidTouchControllerUnix)hidController).SupportMultiTouch())
@@ -609,7 +609,7 @@ namespace TELVAREN.EyeRIS.UI
                                 GlobalSettings.GetInstance().CurrentHidMode = HidMode.Touch;
                             }
                         }
-                        else if (OSHelper.GetCurrentOS().Equals(OS.HAIKU))
+                        else if (OSHelper.GetCurrentOS().Equals(OS.Linux))
                         {
                             hidController = new HidTouchControllerUnix(emitter);
                             if (!((HidTouchControllerUnix)hidController).SupportMultiTouch())
@@ -713,7 +713,7 @@ namespace TELVAREN.EyeRIS.UI
                 if (success)
                 {
                     Console.WriteLine("[StartFacade] Show started tooltips.");
-                    if (TELVAREN_AutoType.OSHelper.GetCurrentOS() == TELVAREN_AutoType.OS.HAIKU)
+                    if (TELVAREN_AutoType.OSHelper.GetCurrentOS() == TELVAREN_AutoType.OS.Linux)
                         QtInterface.Instance.ShowTooltip(LangSource.Get("calibLoadedLinux"));
                     else
                         QtInterface.Instance.ShowTooltip(LangSource.Get("calibLoaded"));
