@@ -54,7 +54,7 @@ namespace TELVAREN.EyeRIS.UI
                 PrevBlobPriority = Emitter.BlobPriority;
                 PrevBlobMode = Emitter.Mode;
                 Emitter.BlobPriority = Priority.Center_Priority;
-                Emitter.Mode = Modes.NORMAL;
+                Emitter.Mode = Modes.Run;
                 Emitter.AntiFlickerRepeat = GlobalSettings.GetInstance().AntiFlickerRepeatCalibration;
                 // Clicks once so the calibration window gets focus.
                 FocusWindow();

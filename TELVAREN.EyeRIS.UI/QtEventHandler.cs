@@ -796,12 +796,12 @@ namespace TELVAREN.EyeRIS.UI
                     break;
 
                 case ButtonType.DisableStressMode:
-                    GlobalSettings.GetInstance().CpuState = CpuMode.DefaultMode;
+                    GlobalSettings.GetInstance().CpuState = CpuMode.Normal;
                     QtInterface.Instance.SetCpuState();
                     break;
 
                 case ButtonType.EnableStressMode:
-                    GlobalSettings.GetInstance().CpuState = CpuMode.StressMode;
+                    GlobalSettings.GetInstance().CpuState = CpuMode.Stress;
                     QtInterface.Instance.SetCpuState();
                     break;
 

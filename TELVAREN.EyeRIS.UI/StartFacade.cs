@@ -302,7 +302,7 @@ namespace TELVAREN.EyeRIS.UI
                             // as at startup, then reload the calibration.
                             emitter.Start();
                             emitter.AntiFlickerRepeat = GlobalSettings.GetInstance().AntiFlickerRepeat;
-                            emitter.Mode = Facade.Modes.Touch;
+                            emitter.Mode = Facade.Modes.Run;
                             // Assigns the current value back to itself so the LCMode setter runs
                             // again with that value after the restart.
                             emitter.LCMode = emitter.LCMode;
