@@ -113,7 +113,7 @@ namespace TELVAREN.EyeRIS.UI {
         /// </summary>
         public void Run(Action finished) {
             var w = new BackgroundWorker();
-            w.DoWork += (param0, param1) => {
+            w.DoWork += (sender, e) => {
                 this.CalibrationPoints.Clear();
 
                 // Each sensor gets an equal slice of the screen width. For example, a width of
@@ -289,7 +289,7 @@ namespace TELVAREN.EyeRIS.UI {
                             this.AllPointsDone = true;
                             var work = new BackgroundWorker();
                             work.DoWork +=
-                                (param0, param1) => {
+                                (worker, e) => {
                                     try {
                                         log.Debug("Manual Calibration points captured, setting it up now");
                                         QtInterface.Instance.ShowCalibrationWindow(false);

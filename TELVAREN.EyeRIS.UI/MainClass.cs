@@ -168,7 +168,7 @@ namespace TELVAREN.EyeRIS.UI
                         }
 
                         var checkUpdates = new BackgroundWorker();
-                        checkUpdates.DoWork += (param0, param1) =>
+                        checkUpdates.DoWork += (sender, e) =>
                         {
                             if (Updater.IsUpdateAvailable)
                             {

@@ -272,7 +272,7 @@ namespace TELVAREN.EyeRIS.UI
                     
                     emitter.Start();
                     emitter.AntiFlickerRepeat = GlobalSettings.GetInstance().AntiFlickerRepeat;
-                    connectionTester.DeviceDisconnected += delegate(object param0, EventArgs param1) 
+                    connectionTester.DeviceDisconnected += delegate(object sender, EventArgs e) 
                     { 
                         handler.OnDisconnect();
                         QtInterface.Instance.ShowNoDeviceConnected(true);
@@ -281,7 +281,7 @@ namespace TELVAREN.EyeRIS.UI
                     var sc = new UI.Controller.SignalController(emitter);
                     sc.Start();
 
-                    connectionTester.DeviceReConnected += delegate(object param0, EventArgs param1)
+                    connectionTester.DeviceReConnected += delegate(object sender, EventArgs e)
                     {
                         QtInterface.Instance.IsLoadedMainUI = false;
                         QtInterface.Instance.ShowNoDeviceConnected(false);
@@ -468,7 +468,7 @@ namespace TELVAREN.EyeRIS.UI
                 
                 // If the controller cannot start because of a disturbance, the calibrated and
                 // optibar states are cleared and the controller is stopped.
-                CalibController.CouldNotStart += (param0, param1) => 
+                CalibController.CouldNotStart += (sender, e) => 
                 { 
                     Console.WriteLine("Disturbance detected while starting calibcontroller");
                     QtInterface.Instance.IsCalibrated = false;
@@ -771,7 +771,7 @@ namespace TELVAREN.EyeRIS.UI
             sensorRunningTimer.Start();
 
             Console.WriteLine(" start sensor timer");
-            sensorRunningTimer.Elapsed += delegate(object param0, System.Timers.ElapsedEventArgs param1) 
+            sensorRunningTimer.Elapsed += delegate(object sender, System.Timers.ElapsedEventArgs e) 
             { 
                 sensorRunningTimer.Stop();
                 emitter.RawBlobs -= new BlobEventHandler(this.CountFrames);
