@@ -138,17 +138,17 @@ namespace TELVAREN.EyeRIS.UI {
                     this.Calib.V = GlobalSettings.GetInstance().V;
 
                     // calculate the margins to be disposed
-                    int num = this.CalibratedSensors.Count;
+                    int calibratedCount = this.CalibratedSensors.Count;
                     int numSensors = GlobalSettings.GetInstance().SensorNum;
-                    // num counts the sensors already done, not k. Only the first sensor gets a
+                    // calibratedCount counts the sensors already done, not k. Only the first sensor gets a
                     // left margin and only the last gets a right one, so the inner edges between
                     // sensors get none.
-                    this.Calib.MarginXLeftRatio = num == 0 ? GlobalSettings.GetInstance().MarginXRatio : 0;
-                    this.Calib.MarginXRightRatio = num == numSensors - 1 ? GlobalSettings.GetInstance().MarginXRatio : 0;
+                    this.Calib.MarginXLeftRatio = calibratedCount == 0 ? GlobalSettings.GetInstance().MarginXRatio : 0;
+                    this.Calib.MarginXRightRatio = calibratedCount == numSensors - 1 ? GlobalSettings.GetInstance().MarginXRatio : 0;
                     this.Calib.MarginYRatio = GlobalSettings.GetInstance().MarginYRatio;
                     // The sensors already done give the shift, so the second sensor gets 1 and the
                     // third gets 2.
-                    this.Calib.ShiftXRatio = num;
+                    this.Calib.ShiftXRatio = calibratedCount;
                     this.Calib.ShiftYRatio = 0;
 
                     this.Calib.ScreenWidth = this.ScreenWidth;
@@ -296,7 +296,7 @@ namespace TELVAREN.EyeRIS.UI {
 
                                         if (this.AllOutPoints.Count > 0) {
                                             EVector AverageOutPoint = new EVector();
-                                            int num = 0;
+                                            int pointCount = 0;
                                             // Averages every touch captured for all targets. For
                                             // example, lists [(100,100),(500,100)] and [(110,110)]
                                             // give an average of (236.7,103.3). The first list
@@ -305,12 +305,12 @@ namespace TELVAREN.EyeRIS.UI {
                                             for (int j = 0; j < this.AllOutPoints.Count; j++)
                                                 for (int s = 0; s < this.AllOutPoints[j].Count; s++) {
                                                     AverageOutPoint += this.AllOutPoints[j][s];
-                                                    num++;
+                                                    pointCount++;
                                                 }
 
-                                            if (num > 0) {
-                                                AverageOutPoint.X = AverageOutPoint.X / num;
-                                                AverageOutPoint.Y = AverageOutPoint.Y / num;
+                                            if (pointCount > 0) {
+                                                AverageOutPoint.X = AverageOutPoint.X / pointCount;
+                                                AverageOutPoint.Y = AverageOutPoint.Y / pointCount;
                                                 // for each calibration point, find the output point closest to the Average
                                                 for (int j = 0; j < this.AllOutPoints.Count; j++) {
                                                     double mindist = 9999;

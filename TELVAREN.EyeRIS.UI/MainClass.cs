@@ -103,21 +103,21 @@ namespace TELVAREN.EyeRIS.UI
                     manager.SetAutoStart(GlobalSettings.GetInstance().IsAutoStart);
                 }
                 
-                int num = VideoSource.SensorNum;
+                int sensorCount = VideoSource.SensorNum;
                 // A restart into automatic calibration skips the instance check, since the
                 // previous process may still be exiting.
                 if (!restartAC && IsInstanceRunning())
                 {
                     // -1 tells Run that another instance already holds the device.
-                    num = -1;
+                    sensorCount = -1;
                 }
 
                 // Without EB enabled, at most one sensor is used even when more are attached.
-                if (!GlobalSettings.GetInstance().IsEBEnabled && num > 1) //if eyebuddy is not enabled, but it has e2 and eb connected, force close eb db
-                    num = 1;
+                if (!GlobalSettings.GetInstance().IsEBEnabled && sensorCount > 1) //if eyebuddy is not enabled, but it has e2 and eb connected, force close eb db
+                    sensorCount = 1;
 
                 var handler = new QtEventHandler();
-                handler.Handle(QtInterface.Instance, num != -1);
+                handler.Handle(QtInterface.Instance, sensorCount != -1);
 
                 GlobalSettings.GetInstance().EyeRISModel = VideoSource.Model;
 
@@ -130,9 +130,9 @@ namespace TELVAREN.EyeRIS.UI
                     if (bargs.Type == ButtonType.WindowsInitFinished)
                     {
 
-                    // Nothing is started when no sensor is present or another instance runs (num 0
+                    // Nothing is started when no sensor is present or another instance runs (sensorCount 0
                     // or -1).
-                    if (num > 0) //if some sensor is connected
+                    if (sensorCount > 0) //if some sensor is connected
                     {
                         GlobalSettings.GetInstance().Reload(); //To get real resolution, we must wait for loading gui, because of qt
 
@@ -153,7 +153,7 @@ namespace TELVAREN.EyeRIS.UI
                         // disturbance was seen.
                         QtInterface.Instance.CloseSplash(
                             (!StartFacade.Instance.IsCalibrated ||
-                             StartFacade.Instance.DisturbanceDetected) && num > 0);
+                             StartFacade.Instance.DisturbanceDetected) && sensorCount > 0);
 
                         if(StartFacade.Instance.DisturbanceDetected)
                             QtInterface.Instance.ShowDisturbanceInfo();
@@ -203,12 +203,12 @@ namespace TELVAREN.EyeRIS.UI
                 };
 
 
-                // The title is the white label name, the no-device name when num is 0, or the E2
+                // The title is the white label name, the no-device name when sensorCount is 0, or the E2
                 // or E3 name.
-                QtInterface.Instance.Run(num,
+                QtInterface.Instance.Run(sensorCount,
                                             GlobalSettings.GetInstance().IsWhiteLabel
                                                 ? LangSource.Get("AppNameWL")
-                                                : (num == 0
+                                                : (sensorCount == 0
                                                        ? LangSource.Get("NoDeviceAppName")
                                                        : (VideoSource.Model == DeviceModel.E2
                                                               ? LangSource.Get("AppName")
