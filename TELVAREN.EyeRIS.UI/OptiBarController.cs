@@ -218,8 +218,8 @@ namespace TELVAREN.EyeRIS.UI
                         // Right rectangles go first, so where bars overlap a right rectangle wins
                         // the hit test.
                         this.OptiRectList = new List<OptiRect>();
-                        foreach (var rightRect in rightOptiRects) { var xRect = rightRect; this.OptiRectList.Add(xRect); }
-                        foreach (var leftRect in leftOptiRects) { var xRect = leftRect; this.OptiRectList.Add(xRect); }
+                        foreach (var rightRect in rightOptiRects) { this.OptiRectList.Add(rightRect); }
+                        foreach (var leftRect in leftOptiRects) { this.OptiRectList.Add(leftRect); }
                     }
                     else return false;
                 }

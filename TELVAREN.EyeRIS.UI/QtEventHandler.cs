@@ -532,19 +532,17 @@ namespace TELVAREN.EyeRIS.UI
                     Console.WriteLine(" user inp demo Laser Alignment");
                     QtInterface.Instance.SetLaserAlignDemoMode();
                     GlobalSettings.GetInstance().DemoLaserAlignMode = true;
-                    Boolean val = true;
 
                     // The demo flag is also sent to the emitter so the laser follows the chosen
                     // mode.
-                    Emitter.SetLaserDemoMode(val);
+                    Emitter.SetLaserDemoMode(true);
                     break;
 
                 case ButtonType.normalLaserAlignmentBtn:
                     Console.WriteLine(" user inp normal Laser Alignment");
                     QtInterface.Instance.SetLaserAlignNormalMode();
                     GlobalSettings.GetInstance().DemoLaserAlignMode = false;
-                    Boolean DemoVal = false;
-                    Emitter.SetLaserDemoMode(DemoVal);
+                    Emitter.SetLaserDemoMode(false);
                     break;
 
                 case ButtonType.ShowTroubleShootDocBtn:
