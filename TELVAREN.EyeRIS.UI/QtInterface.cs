@@ -308,14 +308,14 @@ namespace TELVAREN.EyeRIS.UI
         /// released thunk.
         /// </summary>
         private ButtonClickedCBDelegate buttonDel;
-        private IntPtr del;
+        private IntPtr buttonDelPtr;
 
         /// <summary>
         /// This field is held here for the same reason as buttonDel. It is null until
         /// SetMouseCallback runs.
         /// </summary>
         private MouseClickedCBDelegate mouseDel = null;
-        private IntPtr mouse_del;
+        private IntPtr mouseDelPtr;
         
         public event MouseClickedEventHandler MouseClickedUpdate;
         
@@ -401,8 +401,8 @@ namespace TELVAREN.EyeRIS.UI
             // Both callbacks are registered before startApp. Clicks that happen once the native
             // loop runs then already have a managed target.
             buttonDel = new ButtonClickedCBDelegate(ButtonClickedCB);
-            del = Marshal.GetFunctionPointerForDelegate(buttonDel);
-            setButtonClickedCallback(del);
+            buttonDelPtr = Marshal.GetFunctionPointerForDelegate(buttonDel);
+            setButtonClickedCallback(buttonDelPtr);
             SetMouseCallback();
             startApp();
         }
@@ -965,8 +965,8 @@ namespace TELVAREN.EyeRIS.UI
         {
             Console.WriteLine("Set mouse call back ");
             mouseDel = new MouseClickedCBDelegate(MouseClickedCB);
-            mouse_del = Marshal.GetFunctionPointerForDelegate(mouseDel);
-            setMouseCallback(mouse_del);
+            mouseDelPtr = Marshal.GetFunctionPointerForDelegate(mouseDel);
+            setMouseCallback(mouseDelPtr);
         }
 
         public void ShowOffsetCorrectionBtn()
