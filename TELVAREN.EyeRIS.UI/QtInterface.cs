@@ -849,7 +849,7 @@ namespace TELVAREN.EyeRIS.UI
                     // On Mac the guide is opened as an absolute file URL built from the working
                     // directory. Other systems pass the bare file name, which is resolved relative
                     // to the current directory.
-                    string doc = String.Format(@"""file:///{0}/EyeRISTroubleshootingGuide.html""", Environment.CurrentDirectory.ToString().Replace("\\", "/"));
+                    string doc = String.Format(@"""file:///{0}/EyeRISTroubleshootingGuide.html""", Environment.CurrentDirectory.Replace("\\", "/"));
                     System.Diagnostics.Process.Start(doc);
                 }
                 else if (OSHelper.GetCurrentOS() == OS.Linux)
@@ -899,7 +899,7 @@ namespace TELVAREN.EyeRIS.UI
                 // The whole URL is wrapped in double quotes. It is an absolute file URL built from
                 // the current working directory, with backslashes turned into forward slashes.
                 // With an empty section the URL ends in a bare '#'.
-                string doc = String.Format(@"""file:///{0}/EyeRISTroubleshootingGuide.html#"+section+"\"", Environment.CurrentDirectory.ToString().Replace("\\", "/"));
+                string doc = String.Format(@"""file:///{0}/EyeRISTroubleshootingGuide.html#"+section+"\"", Environment.CurrentDirectory.Replace("\\", "/"));
                 if (OSHelper.GetCurrentOS() == OS.Linux)
                     System.Diagnostics.Process.Start("xdg-open", doc);
                 else
