@@ -71,7 +71,6 @@ namespace TELVAREN.EyeRIS.UI
             if (OptiRectList == null || OptiRectList.Count == 0)
                 return null;
 
-            int i = 0;
             foreach (OptiRect rect in OptiRectList)
             {
                 if (rect.HitTest(v))
@@ -88,7 +87,6 @@ namespace TELVAREN.EyeRIS.UI
                     }
                     return rect;
                 }
-                i++; //if no, continue.
             }
             return null;
         }
