@@ -524,7 +524,7 @@ namespace TELVAREN.EyeRIS.UI
         /// IntPtr.Zero instead. The coordinates are truncated toward zero by the int casts, so 12.9
         /// becomes 12.
         /// </summary>
-        unsafe public void SetLaserAlignAccuracy(int p, int index, EVector debugPoint)
+        unsafe public void SetLaserAlignAccuracy(int accuracyPercent, int index, EVector debugPoint)
         {
             if (debugPoint != null)
             {
@@ -534,7 +534,7 @@ namespace TELVAREN.EyeRIS.UI
                 // copy the two ints rather than keep the pointer.
                 fixed (int* uints = &debugInts[0])
                 {
-                    setLaserAlignAccuracy(p, index, (IntPtr)uints);
+                    setLaserAlignAccuracy(accuracyPercent, index, (IntPtr)uints);
                 }
             }
         }
@@ -544,9 +544,9 @@ namespace TELVAREN.EyeRIS.UI
             setGreenDot(isGreen, index);
         }
 
-        public void SetLaserAlignAccuracy(int p, int index)
+        public void SetLaserAlignAccuracy(int accuracyPercent, int index)
         {
-            setLaserAlignAccuracy(p, index, IntPtr.Zero);
+            setLaserAlignAccuracy(accuracyPercent, index, IntPtr.Zero);
         }
                
         public void SetDotVisible(int index, bool visible)
