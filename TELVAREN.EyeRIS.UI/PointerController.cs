@@ -121,7 +121,7 @@ namespace TELVAREN.EyeRIS.UI
                 // always see a down before its moves.
                 if (!DownIDs.Contains(args.Blob.ID))
                 {
-                    args.Blob.Action = BlobAction.ba_Down;
+                    args.Blob.Action = BlobAction.Down;
                     emitter_BlobDown(this, args);
                 }
                 else
@@ -140,7 +140,7 @@ namespace TELVAREN.EyeRIS.UI
                     if (args.Blob.FilteredCenterY < 0) args.Blob.FilteredCenterY = 1;
                     if (args.Blob.FilteredCenterX >= QtInterface.Instance.ScreenSize.X) args.Blob.FilteredCenterX = QtInterface.Instance.ScreenSize.X - 1;
                     if (args.Blob.FilteredCenterY >= QtInterface.Instance.ScreenSize.Y) args.Blob.FilteredCenterY = QtInterface.Instance.ScreenSize.Y - 1;
-                    args.Blob.Action = BlobAction.ba_Up;
+                    args.Blob.Action = BlobAction.Up;
                     HandleUp(args);
                     DownIDs.Remove(args.Blob.ID);
                     DownArgs.Remove(args.Blob.ID);

@@ -172,15 +172,15 @@ namespace VirtualHID
                         Console.WriteLine("Sending digitizer report");
                         switch (state)
                         {
-                            case BlobAction.BlobAdded:
+                            case BlobAction.Down:
                                 // A newly added stylus is reported hovering (in range, tip up);
                                 // only later moves press the tip, and removal clears both bits.
                                 forwardStylus(Ref, DIGI_IN_RANGE_BIT, X, Y);
                                 break;
-                            case BlobAction.BlobNormal:
+                            case BlobAction.Move:
                                 forwardStylus(Ref, DIGI_IN_RANGE_BIT | DIGI_TIPSWITCH_BIT, X, Y);
                                 break;
-                            case BlobAction.BlobRemove:
+                            case BlobAction.Up:
                                 forwardStylus(Ref, 0, X, Y);
                                 break;
                         }
@@ -189,14 +189,14 @@ namespace VirtualHID
                     case InputType.Touch:
                         switch (state)
                         {
-                            case BlobAction.BlobAdded:
-                            case BlobAction.BlobNormal:
+                            case BlobAction.Down:
+                            case BlobAction.Move:
                                 // Touch contacts on add and move carry confidence, in range and
                                 // tip switch together; removal sends zero status with the same id
                                 // so the contact is released.
                                 forwardTouch(Ref, MULTI_CONFIDENCE_BIT | MULTI_IN_RANGE_BIT | MULTI_TIPSWITCH_BIT, X, Y, id);
                                 break;
-                            case BlobAction.BlobRemove:
+                            case BlobAction.Up:
                                 forwardTouch(Ref, 0, X, Y, id);
                                 break;
                         }
@@ -205,11 +205,11 @@ namespace VirtualHID
                     case InputType.Mouse:
 					    switch (state)
                         {
-						    case BlobAction.BlobAdded:
-						    case BlobAction.BlobNormal:
+						    case BlobAction.Down:
+						    case BlobAction.Move:
 							    forwardMouse(Ref, 1, X, Y, 0);
 							    break;
-						    case BlobAction.BlobRemove:
+						    case BlobAction.Up:
 							    // On release, alt sends button value 2 instead of 0.
 							    forwardMouse(Ref, alt ? 2 : 0, X, Y, 0);
 							    break;

@@ -55,11 +55,11 @@ namespace EyeRIS.Tests
             Environment.SetEnvironmentVariable("MULTIHIDLIB_LOG", log);
             var screen = new Screen();
             var driver = new HidDriver(screen, 1920, 1080);
-            driver.ForwardToHid(3, 480, 270, InputType.Touch, BlobAction.ba_Down, false);
-            driver.ForwardToHid(3, 1921, 270, InputType.Touch, BlobAction.ba_Move, false);
-            driver.ForwardToHid(3, 640, 360, InputType.Touch, BlobAction.ba_Move, false);
+            driver.ForwardToHid(3, 480, 270, InputType.Touch, BlobAction.Down, false);
+            driver.ForwardToHid(3, 1921, 270, InputType.Touch, BlobAction.Move, false);
+            driver.ForwardToHid(3, 640, 360, InputType.Touch, BlobAction.Move, false);
             screen.Change(960, 540);
-            driver.ForwardToHid(3, 640, 360, InputType.Touch, BlobAction.ba_Up, false);
+            driver.ForwardToHid(3, 640, 360, InputType.Touch, BlobAction.Up, false);
             driver.Dispose();
             Assert.Equal(new[]
             {

@@ -4,21 +4,13 @@ using System.IO;
 namespace TELVAREN_AutoType
 {
     /// <summary>
-    /// The operating systems the program tells apart. The files use several spellings for each:
-    /// they are one value, so every Linux branch (Linux, Lin, HAIKU), every Mac branch (Mac, MACOS)
-    /// and every Windows branch (Windows, WINOS, Win7, OSWin) is taken on that system.
+    /// The operating systems the program tells apart.
     /// </summary>
     public enum OS
     {
         Windows,
         Linux,
         Mac,
-        WINOS = Windows,
-        Win7 = Windows,
-        OSWin = Windows,
-        Lin = Linux,
-        HAIKU = Linux,
-        MACOS = Mac
     }
 
     public static class OSHelper

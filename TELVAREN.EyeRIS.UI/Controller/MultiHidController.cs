@@ -93,7 +93,7 @@ namespace TELVAREN.EyeRIS.UI.Controller
         /// </summary>
         public void AddPoint(BlobEventArgs args, InputType type, bool alt)
         {
-            MultiHidInputPoint point = new MultiHidInputPoint(args.Blob.ID, args.Blob.FilteredCenterX, args.Blob.FilteredCenterY, type, alt, BlobAction.ba_Down);
+            MultiHidInputPoint point = new MultiHidInputPoint(args.Blob.ID, args.Blob.FilteredCenterX, args.Blob.FilteredCenterY, type, alt, BlobAction.Down);
             if (!AccBlobs.ContainsKey(args.Blob.ID))
             {
                 List<MultiHidInputPoint> acc = new List<MultiHidInputPoint>();
@@ -118,7 +118,7 @@ namespace TELVAREN.EyeRIS.UI.Controller
 
         public void HandleDown(BlobEventArgs args, InputType type, bool alt)
         {
-            MultiHidInputPoint point = new MultiHidInputPoint(args.Blob.ID, args.Blob.FilteredCenterX, args.Blob.FilteredCenterY, type, alt, BlobAction.ba_Down);
+            MultiHidInputPoint point = new MultiHidInputPoint(args.Blob.ID, args.Blob.FilteredCenterX, args.Blob.FilteredCenterY, type, alt, BlobAction.Down);
             if (!AccBlobs.ContainsKey(args.Blob.ID))
             {
                 List<MultiHidInputPoint> acc = new List<MultiHidInputPoint>();
@@ -145,7 +145,7 @@ namespace TELVAREN.EyeRIS.UI.Controller
                 {
                     // Past the flush point the buffer was already sent, so this down goes straight
                     // through.
-                    Driver.ForwardToHid(args.Blob.ID, args.Blob.FilteredCenterX, args.Blob.FilteredCenterY, type, BlobAction.ba_Down, alt);
+                    Driver.ForwardToHid(args.Blob.ID, args.Blob.FilteredCenterX, args.Blob.FilteredCenterY, type, BlobAction.Down, alt);
                 }
                 
             }
@@ -154,14 +154,14 @@ namespace TELVAREN.EyeRIS.UI.Controller
 
                 if (Driver != null)
                 {
-                    Driver.ForwardToHid(args.Blob.ID, args.Blob.FilteredCenterX, args.Blob.FilteredCenterY, type, BlobAction.ba_Down, alt);
+                    Driver.ForwardToHid(args.Blob.ID, args.Blob.FilteredCenterX, args.Blob.FilteredCenterY, type, BlobAction.Down, alt);
                 }
             }
         }
 
         public void HandleMove(BlobEventArgs args, InputType type, bool alt)
         {
-            MultiHidInputPoint point = new MultiHidInputPoint(args.Blob.ID, args.Blob.FilteredCenterX, args.Blob.FilteredCenterY, type, alt, BlobAction.ba_Move);
+            MultiHidInputPoint point = new MultiHidInputPoint(args.Blob.ID, args.Blob.FilteredCenterX, args.Blob.FilteredCenterY, type, alt, BlobAction.Move);
             if (AccBlobs.ContainsKey(args.Blob.ID))
             {
                 ((List<MultiHidInputPoint>)AccBlobs[args.Blob.ID]).Add(point);
@@ -187,7 +187,7 @@ namespace TELVAREN.EyeRIS.UI.Controller
                 else
                 {
                     if (Driver != null)
-                        Driver.ForwardToHid(args.Blob.ID, args.Blob.FilteredCenterX, args.Blob.FilteredCenterY, type, BlobAction.ba_Move, alt);
+                        Driver.ForwardToHid(args.Blob.ID, args.Blob.FilteredCenterX, args.Blob.FilteredCenterY, type, BlobAction.Move, alt);
                 }
                 
             }
@@ -208,7 +208,7 @@ namespace TELVAREN.EyeRIS.UI.Controller
             }
 
             if (Driver != null)
-                Driver.ForwardToHid(args.Blob.ID, args.Blob.FilteredCenterX, args.Blob.FilteredCenterY, type, BlobAction.ba_Up, alt);
+                Driver.ForwardToHid(args.Blob.ID, args.Blob.FilteredCenterX, args.Blob.FilteredCenterY, type, BlobAction.Up, alt);
         }
 
         public void HandleRaw(int id, double x, double y, InputType type, BlobAction state)

@@ -520,7 +520,7 @@ namespace TELVAREN.EyeRIS.UI.Facades
                         // the next step shows start nothing.
                         if (this.ActiveDots.Count == 0 && this.State == AlignState.AutoCorrection)
                         {
-                            if (blob.Action == BlobAction.Blobdown)
+                            if (blob.Action == BlobAction.Down)
                             {
                                 this.State = AlignState.None;
                                 Thread.Sleep(200);

@@ -290,7 +290,7 @@ namespace TELVAREN.EyeRIS.UI.Facades
 			ActiveDots = new List<int>();
             ActiveDotsCounter = new List<int>();
 			// All H*V dots start active. A dot leaves ActiveDots once its accuracy reaches the
-			// threshold, and an empty list plus a touchDown advances the wizard.
+			// threshold, and an empty list plus a Down advances the wizard.
 			for (int i = 0; i < (H * V); i++)
 			{
                 ActiveDots.Add(i);
@@ -739,11 +739,11 @@ namespace TELVAREN.EyeRIS.UI.Facades
 						int dotIndex = -1;
                         int activeIndex = -1;
 
-                        // When all dots are done, the next touchDown advances the wizard from auto
+                        // When all dots are done, the next Down advances the wizard from auto
                         // correction, once: the state is left at once.
                         if (ActiveDots.Count == 0 && State == AlignState.AutoCorrection)
                         {
-                            if (blob.Action == BlobAction.touchDown)
+                            if (blob.Action == BlobAction.Down)
                             {
                                 State = AlignState.None;
                                 Thread.Sleep(200);

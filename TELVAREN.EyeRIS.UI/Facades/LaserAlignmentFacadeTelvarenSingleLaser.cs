@@ -24,7 +24,7 @@ namespace TELVAREN.EyeRIS.UI.Facades
         /// distance at which accuracy reaches zero.
         /// </summary>
         private double MaxDistance = QtInterface.Instance.ScreenSize.Y / 12;
-        private LaserCurtainMode ModeBuffer = LaserCurtainMode.FINGER;
+        private LaserCurtainMode ModeBuffer = LaserCurtainMode.Finger;
         private IBlobEmitter Emitter;
         private IList<EVector> AlignDots;
         private List<int> ActiveDots;
@@ -593,13 +593,13 @@ namespace TELVAREN.EyeRIS.UI.Facades
             {
                Blob blob = args.BlobList[i];
                // In auto correction the list of active dots empties as each dot meets the
-               // threshold. Once it is empty, the next touch that ends (BlobAction.END) moves on
+               // threshold. Once it is empty, the next touch that ends (BlobAction.Up) moves on
                // to the next step, once: the state is left at once, so further touches that end
                // start nothing.
                if (ActiveDots.Count == 0 && State == AlignState.AutoCorrection)
                {
 		
-                  if (blob.Action == BlobAction.END)
+                  if (blob.Action == BlobAction.Up)
                   {
                       State = AlignState.None;
                       System.Threading.Thread.Sleep(200);

@@ -19,7 +19,7 @@ namespace TELVAREN.EyeRIS.UI.Helper
             if (this.Option == "PublicEyeRISLog")
             {
                 path = TELVAREN.EyeRIS.Facade.Helpers.GlobalSettings.ExternalConfigBasePath;
-                if (OSHelper.GetCurrentOS() == OS.OSWin)
+                if (OSHelper.GetCurrentOS() == OS.Windows)
                 {
                     path += "\\log.txt";
                 }
