@@ -161,7 +161,7 @@ namespace TELVAREN.EyeRIS.UI
         /// <summary>
         /// Sets up the UI, the emitter, the reconnect handling and the HID controller, then loads
         /// the saved calibration. Returns false when no sensor is configured. Any exception in the
-        /// setup part is logged and ends the process with exit code 0.
+        /// setup part is logged and ends the process with exit code 1.
         /// </summary>
         public bool Run(QtEventHandler handler)
         {
