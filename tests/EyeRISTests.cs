@@ -223,12 +223,13 @@ namespace EyeRIS.Tests
             });
             e.WaitFor(CalibLoadedLinux, timeoutMs: 90000);
             Assert.Equal(9, e.Count("bright pixels around"));
+            // Read once EyeRIS has ended: it saves the calibration again after the tooltip.
+            Assert.Equal(0, e.Exit());
 
             ECalibration saved = ECalibration.Load("MCSRC0", screenW, screenH, null);
             EVector p = saved.ToScreen(Camera(screenW * 0.3, screenH * 0.6));
             Assert.InRange(p.X, screenW * 0.3 - 1, screenW * 0.3 + 1);
             Assert.InRange(p.Y, screenH * 0.6 - 1, screenH * 0.6 + 1);
-            Assert.Equal(0, e.Exit());
         }
 
         [Fact]
